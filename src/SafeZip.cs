@@ -96,7 +96,7 @@ namespace FenviZa.Client
 
         internal static BridgeError Bad(string reason, string entry)
         {
-            BridgeError e = new BridgeError("bad_archive", (Exception)null);
+            BridgeError e = new BridgeError("bad_archive", null);
             e.Data["reason"] = reason;
             // Entry names come from the archive, so they are stored only in printable form.
             if (entry != null) e.Data["entry"] = Printable(entry);
