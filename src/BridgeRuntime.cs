@@ -14,7 +14,7 @@ namespace FenviZa.Client
     public sealed class ShellConfig
     {
         // The production api base.
-        public const string DefaultApiBase = "https://client-api.example";
+        public const string DefaultApiBase = "https://fenviza.example";
 
         public readonly string ApiBase;
         public readonly string Flavor;       // debug | release
@@ -34,7 +34,7 @@ namespace FenviZa.Client
                 // An ApiBase that does not parse as an absolute URI falls back to the default host
                 // instead of throwing.
                 return Uri.TryCreate(ApiBase, UriKind.Absolute, out u)
-                    ? u.Host.ToLowerInvariant() : "client-api.example";
+                    ? u.Host.ToLowerInvariant() : "fenviza.example";
             }
         }
 

@@ -628,13 +628,13 @@ namespace FenviZa.Client
             catch (Exception) { return null; }
         }
 
-        public static GameEnv FromSystem(Func<string, string> registry)
+        public static GameEnv FromSystem(Func<string, string> registry = null)
         {
             var e = new GameEnv();
             // Dev seam: documents-tree root and Steam install root. Values go
             // through NormalizeRoot like registry ones (a raw value may fail as
             // anything).
-            var gr = DevEnv.Get("WTM_CLIENT_GAMEROOTS"), sr = DevEnv.Get("WTM_CLIENT_STEAM_ROOT");
+            string gr = DevEnv.Get("WTM_CLIENT_GAMEROOTS"), sr = DevEnv.Get("WTM_CLIENT_STEAM_ROOT");
             // With WTM_CLIENT_GAMEROOTS set, Documents and AppData\Roaming sit under that root; if
             // it does not normalize, both stay null.
             if (gr != null)

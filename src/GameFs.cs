@@ -207,7 +207,7 @@ namespace FenviZa.Client
         // busyMeansInUse: when true, access denied maps to in_use as well. That"s the right answer when
         // a mod ALREADY exists - you can"t replace a live file over it either way - and only there. A drive
         // that denies every write isn"t "in use", it"s a permission problem.
-        public static BridgeError Map(Exception e, bool busyMeansInUse)
+        public static BridgeError Map(Exception e, bool busyMeansInUse = false)
         {
             // An already-mapped error passes through unchanged, so mapping twice keeps its code.
             if (e is BridgeError be) return be;

@@ -1186,7 +1186,7 @@ namespace FenviZa.Client
                 return;
             Uri u = AppWeb.TryUri(url);
             OpenGate.Verdict v = _gate.Check(u);
-            if (v != OpenGate.Verdict.Ok)
+            if (v != OpenGate.Verdict.Allow)
             {
                 Log.Write("open: refused ({0}): {1} ({2})", v == OpenGate.Verdict.Rate ? "more than " + 6 + " per minute" : v == OpenGate.Verdict.Host ? "host not allowed" : "scheme", url, why);
                 return;

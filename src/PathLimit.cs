@@ -30,7 +30,7 @@ namespace FenviZa.Client
         /// Returns rather than throws, so callers write "throw TooLong(...)". A null path means
         /// Windows already refused it and its length is unknown.
         /// </summary>
-        public static BridgeError TooLong(string what, string full)
+        public static BridgeError TooLong(string what, string full = null)
         {
             if (full == null) Log.Write("path: {0} was refused by Windows as too long (M1 supports files up to {1}, folders up to {2} characters)",
                 what, MaxFile, MaxDir);

@@ -96,7 +96,7 @@ namespace FenviZa.Client
 
         /// <summary>Size check against the shared ceilings - the conversion path's gate when the
         /// source is a file rather than a head read. WTM-client-2026-08 P3.</summary>
-        public bool Fits(int maxSide, long maxPixels)
+        public bool Fits(long maxSide, long maxPixels)
         {
             return Width <= maxSide && Height <= maxSide && Pixels <= maxPixels;
         }

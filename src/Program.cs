@@ -88,7 +88,7 @@ namespace FenviZa.Client
             bool owned;
             // "Local\" scopes the mutex to the logon session; it is created already owned when no
             // one else holds it.
-            Mutex instanceLock = new Mutex(true, "Local\\CalnoVo." + lockKey, out owned);
+            Mutex instanceLock = new Mutex(true, "Local\\FenviZaClient." + lockKey, out owned);
             if (!owned)
             {
                 // A holder that released between the create and this check hands over here.
@@ -124,7 +124,7 @@ namespace FenviZa.Client
 
                 string root = Options.ResolveRoot(opts.Root, Build.Dev, out RootKind kind);
 
-                string api = Build.Dev && opts.Api != null ? opts.Api : "https://fenviza.example";
+                string api = Build.Dev && opts.Api != null ? opts.Api : ShellConfig.DefaultApiBase;
                 bool reltest = DevEnv.Get("WTM_CLIENT_TEST") == "1" || Build.RelTest;
                 ShellConfig cfg = new ShellConfig(api, Build.Flavor, reltest);
 
@@ -194,7 +194,7 @@ namespace FenviZa.Client
         private static bool ForwardToRunningInstance(string key, string[] args)
         {
             // Must match the property name the running window sets from the same lock key.
-            string prop = "CalnoVo.Main." + key;
+            string prop = MainForm.WindowPropPrefix + key;
             for (int attempt = 0; attempt < 40; attempt++)
             {
                 IntPtr found = IntPtr.Zero;

@@ -211,7 +211,10 @@ namespace FenviZa.Client
         public static List<int> ChildProcesses(int parentPid, string exeName)
         {
             List<int> kids = new List<int>();
-            IntPtr snap = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+            IntPtr snap;
+            // Without kernel32's toolhelp (no Windows), no snapshot can be taken either.
+            try { snap = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return kids; }
             // CreateToolhelp32Snapshot signals failure with INVALID_HANDLE_VALUE, which is -1.
             if (snap == IntPtr.Zero || snap == new IntPtr(-1)) return kids;
             try

@@ -44,6 +44,7 @@ namespace FenviZa.Client
             catch (CryptographicException) { return false; }
             catch (ArgumentException) { return false; }
             catch (PlatformNotSupportedException) { return false; }
+            catch (NotImplementedException) { return false; }
         }
     }
 }

@@ -298,6 +298,12 @@ namespace FenviZa.Client.Local
 
         public void SetPhase(string phase) { SetPhase(phase, null, null, 0); }
 
+        /// <summary>The hold point of an interrupt under way; the pause that follows sets its own.</summary>
+        public void SetHoldUntil(long holdUntilMs)
+        {
+            Mutate(delegate { long v = holdUntilMs > 0 ? holdUntilMs : -1; bool changed = v != _holdUntil; _holdUntil = v; return changed; });
+        }
+
         public void SetCan(bool steer, bool interrupt, bool cont, bool deliver, bool cancel, bool resume, bool cloud)
         {
             // One driver call carries the whole picker object.
@@ -530,7 +536,8 @@ namespace FenviZa.Client.Local
         public int ActivitySeq { get { lock (_gate) return _seq; } }
         public long RunningMs { get { lock (_gate) return RunMs(_clock()); } }
 
-        /// <summary>Token totals (total.*, last.*) and modelContextWindow.</summary>
+        /// <summary>Token totals: input, cached, output and reasoning (the thread's totals),
+        /// total.totalTokens, total.cacheWriteInputTokens, last.*, and modelContextWindow.</summary>
         public Dictionary<string, long> KernelUsage { get { lock (_gate) return new Dictionary<string, long>(_usage); } }
 
         /// <summary>Notifications dropped by method name, for diagnostics.</summary>
@@ -1448,11 +1455,14 @@ namespace FenviZa.Client.Local
             foreach (string scope in scopes)
             {
                 string[] keys = { "totalTokens", "inputTokens", "cachedInputTokens", "cacheWriteInputTokens", "outputTokens", "reasoningOutputTokens" };
+                // The thread totals the turn record reads go under its names.
+                string[] names = { null, "input", "cached", null, "output", "reasoning" };
                 foreach (string k in keys)
                 {
                     long? v = KJson.Long(KJson.At(p, "tokenUsage", scope, k));
+                    string name = scope == "total" ? names[Array.IndexOf(keys, k)] : null;
                     // A missing or negative value keeps the previous one; keys are never removed.
-                    if (v.HasValue && v.Value >= 0) _usage[scope + "." + k] = v.Value;
+                    if (v.HasValue && v.Value >= 0) _usage[name ?? scope + "." + k] = v.Value;
                 }
             }
             long? win = KJson.Long(KJson.At(p, "tokenUsage", "modelContextWindow"));
@@ -2633,6 +2643,6 @@ namespace FenviZa.Client.Local
         private static readonly HashSet<string> PathFlags = Set("-path", "-literalpath", "-lp", "-pspath", "-filepath");
         private static readonly HashSet<string> PatternFlags = Set("-pattern");
         private static readonly HashSet<string> ValueFlags = Set("-encoding", "-totalcount", "-head", "-tail", "-first", "-last", "-skip", "-readcount", "-delimiter", "-filter", "-include", "-exclude", "-depth", "-stream", "-erroraction", "-ea", "-warningaction", "-outvariable", "-ov", "-context", "-culture", "-property", "-expandproperty", "-index", "-algorithm", "-header");
-        private static readonly HashSet<string> RgValueFlags = Set("-g", "--glob", "--iglob", "-t", "--type", "-T", "--type-not", "-m", "--max-count", "-A", "-B", "-C", "--context", "--after-context", "--before-context", "-e", "--regexp", "-f", "--file", "--max-depth", "-d", "-M", "--max-columns", "-r", "--replace", "-E", "--encoding", "-j", "--threads", "--sort", "--sortr", "--color", "--colors", "--path-separator", "--max-filesize", "--pre", "--pre-glob", "--type-add");
+        private static readonly HashSet<string> RgValueFlags = new HashSet<string>(StringComparer.Ordinal) { "-g", "--glob", "--iglob", "-t", "--type", "-T", "--type-not", "-m", "--max-count", "-A", "-B", "-C", "--context", "--after-context", "--before-context", "-e", "--regexp", "-f", "--file", "--max-depth", "-d", "-M", "--max-columns", "-r", "--replace", "-E", "--encoding", "-j", "--threads", "--sort", "--sortr", "--color", "--colors", "--path-separator", "--max-filesize", "--pre", "--pre-glob", "--type-add" }; // rg flags are case-sensitive: -a -b -c -F take no value
     }
 }

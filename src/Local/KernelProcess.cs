@@ -465,7 +465,7 @@ namespace FenviZa.Client.Local
                 throw new ArgumentException("KernelLaunch.TempDir must be an absolute path");
             if (l.ForwarderPort < 0 || l.ForwarderPort > 65535)
                 throw new ArgumentException("KernelLaunch.ForwarderPort");
-            if (l.ForwarderPort > 0 && l.Kind != KernelKind.AppServer)
+            if (l.ForwarderPort > 0 && l.Kind != KernelProcessKind.AppServer)
                 throw new ArgumentException("KernelLaunch.ForwarderPort is for the app-server build process only");
 
             // Environment names are case-insensitive on Windows, so Path and PATH are one key. The
@@ -503,7 +503,7 @@ namespace FenviZa.Client.Local
                     if (value.IndexOf('\0') >= 0)
                         throw new ArgumentException("KernelLaunch.Env: NUL in the value of " + key);
                     // The app-server build keeps the bridge's proxy and temp settings.
-                    if (l.Kind != KernelKind.AppServer || (!IsProxyKey(key) && key != "TEMP" && key != "TMP"))
+                    if (l.Kind != KernelProcessKind.AppServer || (!IsProxyKey(key) && key != "TEMP" && key != "TMP"))
                         env[key] = value;
                 }
             }

@@ -80,7 +80,7 @@ namespace FenviZa.Client.Local
                 Root = new TaskRoot(_paths),
                 Uploader = host == null ? null : host.TryGet<IResultUploader>(),
                 Media = host == null ? null : host.TryGet<IMediaCache>(),
-                ApiBase = config == null ? "https://app.example" : config.ApiBase,
+                ApiBase = config == null ? ShellConfig.DefaultApiBase : config.ApiBase,
                 Eligibility = () => Machine.Check(_paths),
                 KernelVersion = () => SandboxSetup.InstalledKernelVersion(store, _paths),
                 KernelExe = v => LocalService.KernelExeFor(store, v),
@@ -474,10 +474,13 @@ namespace FenviZa.Client.Local
             catch (LocalApiError e)
             {
                 string[] mine;
-                // A method missing from the table maps with an empty list, leaving only what
-                // ToBridge allows for that.
+                // A method missing from the table maps with an empty list. ToBridge's http_NNN
+                // fallback is on no list, so it becomes io_error like any other unlisted code.
                 Errors.TryGetValue(method, out mine);
-                throw e.ToBridge(mine ?? new string[0]);
+                var b = e.ToBridge(mine ?? new string[0]);
+                if (mine != null && Array.IndexOf(mine, b.Code) >= 0) throw b;
+                Log.Warn("local: {0} is not an error of {1}; answered io_error", b.Code, method);
+                throw new BridgeError("io_error");
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace FenviZa.Client.Local {
         /// Start the kernel: take the home lock, check the sandbox accounts, reap, write the
         /// login, catalog and configuration, pass the preflight, launch, handshake and check
         /// that the sandbox is ready.
-        private async Task StartKernelAsync(CancellationToken ct) {
+        private async Task BootKernelAsync(CancellationToken ct) {
             LocalPaths paths = _svc.Paths;
             string kernelHome = paths.KernelHome;
             if (_homeLock == null) {
@@ -120,7 +120,7 @@ namespace FenviZa.Client.Local {
             // Both callbacks capture this k rather than reading _k, so notes and closes stay tied
             // to the kernel that raised them.
             copts.OnNote = delegate(KernelNote note) { OnKernelNote(k, note); };
-            copts.OnClosed = delegate(int? code) { OnKernelClosed(k, code); };
+            copts.OnClosed = delegate(int? code) { k.Exited.TrySetResult(code); Fire("kernel exit", delegate { return OnKernelExitedAsync(k, code); }); };
             k.Conn = new KernelConnection(k.Proc, copts);
             // _k and _everBooted are set before the handshake. A kernel that then fails the
             // handshake or readiness is still the current one.
@@ -226,7 +226,7 @@ namespace FenviZa.Client.Local {
 
         // ---------- running a turn ----------
 
-        private async Task RunTurnAsync(string kind, string text, CancellationToken ct) {
+        private async Task StartTurnAsync(string kind, string text, CancellationToken ct) {
             Kern k = _k;
             if (k == null) throw new BootFailure("crash", "server", "local_crash", false);
             SetPhase("starting_turn");

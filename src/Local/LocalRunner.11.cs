@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
-using FenviZa.Client.Cloud;
 
 namespace FenviZa.Client.Local
 {
@@ -10,7 +9,7 @@ namespace FenviZa.Client.Local
         // ------------------------------------------------------------------ event reactions
 
         /// <summary>A turn finished: record its end, then honor a route marker, deliver the flow, pause, or fail.</summary>
-        private async Task<bool> OnTurnDoneAsync(TurnRef t)
+        private async Task<bool> HandleTurnEndAsync(TurnRef t)
         {
             // A turn is handled at most once, and only if it is still the current turn and its end
             // is known. The kernel-exit path also sets Handled, so a late completion of a killed
@@ -94,7 +93,7 @@ namespace FenviZa.Client.Local
                 code.HasValue ? code.Value.ToString(CultureInfo.InvariantCulture) : "?", phase);
             await _svc.ReapAsync("crash").ConfigureAwait(false);
 
-            // Marking the turn as killed here makes a later OnTurnDoneAsync for it return early.
+            // Marking the turn as killed here makes a later HandleTurnEndAsync for it return early.
             TurnRef turn = _turn;
             if (turn != null && !turn.Handled)
             {
@@ -136,7 +135,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>A command matched a suspicious rule (sticky): interrupt the turn, then move an upload job to the cloud or pause a direct one.</summary>
-        private async Task<bool> OnSuspiciousCommandAsync(string rule)
+        private async Task<bool> OnSuspiciousAsync(string rule)
         {
             // The flag is set even outside running so later decisions still see it.
             _suspicious = true;
@@ -157,7 +156,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>The shared sandbox account was rebuilt elsewhere: interrupt a running turn, publish the reset, and move the job to the cloud.</summary>
-        private async Task<bool> OnSandboxResetAsync()
+        private async Task<bool> OnSandboxBrokenAsync()
         {
             // An interrupting turn already has an interrupt in flight, so only running sends one.
             if (_phase != "running" && _phase != "interrupting") return true;

@@ -54,7 +54,7 @@ namespace FenviZa.Client.Local
         }
 
         // Decides what happens after the forwarder reported its last outcome: budget pause, cloud abort, or stall.
-        private async Task HandleForwarderOutcomeAsync()
+        private async Task TurnFailedAsync()
         {
             ForwarderStats stats = _fw == null ? new ForwarderStats() : _fw.Snapshot();
             string turnErrorKey = _map.LastTurnErrorKey;
@@ -82,7 +82,7 @@ namespace FenviZa.Client.Local
         }
 
         // A boot failure: before the claim falls back to cloud, after it either aborts to cloud or stalls locally.
-        private async Task HandleBootFailureAsync(BootFailure bf)
+        private async Task BootFailedAsync(BootFailure bf)
         {
             if (Terminal)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using FenviZa.Client.Bridge;
 using FenviZa.Client.Packs;
 using FenviZa.Client.Ui;
 
@@ -11,7 +10,7 @@ namespace FenviZa.Client.Local
 {
     internal sealed partial class LocalRunner
     {
-        public async Task CleanupAsync(string reason)
+        public async Task AbortNoneAsync(string reason)
         {
             // Does nothing once the run has ended.
             if (Terminal)
@@ -38,7 +37,7 @@ namespace FenviZa.Client.Local
             await FinishAsync("failed", null).ConfigureAwait(false);
         }
 
-        public async Task DeliverAsync(bool user, CancellationToken ct)
+        public async Task DeliverFlowAsync(bool user, CancellationToken ct)
         {
             Func<Dictionary<string, object>, CancellationToken, Task<object>> lockServer = LockServerAsync;
             // The kernel is stopped only when it has not reported completion.

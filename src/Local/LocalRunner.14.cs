@@ -80,7 +80,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>true when the server reports this run as delivered.</summary>
-        async Task<bool> PollServerStateAsync(CancellationToken ct)
+        async Task<bool> DeliveredAlreadyAsync(CancellationToken ct)
         {
             string st = await ServerRunStateAsync(ct).ConfigureAwait(false);
             // Null, from an unreachable server or another run, counts as not delivered.
@@ -89,7 +89,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>The run reached its time limit: interrupt the turn, then deliver what can be delivered,
         /// or end the run without delivery.</summary>
-        async Task<bool> CheckTimeAsync(CancellationToken ct)
+        async Task<bool> WallAsync()
         {
             if (_phase != "running")
             {
@@ -109,7 +109,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>The idle watchdog: after the idle limit with no kernel notification, interrupt the current
         /// turn once and continue with the resume prompt; the next time, kill the kernel and stall the run.</summary>
-        async Task<bool> CheckIdleAsync(CancellationToken ct)
+        async Task<bool> IdleAsync()
         {
             if (_phase != "running")
             {
@@ -164,7 +164,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>A pause whose hold time has run out: deliver what can be delivered, or end the run
         /// with the reason of the pause.</summary>
-        async Task<bool> CheckPausedAsync(CancellationToken ct)
+        async Task<bool> HoldExpiredAsync()
         {
             // A hold time of zero or less never expires here.
             if (_phase != "paused" || _holdUntil <= 0 || NowMs() < _holdUntil)
@@ -183,7 +183,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>The server ended the job or the run: stop the kernel and finish as cancelled or failed.</summary>
-        async Task<bool> StopOnServerEndAsync(string js, string rs)
+        async Task<bool> OnServerCancelledAsync(string js, string rs)
         {
             // A run that has already finished is left alone, so repeated server-end reports finish
             // it only once.

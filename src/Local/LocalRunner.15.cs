@@ -160,7 +160,7 @@ namespace FenviZa.Client.Local
 			}
 		}
 
-		private async Task EndAsync(string phase, string fallbackNote)
+		private async Task FinishAsync(string phase, string fallbackNote)
 		{
 			// Makes repeated calls no-ops once the run has ended.
 			if (Terminal)

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using FenviZa.Client.Json;
 using FenviZa.Client.Net;
 
 namespace FenviZa.Client.Local
  {
   // The state machine for one running job.
   internal sealed partial class LocalRunner {
-   enum RouteVerdict { None, Honor, Late }
 
    static object[] Input(string text) {
     var block = new Dictionary<string, object>(StringComparer.Ordinal);
@@ -27,7 +25,7 @@ namespace FenviZa.Client.Local
 
    // Notes from a connection that is no longer the current one do not count as activity, and only its
    // own turn end is acted on.
-   void OnNote(Kern k, KernelNote n) {
+   void OnKernelNote(Kern k, KernelNote n) {
     if (n == null) return;
     if (k == _k) _lastNoteMs = NowMs();
     var m = _map;

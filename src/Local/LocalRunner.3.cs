@@ -39,7 +39,7 @@ namespace FenviZa.Client.Local
             return Scrubber.Truncate(clean, max);
         }
 
-        private Task<InputBody> FetchInput(InputSpec s, long off, CancellationToken c)
+        private Task<InputBody> FetchInputAsync(InputSpec s, long off, CancellationToken c)
         {
             return _svc.Api.FetchInputAsync(_jobId, s, off, c);
         }
@@ -49,12 +49,12 @@ namespace FenviZa.Client.Local
             return _svc.Root.Sanitize(_jobId);
         }
 
-        private Task<object> PostResult(Dictionary<string, object> body, CancellationToken c)
+        private Task<object> LockServerAsync(Dictionary<string, object> body, CancellationToken c)
         {
             return _svc.Api.ResultAsync(_jobId, body, c);
         }
 
-        private Task<bool> RevertCanForAsync()
+        private Task<bool> ResumeOnBalanceAsync()
         {
             // Only a budget pause is reverted; the result is always true.
             if (_phase == "paused" && _pausedFor == "budget")
@@ -118,7 +118,7 @@ namespace FenviZa.Client.Local
 
         // After a restart: hand the old task token back to the forwarder, or finish the run when the
         // server no longer knows it; then reap leftovers and restart the timer.
-        internal async Task<bool> RecoverOnStartupAsync()
+        internal async Task<bool> RestoreFlowAsync()
         {
             if (_runId != null)
             {
@@ -163,7 +163,7 @@ namespace FenviZa.Client.Local
             return true;
         }
 
-        private async Task<string> Steer(string text)
+        private async Task<string> SteerWorkAsync(string text)
         {
             string phase = _phase;
             if (phase == "paused")

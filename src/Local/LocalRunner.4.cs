@@ -11,7 +11,7 @@ namespace FenviZa.Client.Local
         // ---------------------------------------------------------------------
 
         // Kontynuacja po pauzie
-        public async Task<string> ContinueAsync(string text, bool fromSteer)
+        private async Task<string> ContinueWorkAsync(string text, bool fromSteer)
         {
             // Only pauses for the user or the budget can be continued.
             if (_phase != "paused" || (_pausedFor != "user" && _pausedFor != "budget"))
@@ -57,7 +57,7 @@ namespace FenviZa.Client.Local
         }
 
         // Dostarczenie wyniku w obecnym stanie, bez kolejnego turnu
-        public async Task<string> DeliverAsIsAsync()
+        public async Task<string> EnterUploading(object reason)
         {
             var phase = _phase;
             if (phase != "paused" && phase != "stalled")
@@ -139,14 +139,13 @@ namespace FenviZa.Client.Local
         }
 
         // Wznowienie po zatrzymaniu (np. po restarcie aplikacji)
-        public async Task<string> ResumeAfterStallAsync()
+        public async Task<string> ResumeFlowAsync(CancellationToken ct)
         {
             if (_phase != "stalled")
             {
                 throw State(_phase);
             }
 
-            var ct = NewOp();
             // Upload-only jobs with a package never start a turn.
             if (_uploadOnly && _pkg != null)
             {

@@ -8,7 +8,7 @@ namespace FenviZa.Client.Local
 {
     internal sealed partial class LocalRunner
     {
-        internal async Task<bool> StopAsync()
+        internal async Task<bool> RunCancelAsync()
         {
             // A repeat stop of a cancelled run returns true; any other terminal phase is
             // not_found.
@@ -49,7 +49,7 @@ namespace FenviZa.Client.Local
             return true;
         }
 
-        internal async Task<string> PromoteToCloudAsync()
+        internal async Task<string> RunCloudAsync()
         {
             string phase = _phase;
             if (LocalPhases.IsTerminal(phase))
@@ -117,7 +117,7 @@ namespace FenviZa.Client.Local
             return _jobId;
         }
 
-        internal async Task<bool> CloseAsync()
+        internal async Task<bool> StopForSwitchWorkAsync()
         {
             if (this.Terminal)
             {

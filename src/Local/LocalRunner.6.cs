@@ -8,7 +8,7 @@ namespace FenviZa.Client.Local
     // Any failure along the way is reported back to the server.
     internal sealed partial class LocalRunner
     {
-        public async Task<bool> RunAsync()
+        public async Task<bool> StartFlowAsync()
         {
             CancellationToken ct = NewOp();
             bool canceled = false;

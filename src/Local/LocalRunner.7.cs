@@ -4,10 +4,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
-using Ralromex.Native;
-using FenviZa.Client.Components;
-using FenviZa.Client.Cli;
-using FenviZa.Client.Local.Rpc;
 using FenviZa.Client.Packs;
 
 namespace FenviZa.Client.Local
@@ -19,7 +15,7 @@ namespace FenviZa.Client.Local
         // Prepares the job for this computer: checks that the job is waiting for it, that the machine is
         // ready, and brings up the game pack, the pinned runtime versions and the game data. Null when
         // prepared; otherwise the outcome that stops the run.
-        async Task<string> PrepareAsync(CancellationToken ct)
+        async Task<string> PreflightAsync(CancellationToken ct)
         {
             Dictionary<string, object> job;
             try
@@ -186,7 +182,7 @@ namespace FenviZa.Client.Local
 
         // The computer's eligibility for local work, taken fresh from the sandbox. Null when eligible;
         // otherwise the blocker's outcome.
-        async Task<string> ProbeEligibilityAsync(CancellationToken ct)
+        async Task<string> ProbeAsync(CancellationToken ct)
         {
             var machine = Machine.LoadOrNew(_svc.Paths);
             // Sandbox accounts that no longer match a machine that was once ready mean the machine must be reset.

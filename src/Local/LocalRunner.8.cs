@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace FenviZa.Client.Local {
     internal sealed partial class LocalRunner {
-        public async Task<LocalPackage> RunAsync(CancellationToken ct) {
+        public async Task<LocalPackage> ClaimAsync(CancellationToken ct) {
             bool reprobed = false;
             bool probeDone = false;     // at most one re-probe of a queued local state
             while (true) {

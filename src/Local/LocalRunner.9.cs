@@ -18,7 +18,7 @@ namespace FenviZa.Client.Local
         /// kernel version matches, starts a new mapper and records the job in kernel.json. Returns the boot
         /// failure, or null when the job can go on.
         /// </summary>
-        private async Task<BootFailure> PreparePackAsync(LocalPackage pkg, CancellationToken ct)
+        private async Task<BootFailure> AdoptPackageAsync(LocalPackage pkg, CancellationToken ct)
         {
             EnsureForwarder();
             // A gateway address that fails the checks is refused: no token is forwarded.
@@ -166,7 +166,7 @@ namespace FenviZa.Client.Local
         /// Boots the kernel, resumes or opens a thread and starts a turn. Only a BootFailure is
         /// reported; other exceptions reach the caller.
         /// </summary>
-        private async Task StartFrameAsync(bool resume, string kind, string prompt, string fallbackPrompt,
+        private async Task BootAndTurnAsync(bool resume, string kind, string prompt, string fallbackPrompt,
                                            CancellationToken ct)
         {
             BootFailure failure = null;
@@ -193,7 +193,7 @@ namespace FenviZa.Client.Local
                 await BootFailedAsync(failure).ConfigureAwait(false);
         }
 
-        private async Task StartBootFrameAsync(string kind, string text, CancellationToken ct)
+        private async Task RunTurnOrBootAsync(string kind, string text, CancellationToken ct)
         {
             // A kernel that is not running is booted together with the turn.
             if (_k == null || _k.Exited.Task.IsCompleted)

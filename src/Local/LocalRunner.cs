@@ -527,7 +527,7 @@ namespace FenviZa.Client.Local
             if (_fw != null) return;
             LoopbackForwarder fwd = new LoopbackForwarder(_svc.ApiBase, _svc.Ctx.Version);
             fwd.Start();
-            fwd.Renew += RenewTokenAsync;
+            fwd.Renew += EnsureTokenAsync;
             // Assigned last, so if Start throws, _fw stays null and the next call tries again.
             _fw = fwd;
         }

@@ -319,8 +319,6 @@ namespace FenviZa.Client.Local
             {
                 // Persist the terminal reason first, so a second window sees the same answer instead
                 // of a stale "preparing" left behind.
-                var obj = new Dictionary<string, object>(StringComparer.Ordinal);
-                obj["reason"] = e.State;
                 try
                 {
                     var m = Machine.LoadOrNew(_d.Paths);
@@ -332,7 +330,7 @@ namespace FenviZa.Client.Local
                 // The stored state is published so other windows see the same reason. Failures
                 // here must not hide the local_unavailable error below.
                 try { PublishMachine(CurrentMachine()); } catch (Exception) { }
-                throw new BridgeError("local_unavailable", obj);
+                throw e.ToError();
             }
             var r = await _d.Setup.PrepareAsync(authorize, ct).ConfigureAwait(false);
             // Leftover deletions are retried only once the machine has come out ready.

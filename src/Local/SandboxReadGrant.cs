@@ -151,7 +151,7 @@ namespace FenviZa.Client.Local {
                 if (!climbing && !inProfile) return;
                 string leaf = labelRoot != null && Same(nextDir, labelRoot) ? "root" : Path.GetFileName(nextDir);
                 string r;
-                try { r = DenyApplied.AllowFolderOnly(nextDir, group, FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize, builtin); }
+                try { r = DenyApplied.AllowFolderOnly(nextDir, group, (int)(FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize), builtin); }
                 catch (Exception ex) { r = ex.GetType().Name; }
                 parts.Add("^" + leaf + ":" + r);
                 if (climbing && Same(nextDir, keep)) climbing = false;

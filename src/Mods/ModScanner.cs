@@ -545,7 +545,7 @@ namespace FenviZa.Client.Mods
         }
 
         // ---- 路径 ----
-        // 只认绝对的盘符路径或 UNC 路径; 规范化后去掉末尾分隔符(根目录保留)
+        // 只认绝对的盘符路径或 UNC 路径(不是 Windows 的主机上另认它自己以 / 开头的绝对路径); 规范化后去掉末尾分隔符(根目录保留)
         public static string NormDir(string p)
         {
             // IsPathRooted accepts "\foo" and "C:foo". The checks below reject both.
@@ -556,7 +556,8 @@ namespace FenviZa.Client.Mods
             bool localDrive = p.Length >= 3 && char.IsLetter(p[0]) && p[1] == ':' && (p[2] == '\\' || p[2] == '/');
             // The minimum length of 5 fits the shortest UNC form, \\h\s.
             bool uncShare = p.Length >= 5 && (p[0] == '\\' || p[0] == '/') && (p[1] == '\\' || p[1] == '/'); // UNC = \\host\share
-            if (!localDrive && !uncShare)
+            bool hostRoot = Path.DirectorySeparatorChar == '/' && p[0] == '/';
+            if (!localDrive && !uncShare && !hostRoot)
             {
                 return null;
             }
@@ -597,7 +598,8 @@ namespace FenviZa.Client.Mods
                 return true;
             }
             // The separator is appended so that C:\mods2 is not under C:\mods.
-            var prefix = root.EndsWith("\\", StringComparison.Ordinal) ? root : root + "\\";
+            var sep = Path.DirectorySeparatorChar.ToString();
+            var prefix = root.EndsWith(sep, StringComparison.Ordinal) ? root : root + sep;
             return path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -24,7 +24,7 @@ namespace FenviZa.Client.Mods
                 string game = a.Game("game");
                 a.NoExtra();
                 var arr = new List<object>();
-                // Listing does not call RequireUser, unlike import, delete and inspect.
+                // Listing checks sign-in inside ModServices.List, like import, delete and inspect.
                 foreach (var m in List(game)) arr.Add(m.ToResult());
                 return Task.FromResult<object>(arr);
             });

@@ -29,7 +29,7 @@ namespace FenviZa.Client.Net {
             _core.LoadSaved();   // a saved session must not cost an extra login
             // Greet the server in the background, except for a dev build on the default host.
             if (_core.Config.Flavor == "release"
-                || !String.Equals(_core.Config.ApiBase, "https://service.example",
+                || !String.Equals(_core.Config.ApiBase, ShellConfig.DefaultApiBase,
                     StringComparison.OrdinalIgnoreCase))
                 _core.HelloInBackground();
             bridge.Register("auth.status", (a, ct) => {

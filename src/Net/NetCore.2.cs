@@ -47,7 +47,7 @@ namespace FenviZa.Client.Net
         {
             if (ctx == null) { throw new ArgumentNullException("ctx"); }
             _ctx = ctx;
-            _cfg = cfg ?? new ShellConfig("https://app.example", Build.Flavor, false);
+            _cfg = cfg ?? new ShellConfig(ShellConfig.DefaultApiBase, Build.Flavor, false);
             _base = CheckBase(_cfg.ApiBase, out _baseError);
             _policy = new HostPolicy(_cfg.ApiBase);
 

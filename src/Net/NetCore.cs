@@ -77,7 +77,7 @@ namespace FenviZa.Client.Net {
         /// codes; <paramref name="method"/> keeps any code outside the operation's declared row
         /// off the wire. bad_args, unsupported and io_error are exempt and pass through.
         /// </summary>
-        public static BridgeError From(NetReply r, string method, IDictionary<string, string> map) {
+        public static BridgeError From(NetReply r, string method, IDictionary<string, string> map = null) {
             // The code comes from the envelope or from the status: 401 becomes unauthorized,
             // anything else http_NNN. The map then reshapes it. With a method given, a code
             // outside that method's row folds to http_<status> and its params are dropped. For

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using FenviZa.Client.Mods;
-using FenviZa.Client.Mods.Json5;
 
 namespace FenviZa.Client.Packs
 {
