@@ -67,6 +67,7 @@ namespace FenviZa.Client
                 ? Path.Combine(Path.GetDirectoryName(settingsPath) ?? ".", "client.log")
                 : Path.Combine(dataRoot, "logs", "client.log");
             Log.InitFile(logPath);
+            Log.InitStderr(opts.Verbose);
             Log.Write("harden: {0}", harden);
 
             string crash = AclGuard.QuietCrashes(Path.GetFileName(Application.ExecutablePath));
