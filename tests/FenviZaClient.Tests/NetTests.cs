@@ -350,12 +350,18 @@ namespace FenviZa.Client.Tests
                 var core = h.Ctx.Get<NetCore>();
                 core.HandleUnauthorized(new NetReply { Status = 401, TokenUsed = "wtmc1_" + new string('a', 43) });
                 Assert.True(core.SignedIn);
-                // The server revokes the token; the next call answers 401 and signs out here.
+                // The server revokes the token; the next call answers 401 and signs out here. The
+                // sign-in's own background calls (packs index, local config) may meet the 401
+                // first, so the reply is 401 or not_signed_in, and exactly one event follows.
                 string tf = ServerFile(s, "tokens.json");
                 File.WriteAllText(tf, File.ReadAllText(tf).Replace("\"revoked\": false", "\"revoked\": true"));
-                Assert.Equal(401, D(h.Ok("api.call", new { method = "GET", path = "/me" }))["status"]);
+                var r = h.Call("api.call", new { method = "GET", path = "/me" });
+                Assert.True((bool)r["ok"] ? N(D(r["v"])["status"]) == 401 : (string)D(r["err"])["code"] == "not_signed_in");
+                Func<List<Dictionary<string, object>>> revoked = () => h.Events("auth").Where(e => (string)Data(e)["reason"] == "token_revoked").ToList();
+                for (int i = 0; i < 200 && revoked().Count == 0; i++) Thread.Sleep(25);
+                Thread.Sleep(100);
+                Assert.Single(revoked());
                 Assert.False(core.SignedIn);
-                Assert.Equal("token_revoked", Data(h.Events("auth").Last())["reason"]);
                 Assert.False(File.Exists(Path.Combine(h.DataRoot, "auth.bin")));
                 Assert.Equal("not_signed_in", h.Err("artifact.ensure", new { jobId = Job }));
             }
