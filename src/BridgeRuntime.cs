@@ -323,7 +323,7 @@ namespace FenviZa.Client
 
         readonly Dictionary<string, Entry> _map = new Dictionary<string, Entry>(StringComparer.Ordinal);
         readonly Queue<string> _order = new Queue<string>();
-        readonly System.Security.Cryptography.RandomNumberGenerator _rng
+        static readonly System.Security.Cryptography.RandomNumberGenerator _rng
             = System.Security.Cryptography.RandomNumberGenerator.Create();
 
         public string Register(string path, string kind)
@@ -375,7 +375,7 @@ namespace FenviZa.Client
 
         // 128 bits from the OS RNG, base64url without padding: "-", "_" and
         // alphanumeric, exactly the token characters Resolve accepts.
-        string NewToken()
+        internal static string NewToken()
         {
             var b = new byte[16];
             _rng.GetBytes(b);

@@ -72,9 +72,6 @@ namespace FenviZa.Client.Local
             _filter = filter;
         }
 
-        /// <summary>Lines written so far (after cleaning; blank ones are skipped).</summary>
-        public int Lines { get; private set; }
-
         public void Pump(Stream s)
         {
             if (s == null) throw new ArgumentNullException("s");
@@ -143,7 +140,6 @@ namespace FenviZa.Client.Local
         {
             string text = KernelStderr.Clean(Utf8.GetString(line.GetBuffer(), 0, (int)line.Length), _filter);
             if (text.Length == 0) return;
-            Lines++;
             if (_log == null || _full) return;
             byte[] b = Utf8.GetBytes(text + "\r\n");
             try

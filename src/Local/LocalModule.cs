@@ -474,13 +474,10 @@ namespace FenviZa.Client.Local
             catch (LocalApiError e)
             {
                 string[] mine;
-                // A method missing from the table maps with an empty list. ToBridge's http_NNN
-                // fallback is on no list, so it becomes io_error like any other unlisted code.
+                // A method missing from the table maps with an empty list, leaving only what
+                // ToBridge allows for that.
                 Errors.TryGetValue(method, out mine);
-                var b = e.ToBridge(mine ?? new string[0]);
-                if (mine != null && Array.IndexOf(mine, b.Code) >= 0) throw b;
-                Log.Warn("local: {0} is not an error of {1}; answered io_error", b.Code, method);
-                throw new BridgeError("io_error");
+                throw e.ToBridge(mine ?? new string[0]);
             }
             catch (Exception e)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -129,14 +128,8 @@ namespace FenviZa.Client.Net {
         public static string Sha1Hex(string text) { return GameFs.Sha1Hex(text); }
         public static string Hex(byte[] b) { return GameFs.Hex(b); }
 
-        private static readonly RandomNumberGenerator Rng = RandomNumberGenerator.Create();
-
-        /// <summary>16 random bytes as 22 base64url characters (no padding).</summary>
-        public static string NewRef() {
-            byte[] b = new byte[16];
-            lock (Rng) Rng.GetBytes(b);
-            return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
+        /// <summary>16 random bytes as 22 base64url characters (no padding): a file handle's token.</summary>
+        public static string NewRef() { return FileHandles.NewToken(); }
     }
 
     /// <summary>

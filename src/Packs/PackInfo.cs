@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace FenviZa.Client.Packs
@@ -6,11 +5,11 @@ namespace FenviZa.Client.Packs
     /// <summary>
     /// One game's pack as the page sees it (packs.list, packs.ensure, the "packs" event).
     /// </summary>
-    public sealed class PackInfo
+    public sealed class PackInfo : RuntimeInfo
     {
         /// <summary>Every reason a pack can be bad or unavailable for: the store's own and the
         /// game preparation's.</summary>
-        public static readonly string[] Whys = new[]
+        public static new readonly string[] Whys = new[]
         {
             "outdated", "not_offered", "sig", "missing", "hash", "unzip", "download", "bad_runtime",
             "health", "prepare", "game_missing", "game_updating", "game_files", "game_version", "game_changed"
@@ -19,26 +18,12 @@ namespace FenviZa.Client.Packs
         public static readonly string[] Stages = new[] { "locate", "verify", "extract", "derive" };
 
         public string Game;
-        public string State;
-        public string Why;
-        public string Label;
         public string Stage;
-        public long Size;
-        public long DiskSize;
-        public long Got;
-        public long Total;
 
-        public Dictionary<string, object> ToBridge()
+        public override Dictionary<string, object> ToBridge()
         {
-            var d = new Dictionary<string, object>(StringComparer.Ordinal);
+            var d = base.ToBridge();
             d["game"] = Game;
-            d["state"] = State;
-            d["why"] = Why;
-            d["label"] = Label;
-            d["size"] = Size;
-            d["diskSize"] = DiskSize;
-            d["got"] = Got;
-            d["total"] = Total;
             d["stage"] = Stage;
             return d;
         }

@@ -153,7 +153,7 @@ namespace FenviZa.Client.Packs {
             var host = _ctx as ShellHost;
             var cfg = host == null ? null : host.TryGet<ShellConfig>();
             if (cfg == null) return;
-            if (cfg.Flavor != "release" && String.Equals(cfg.ApiBase, "https://fenviza.example", StringComparison.OrdinalIgnoreCase))
+            if (cfg.Flavor != "release" && String.Equals(cfg.ApiBase, ShellConfig.DefaultApiBase, StringComparison.OrdinalIgnoreCase))
                 return;
             // Exchange returns the previous value, so a 1 means a refresh is already running and
             // this trigger is dropped rather than queued.

@@ -5,9 +5,9 @@ namespace FenviZa.Client
 {
     /// <summary>
     /// The runtime component set as the page sees it (runtime.status, runtime.ensure, the
-    /// "runtime" event, local.status).
+    /// "runtime" event, local.status). PackInfo adds a pack's game and stage.
     /// </summary>
-    public sealed class RuntimeInfo
+    public class RuntimeInfo
     {
         public static readonly string[] Whys = new[] { "sig", "expired", "version", "missing", "hash", "unzip", "authenticode" };
 
@@ -19,7 +19,7 @@ namespace FenviZa.Client
         public long Got;
         public long Total;
 
-        public Dictionary<string, object> ToBridge()
+        public virtual Dictionary<string, object> ToBridge()
         {
             var d = new Dictionary<string, object>(StringComparer.Ordinal);
             d["state"] = State;

@@ -16,7 +16,8 @@
 //    Two lines are the renderer's own, not messages: {"sleep":<ms>} pauses, and {"fetch":<url>}
 //    requests url as an image of the page would (through the same handlers) and prints
 //    {"standin":"fetch","url":…,"status":…,"bytes":…,"sha256":…}; a url of the form "@<id>:<a.b>"
-//    is the string at that path in the value ("v") of the reply with that id.
+//    is the string at that path in the value ("v") of the reply with that id. A call line's
+//    argument ("a") strings of that form (alone or in a list) are taken from that reply likewise.
 //  - Every message the host posts (PostWebMessageAsJson) is written as one line on standard output.
 //  - ExecuteScriptAsync answers "null"; scripts added for new documents are kept nowhere.
 //  - CallDevToolsProtocolMethodAsync: Page.captureScreenshot answers {"data":<base64 PNG>}, a blank
@@ -42,23 +43,20 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        readonly string _userData;
         int _controllers;
         SynchronizationContext _ui;
 
-        CoreWebView2Environment(string userData) { _userData = userData; }
+        CoreWebView2Environment() { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
             string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             // WebView2 creates its user data folder; so does the stand-in.
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public string BrowserVersionString { get { return "0.0.0.0 (stand-in)"; } }
-
-        public string UserDataFolder { get { return _userData; } }
 
         public event EventHandler<CoreWebView2BrowserProcessExitedEventArgs> BrowserProcessExited;
 
@@ -446,6 +444,18 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     Fetch(Resolve(m["fetch"] as string));
                     continue;
+                }
+                var args = t == "call" && m.ContainsKey("a") ? m["a"] as Dictionary<string, object> : null;
+                if (args != null)
+                {
+                    foreach (string k in new List<string>(args.Keys))
+                    {
+                        var list = args[k] as object[] ?? new[] { args[k] };
+                        for (int i = 0; i < list.Length; i++)
+                            if (list[i] is string && ((string)list[i]).StartsWith("@", StringComparison.Ordinal)) list[i] = Resolve((string)list[i]);
+                        if (!(args[k] is object[])) args[k] = list[0];
+                    }
+                    line = new JavaScriptSerializer().Serialize(m);
                 }
                 List<object> files = null;
                 if (t == "drop" && m.ContainsKey("files"))

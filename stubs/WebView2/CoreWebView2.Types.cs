@@ -11,31 +11,30 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception
     {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
     }
 
-    public enum CoreWebView2KeyEventKind { KeyDown = 0, KeyUp = 1, SystemKeyDown = 2, SystemKeyUp = 3 }
+    public enum CoreWebView2KeyEventKind { KeyDown = 0, SystemKeyDown = 2 }
 
-    public enum CoreWebView2MoveFocusReason { Programmatic = 0, Next = 1, Previous = 2 }
+    public enum CoreWebView2MoveFocusReason { Programmatic = 0 }
 
-    public enum CoreWebView2NavigationKind { Reload = 0, BackOrForward = 1, NewDocument = 2 }
+    public enum CoreWebView2NavigationKind { Reload = 0, NewDocument = 2 }
 
     public enum CoreWebView2WebErrorStatus
     {
-        Unknown = 0, ConnectionAborted = 9, CannotConnect = 12, HostNameNotResolved = 13, OperationCanceled = 14,
+        Unknown = 0, ConnectionAborted = 9, HostNameNotResolved = 13, OperationCanceled = 14,
     }
 
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited = 0, RenderProcessExited = 1, RenderProcessUnresponsive = 2 }
 
-    public enum CoreWebView2ProcessFailedReason { Unexpected = 0, Unresponsive = 1, Terminated = 2, Crashed = 3 }
+    public enum CoreWebView2ProcessFailedReason { Unexpected = 0 }
 
     public enum CoreWebView2PermissionKind { UnknownPermission = 0 }
 
-    public enum CoreWebView2PermissionState { Default = 0, Allow = 1, Deny = 2 }
+    public enum CoreWebView2PermissionState { Default = 0, Deny = 2 }
 
     public enum CoreWebView2WebResourceContext { All = 0, Document = 1, Image = 3 }
 
-    public enum CoreWebView2HostResourceAccessKind { Deny = 0, Allow = 1, DenyCors = 2 }
+    public enum CoreWebView2HostResourceAccessKind { Allow = 1 }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -72,7 +71,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2BrowserProcessExitedEventArgs : EventArgs
     {
         internal CoreWebView2BrowserProcessExitedEventArgs() { }
-        public uint BrowserProcessId { get { return 0; } }
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -221,7 +219,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2MoveFocusRequestedEventArgs : EventArgs
     {
         internal CoreWebView2MoveFocusRequestedEventArgs() { }
-        public CoreWebView2MoveFocusReason Reason { get; internal set; }
         public bool Handled { get; set; }
     }
 }

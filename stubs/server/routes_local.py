@@ -29,12 +29,6 @@ def register(app):
     def now_iso():
         return time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime())
 
-    def job_of(req):
-        job = app.job(req.match.group("id"))
-        if job is None or job.get("owner") not in (None, req.uid):
-            return None
-        return job
-
     def save_job(jid, job):
         app.save_json(os.path.join("jobs", jid, "job.json"), job)
 
@@ -100,20 +94,23 @@ def register(app):
         pkg.update({k: v for k, v in (job.get("package") or {}).items() if k != "limits"})
         return pkg
 
-    # The run a request names: the job's own, with the same run id, claimed by this device.
-    def live_run(req, jid, body):
+    # The run a request names: the job's own, with the same run id, claimed by this device
+    # (and, when asked, still running).
+    def live_run(req, jid, body, running=False):
         run = run_of(jid)
         if run is None or body.get("run_id") != run.get("run_id"):
             return None, app.error(409, "local_run_mismatch")
         if run.get("device") != device_of(req):
             return None, app.error(409, "local_other_device")
+        if running and run.get("state") != "running":
+            return None, app.error(409, "bad_state")
         return run, None
 
     def config(req):
         return app.json(app.load_json("config.json", None) or {"features": {"local_build": False}})
 
     def exec_set(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         if o.get("exec") not in ("cloud", "local"):
@@ -126,7 +123,7 @@ def register(app):
         return app.json({"exec": job["exec"]})
 
     def local_state(req):
-        jid, job = req.match.group("id"), job_of(req)
+        jid, job = req.match.group("id"), app.own_job(req)
         if job is None:
             return app.error(404, "not_found")
         run = run_of(jid)
@@ -137,7 +134,7 @@ def register(app):
                          "run": None if run is None else {"state": run.get("state"), "run_id": run.get("run_id")}})
 
     def start(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json()
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json()
         if job is None:
             return app.error(404, "not_found")
         if o is None or not isinstance(o.get("pack_ref"), str) or not isinstance(o.get("runtime"), dict) \
@@ -161,17 +158,15 @@ def register(app):
         return app.json(pkg)
 
     def resume(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         if o.get("reason") not in ("token", "crash"):
             return app.error(400, "invalid")
         with app.lock:
-            run, bad = live_run(req, jid, o)
+            run, bad = live_run(req, jid, o, running=True)
             if bad is not None:
                 return bad
-            if run.get("state") != "running":
-                return app.error(409, "bad_state")
             if o["reason"] == "token":
                 out = {"run_id": run["run_id"], "gateway": gateway(req, run), "limits": limits(job)}
             else:
@@ -183,7 +178,7 @@ def register(app):
         return app.json(out)
 
     def heartbeat(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         turn = o.get("turn")
@@ -201,7 +196,7 @@ def register(app):
                          "state": job.get("state"), "run_state": run.get("state")})
 
     def note(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         if o.get("kind") not in NOTE_KINDS or ("text" in o and not isinstance(o["text"], str)):
@@ -215,7 +210,7 @@ def register(app):
         return app.json({"ok": True})
 
     def input_file(req):
-        jid, job, name = req.match.group("id"), job_of(req), req.match.group("name")
+        jid, job, name = req.match.group("id"), app.own_job(req), req.match.group("name")
         run = run_of(jid)
         path = os.path.join(app.job_dir(jid), "inputs", name)
         if job is None or run is None or not os.path.isfile(path):
@@ -223,18 +218,10 @@ def register(app):
         if req.query.get("run_id") != run.get("run_id") or run.get("device") != device_of(req):
             return app.error(409, "local_run_mismatch")
         with open(path, "rb") as f:
-            data = f.read()
-        m = re.fullmatch(r"bytes=(\d+)-", (req.headers.get("Range") or "").strip())
-        if m is None:
-            return app.raw(data, 200, headers={"Accept-Ranges": "bytes"})
-        start_at = int(m.group(1))
-        if start_at >= len(data):
-            return app.raw(b"", 416, headers={"Content-Range": "bytes */%d" % len(data)})
-        return app.raw(data[start_at:], 206,
-                       headers={"Content-Range": "bytes %d-%d/%d" % (start_at, len(data) - 1, len(data))})
+            return app.ranged(req, f.read())
 
     def file_new(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         size, sha = o.get("size"), o.get("sha256")
@@ -242,11 +229,9 @@ def register(app):
                 or size < 0 or not isinstance(sha, str) or not re.fullmatch(r"[0-9a-f]{64}", sha):
             return app.error(400, "invalid")
         with app.lock:
-            run, bad = live_run(req, jid, o)
+            run, bad = live_run(req, jid, o, running=True)
             if bad is not None:
                 return bad
-            if run.get("state") != "running":
-                return app.error(409, "bad_state")
             fid = app.new_id()
             meta = {"run_id": run["run_id"], "slot": o["slot"], "name": o["name"], "size": size, "sha256": sha,
                     "received": 0, "next_index": 0, "done": size == 0}
@@ -256,27 +241,17 @@ def register(app):
 
     def file_chunk(req):
         jid, fid = req.match.group("id"), req.match.group("fid")
-        if job_of(req) is None:
+        if app.own_job(req) is None:
             return app.error(404, "not_found")
         rel = os.path.join("jobs", jid, "files", fid, "meta.json")
         with app.lock:
             meta = app.load_json(rel)
             if meta is None:
                 return app.error(404, "not_found")
-            try:
-                index = int(req.query.get("index", ""))
-            except ValueError:
-                return app.error(400, "invalid")
-            if index != meta["next_index"]:
-                return app.error(409, "upload_order", {"next_index": meta["next_index"]})
-            want = min(CHUNK, meta["size"] - meta["received"])
-            if want <= 0 or len(req.body) != want:
-                return app.error(400, "invalid")
             data_path = os.path.join(app.job_dir(jid), "files", fid, "data.bin")
-            with open(data_path, "ab") as f:
-                f.write(req.body)
-            meta["received"] += len(req.body)
-            meta["next_index"] += 1
+            bad = app.append_chunk(req, meta, data_path, CHUNK)
+            if bad is not None:
+                return bad
             if meta["received"] == meta["size"]:
                 with open(data_path, "rb") as f:
                     if hashlib.sha256(f.read()).hexdigest() != meta["sha256"]:
@@ -286,7 +261,7 @@ def register(app):
         return app.json({"received": meta["received"], "next_index": meta["next_index"]})
 
     def result(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         exit_ = o.get("exit") if isinstance(o.get("exit"), dict) else {}
@@ -295,11 +270,9 @@ def register(app):
                 or not isinstance(exit_.get("turns"), int) or not 1 <= exit_["turns"] <= 50:
             return app.error(400, "invalid")
         with app.lock:
-            run, bad = live_run(req, jid, o)
+            run, bad = live_run(req, jid, o, running=True)
             if bad is not None:
                 return bad
-            if run.get("state") != "running":
-                return app.error(409, "bad_state")
             wanted = [("artifact", o.get("artifact")), ("readme", o.get("readme"))]
             wanted += [("preview", p.get("file") if isinstance(p, dict) else None) for p in previews]
             for slot, fid in wanted:
@@ -320,17 +293,15 @@ def register(app):
         return app.json({"ok": True, "state": run["state"]})
 
     def abort(req):
-        jid, job, o = req.match.group("id"), job_of(req), req.json() or {}
+        jid, job, o = req.match.group("id"), app.own_job(req), req.json() or {}
         if job is None:
             return app.error(404, "not_found")
         if not isinstance(o.get("reason"), str) or o.get("fallback") not in ("cloud", "none"):
             return app.error(400, "invalid")
         with app.lock:
-            run, bad = live_run(req, jid, o)
+            run, bad = live_run(req, jid, o, running=True)
             if bad is not None:
                 return bad
-            if run.get("state") != "running":
-                return app.error(409, "bad_state")
             run["state"], run["abort"] = "aborted", {"reason": o["reason"], "fallback": o["fallback"]}
             save_run(jid, run)
             if o["fallback"] == "cloud":
@@ -341,7 +312,7 @@ def register(app):
         return app.json({"ok": True})
 
     def cancel(req):
-        jid, job = req.match.group("id"), job_of(req)
+        jid, job = req.match.group("id"), app.own_job(req)
         if job is None:
             return app.error(404, "not_found")
         with app.lock:

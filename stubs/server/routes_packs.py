@@ -22,7 +22,6 @@ import datetime
 import hashlib
 import json
 import os
-import re
 import secrets
 
 # ---- P-256 (FIPS 186-4 D.1.2.3) -------------------------------------------------------------
@@ -148,22 +147,7 @@ def register(app):
         if not os.path.isfile(p):
             return app.error(404, "not_found")
         with open(p, "rb") as fh:
-            data = fh.read()
-        base = {"Accept-Ranges": "bytes"}
-        rng = req.headers.get("Range")
-        m = re.fullmatch(r"bytes=(\d+)-(\d*)", rng.strip()) if rng else None
-        if m is None:
-            return app.raw(data, 200, headers=base)
-        start = int(m.group(1))
-        end = int(m.group(2)) if m.group(2) else len(data) - 1
-        if start >= len(data) or end < start:
-            h = dict(base)
-            h["Content-Range"] = "bytes */%d" % len(data)
-            return app.raw(b"", 416, headers=h)
-        end = min(end, len(data) - 1)
-        h = dict(base)
-        h["Content-Range"] = "bytes %d-%d/%d" % (start, end, len(data))
-        return app.raw(data[start:end + 1], 206, headers=h)
+            return app.ranged(req, fh.read())
 
     app.route("GET", r"/local/index", index)
     app.route("GET", FILES_RX, files)

@@ -35,7 +35,11 @@ or a (status, headers_dict, body_bytes) tuple. req has:
     req.token, req.app.
 app has: app.data (the data folder), app.lock (an RLock around shared state), app.state (a dict
 for route modules' own state), app.load_json(path, default), app.save_json(path, obj),
-app.users(), app.job(job_id) (job dict or None), app.job_dir(job_id), app.new_id().
+app.users(), app.job(job_id) (job dict or None), app.own_job(req) (the job req.match names when
+the signed-in user owns it, else None), app.job_dir(job_id), app.new_id(), and
+app.ranged(req, data, headers=None) (data whole, or the part a "bytes=a-b" Range asks for),
+app.append_chunk(req, meta, data_path, chunk_size) (the ?index= chunk of an upload whose meta
+counts size, received and next_index; an error reply, or None once appended).
 Other paths answer 404 {"ok":false,"error":{"code":"not_found"}}.
 """
 import argparse
@@ -124,6 +128,44 @@ class App:
         if not re.fullmatch(r"[0-9a-f]{32}", job_id or ""):
             return None
         return self.load_json(os.path.join("jobs", job_id, "job.json"))
+
+    def own_job(self, req):
+        job = self.job(req.match.group("id"))
+        if job is None or job.get("owner") not in (None, req.uid):
+            return None
+        return job
+
+    def ranged(self, req, data, headers=None):
+        h = {"Accept-Ranges": "bytes"}
+        h.update(headers or {})
+        rng = req.headers.get("Range")
+        m = re.fullmatch(r"bytes=(\d+)-(\d*)", rng.strip()) if rng else None
+        if m is None:
+            return self.raw(data, 200, headers=h)
+        start = int(m.group(1))
+        end = int(m.group(2)) if m.group(2) else len(data) - 1
+        if start >= len(data) or end < start:
+            h["Content-Range"] = "bytes */%d" % len(data)
+            return self.raw(b"", 416, headers=h)
+        end = min(end, len(data) - 1)
+        h["Content-Range"] = "bytes %d-%d/%d" % (start, end, len(data))
+        return self.raw(data[start:end + 1], 206, headers=h)
+
+    def append_chunk(self, req, meta, data_path, chunk_size):
+        try:
+            index = int(req.query.get("index", ""))
+        except ValueError:
+            return self.error(400, "invalid")
+        if index != meta["next_index"]:
+            return self.error(409, "upload_order", {"next_index": meta["next_index"]})
+        want = min(chunk_size, meta["size"] - meta["received"])
+        if want <= 0 or len(req.body) != want:
+            return self.error(400, "invalid")
+        with open(data_path, "ab") as f:
+            f.write(req.body)
+        meta["received"] += len(req.body)
+        meta["next_index"] += 1
+        return None
 
     @staticmethod
     def new_id():
@@ -243,12 +285,6 @@ def register_core(app):
     def me(req):
         return app.json(me_of(req.user))
 
-    def own_job(req):
-        job = app.job(req.match.group("id"))
-        if job is None or job.get("owner") not in (None, req.uid):
-            return None
-        return job
-
     def job_view(job_id, job):
         v = {k: val for k, val in job.items() if k != "owner"}
         v["id"] = job_id
@@ -276,13 +312,13 @@ def register_core(app):
         return app.json({"items": out})
 
     def job_get(req):
-        job = own_job(req)
+        job = app.own_job(req)
         if job is None:
             return app.error(404, "not_found")
         return app.json(job_view(req.match.group("id"), job))
 
     def artifact(req):
-        job = own_job(req)
+        job = app.own_job(req)
         art = job.get("artifact") if job else None
         path = os.path.join(app.job_dir(req.match.group("id")), art["name"]) \
             if isinstance(art, dict) and art.get("name") else None
@@ -291,27 +327,13 @@ def register_core(app):
         with open(path, "rb") as f:
             data = f.read()
         etag = '"%s"' % hashlib.sha256(data).hexdigest()
-        base = {"ETag": etag, "Accept-Ranges": "bytes"}
-        rng = req.headers.get("Range")
         if_range = req.headers.get("If-Range")
-        if rng is None or (if_range is not None and if_range != etag):
-            return app.raw(data, 200, headers=base)
-        m = re.fullmatch(r"bytes=(\d+)-(\d*)", rng.strip())
-        if m is None:
-            return app.raw(data, 200, headers=base)
-        start = int(m.group(1))
-        end = int(m.group(2)) if m.group(2) else len(data) - 1
-        if start >= len(data) or end < start:
-            h = dict(base)
-            h["Content-Range"] = "bytes */%d" % len(data)
-            return app.raw(b"", 416, headers=h)
-        end = min(end, len(data) - 1)
-        h = dict(base)
-        h["Content-Range"] = "bytes %d-%d/%d" % (start, end, len(data))
-        return app.raw(data[start:end + 1], 206, headers=h)
+        if if_range is not None and if_range != etag:
+            return app.raw(data, 200, headers={"ETag": etag, "Accept-Ranges": "bytes"})
+        return app.ranged(req, data, {"ETag": etag})
 
     def image(req):
-        job = own_job(req)
+        job = app.own_job(req)
         name = req.match.group("name")
         path = os.path.join(app.job_dir(req.match.group("id")), "images", name)
         if job is None or not os.path.isfile(path):
@@ -339,20 +361,9 @@ def register_core(app):
             meta = app.load_json(os.path.join("uploads", uid, "meta.json"))
             if meta is None or meta["owner"] != req.uid:
                 return app.error(404, "not_found")
-            try:
-                index = int(req.query.get("index", ""))
-            except ValueError:
-                return app.error(400, "invalid")
-            if index != meta["next_index"]:
-                return app.error(409, "upload_order", {"next_index": meta["next_index"]})
-            left = meta["size"] - meta["received"]
-            want = min(meta["chunk_size"], left)
-            if len(req.body) != want or want == 0:
-                return app.error(400, "invalid")
-            with open(os.path.join(app.data, "uploads", uid, "data.bin"), "ab") as f:
-                f.write(req.body)
-            meta["received"] += len(req.body)
-            meta["next_index"] += 1
+            bad = app.append_chunk(req, meta, os.path.join(app.data, "uploads", uid, "data.bin"), meta["chunk_size"])
+            if bad is not None:
+                return bad
             app.save_json(os.path.join("uploads", uid, "meta.json"), meta)
         return app.json({"received": meta["received"], "next_index": meta["next_index"]})
 

@@ -5,6 +5,10 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// One test at a time: Mono's WinForms and libgdiplus are not safe to start from several threads at
+// once, and the modules keep process-wide state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FenviZa.Client.Tests
 {
     // A ShellHost and a Bridge joined as MainForm joins them, every module of the program
@@ -23,8 +27,7 @@ namespace FenviZa.Client.Tests
 
         public BridgeHarness(string apiBase = "http://127.0.0.1:9", IConfirm confirm = null)
         {
-            DataRoot = Path.Combine(Path.GetTempPath(), "fz-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(DataRoot);
+            DataRoot = TempDir();
             Ctx = new ShellHost(null, () => "en", Build.Dev, DataRoot,
                                 new ShellConfig(apiBase, Build.Flavor, true), confirm);
             Bridge = new Bridge(Ctx, this);
@@ -93,7 +96,15 @@ namespace FenviZa.Client.Tests
             return list;
         }
 
-        static Dictionary<string, object> Parse(string json)
+        // A fresh empty folder under the temp path.
+        internal static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "fz-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        internal static Dictionary<string, object> Parse(string json)
         {
             try { return new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>; }
             catch { return null; }

@@ -7,11 +7,6 @@ namespace FenviZa.Client.Tests
 {
     public class BridgeTests
     {
-        static Dictionary<string, object> Json(string s)
-        {
-            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(s);
-        }
-
         static string Code(Dictionary<string, object> reply)
         {
             Assert.False((bool)reply["ok"]);
@@ -24,7 +19,7 @@ namespace FenviZa.Client.Tests
             using (var h = new BridgeHarness())
             {
                 h.Send("{\"t\":\"ready\",\"proto\":2}");
-                var hello = Json(h.Posted.Find(p => p.Contains("\"hello\"")));
+                var hello = BridgeHarness.Parse(h.Posted.Find(p => p.Contains("\"hello\"")));
                 Assert.Equal(2, hello["proto"]);
                 var caps = new List<object>((object[])hello["caps"]);
                 foreach (var head in new[] { "api", "app", "artifact", "attention", "auth", "cache", "drop", "files",

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Web.Script.Serialization;
 using FenviZa.Client.Ui;
 using Xunit;
@@ -12,13 +13,6 @@ namespace FenviZa.Client.Tests
     public class DialogsTests
     {
         const string JobId = "0123456789abcdef0123456789abcdef";
-
-        static string Temp()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "fz-dialogs-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
 
         static List<string> Files(int n, string dir)
         {
@@ -39,7 +33,7 @@ namespace FenviZa.Client.Tests
         {
             using (var h = new BridgeHarness())
             {
-                var files = Files(2, Temp());
+                var files = Files(2, BridgeHarness.TempDir());
                 var r = h.Send("{\"t\":\"drop\",\"id\":5}", () => files);
                 Assert.True((bool)r["ok"]);
                 var v = (object[])r["v"];
@@ -63,7 +57,7 @@ namespace FenviZa.Client.Tests
         {
             using (var h = new BridgeHarness())
             {
-                string dir = Temp();
+                string dir = BridgeHarness.TempDir();
                 var files = Files(n, dir);
                 if (!exist) Directory.Delete(dir, true);
                 var r = h.Send("{\"t\":\"drop\",\"id\":6}", () => files);
@@ -78,7 +72,7 @@ namespace FenviZa.Client.Tests
             using (var h = new BridgeHarness())
             {
                 var drop = h.Ctx.Get<IDropHandler>();
-                var files = Files(21, Temp());
+                var files = Files(21, BridgeHarness.TempDir());
                 Assert.Equal("bad_args", Assert.Throws<BridgeError>(() => drop.OnDrop(files)).Code);
                 var some = new List<string> { "relative.zip", files[0], files[0] + ".gone" };
                 Assert.Single((List<object>)drop.OnDrop(some));
@@ -125,7 +119,15 @@ namespace FenviZa.Client.Tests
                 // A drive path outside every owned root; this machine has no drive paths at all.
                 Assert.Equal(Path.DirectorySeparatorChar == '\\' ? "forbidden_path" : "bad_args",
                     h.Err("folder.open", new { path = "Q:\\Elsewhere\\notes.txt" }));
-                string dir = Temp();
+                // The owned-root rule itself, on this machine's own paths: outside every root is
+                // refused; under the user's data root it is the client's own.
+                var opener = new FolderOpener(h.Ctx, h.Ctx.Get<ISavedLocations>());
+                var openPath = typeof(FolderOpener).GetMethod("OpenPath", BindingFlags.NonPublic | BindingFlags.Instance);
+                Func<string, string> open = p =>
+                    Assert.IsType<BridgeError>(Assert.Throws<TargetInvocationException>(() => openPath.Invoke(opener, new object[] { p })).InnerException).Code;
+                Assert.Equal("forbidden_path", open(Path.Combine(BridgeHarness.TempDir(), "elsewhere.txt")));
+                Assert.Equal("not_found", open(Path.Combine(h.Ctx.Paths.UserRoot, "missing.txt")));
+                string dir = BridgeHarness.TempDir();
                 string quoted = Path.Combine(dir, "a\"b.zip");
                 File.WriteAllText(quoted, "x");
                 h.Ctx.Get<ISavedLocations>().Remember(JobId, quoted);
@@ -142,7 +144,7 @@ namespace FenviZa.Client.Tests
         public void SavedLocationsKeepTheLastTwoHundredJobs()
         {
             var s = new SavedLocations();
-            string dir = Temp();
+            string dir = BridgeHarness.TempDir();
             Func<int, string> job = i => i.ToString("x32");
             for (int i = 0; i <= SavedLocations.MaxJobs; i++) s.Remember(job(i), Path.Combine(dir, i + ".zip"));
             Assert.Null(s.Get(job(0)));

@@ -16,13 +16,6 @@ namespace FenviZa.Client.Tests
 
         static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
 
-        static string Temp()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "fz-games-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         // ---------------------------------------------------------------- the six methods
 
         [Fact]
@@ -70,7 +63,7 @@ namespace FenviZa.Client.Tests
         {
             using (var h = new BridgeHarness())
             {
-                string dir = Temp();
+                string dir = BridgeHarness.TempDir();
                 string folder = h.Ctx.Handles.Register(dir, "folder");
                 string file = h.Ctx.Handles.Register(dir, "file");
                 Assert.Equal("bad_dir", h.Err("games.setDir", new { game = "wh3", token = folder }));
@@ -165,7 +158,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void LibrariesPutTheRootFirstAndReadItsIndex()
         {
-            string root = Temp();
+            string root = BridgeHarness.TempDir();
             Directory.CreateDirectory(Path.Combine(root, "steamapps"));
             File.WriteAllText(Path.Combine(root, "steamapps", "libraryfolders.vdf"),
                 "\"libraryfolders\" { \"0\" { \"path\" \"D:\\\\Games\" } \"1\" { \"path\" \"d:\\\\GAMES\" } }");
@@ -175,7 +168,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void AppManifestNamesTheInstallFolder()
         {
-            string lib = Temp();
+            string lib = BridgeHarness.TempDir();
             string apps = Path.Combine(lib, "steamapps");
             Directory.CreateDirectory(apps);
             File.WriteAllText(Path.Combine(apps, "appmanifest_294100.acf"),
@@ -229,7 +222,7 @@ namespace FenviZa.Client.Tests
         // A game tree in a temp folder, written with Windows' separator as the code's paths are.
         static string Tree(params string[] files)
         {
-            string root = Temp();
+            string root = BridgeHarness.TempDir();
             foreach (string f in files)
             {
                 string full = root + "\\" + f;
@@ -387,7 +380,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ExtractsOneTopFolderAndLeavesNothingWhenItFails()
         {
-            string root = Temp();
+            string root = BridgeHarness.TempDir();
             string dest = Path.Combine(root, "out");
             using (var a = SafeZip.Open(new MemoryStream(Zip(Encoding.UTF8, "Top/a.txt", "Top/sub/b.txt", "Other/c.txt"))))
                 Assert.Equal(2, a.ExtractTo(dest, "Top").Count);
@@ -478,7 +471,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ManifestNamesTheFirstFieldOfEachLine()
         {
-            string dir = Temp();
+            string dir = BridgeHarness.TempDir();
             File.WriteAllBytes(Path.Combine(dir, "manifest.txt"),
                 Encoding.UTF8.GetBytes("data.pack\t123\r\nsub\\x.pack\t1\nLocal.PACK\n"));
             var names = Installer.ReadManifest(dir);

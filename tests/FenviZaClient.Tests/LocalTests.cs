@@ -329,7 +329,7 @@ namespace FenviZa.Client.Tests
         [InlineData("templates", null)]
         [InlineData("t1_files", null)]
         [InlineData("token", "wtmc1_" + "xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx")]
-        [InlineData("model", "gpt")]
+        [InlineData("model", "wtm-max")]
         [InlineData("game", "doom")]
         public void APackageIsValidatedWhole(string key, object value)
         {

@@ -61,13 +61,6 @@ namespace FenviZa.Client.Tests
             return path;
         }
 
-        static string TempDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "fz-mods-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         static Dictionary<string, object> Row(List<ModEntry> list, string rel)
         {
             var e = list.Find(x => x.Rel == rel);
@@ -142,7 +135,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ScanRegistryOnlyListsJustTheRegisteredPacks()
         {
-            string d = TempDir();
+            string d = BridgeHarness.TempDir();
             try
             {
                 Write(Path.Combine(d, "a.pack"), "PFH5"); Write(Path.Combine(d, "b.pack"), "PFH5");
@@ -163,7 +156,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ScanFilesListsEveryMatchingFileAndRegisteredDatapacks()
         {
-            string mc = TempDir();
+            string mc = BridgeHarness.TempDir();
             try
             {
                 string d = Path.Combine(mc, "mods");
@@ -197,7 +190,7 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ScanDirsWithListsFoldersHoldingTheMarker()
         {
-            string d = TempDir();
+            string d = BridgeHarness.TempDir();
             try
             {
                 Write(Path.Combine(d, "Good", "About", "About.xml"), "<ModMetaData><name> Good  Mod </name><packageId>me.good</packageId></ModMetaData>");

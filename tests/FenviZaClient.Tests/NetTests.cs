@@ -25,7 +25,6 @@ namespace FenviZa.Client.Tests
 
         static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
         static long N(object o) { return Convert.ToInt64(o); }
-        static Dictionary<string, object> Json(string s) { return D(new JavaScriptSerializer().DeserializeObject(s)); }
         static Dictionary<string, object> Data(Dictionary<string, object> evt) { return D(evt["d"]); }
 
         static Dictionary<string, object> SignIn(BridgeHarness h)
@@ -74,7 +73,7 @@ namespace FenviZa.Client.Tests
                 Assert.Equal("logout", Data(h.Events("auth").Last())["reason"]);
                 Assert.False(File.Exists(Path.Combine(h.DataRoot, "auth.bin")));
                 Assert.Null(h.Ctx.UserId);
-                var tokens = Json(File.ReadAllText(ServerFile(s, "tokens.json")));
+                var tokens = BridgeHarness.Parse(File.ReadAllText(ServerFile(s, "tokens.json")));
                 Assert.All(tokens.Values, t => Assert.Equal(true, D(t)["revoked"]));
             }
         }
@@ -123,7 +122,7 @@ namespace FenviZa.Client.Tests
                 h.Ok("prefs.set", new { k = "lang", v = "ru" });
                 h.Ok("prefs.set", new { k = "lastGame", v = "wh3" });
                 Assert.Equal("ru", D(h.Ok("prefs.get", new { k = "lang" }))["v"]);
-                Assert.Equal("wh3", Json(h.Ctx.Store.Read("state"))["lastGame"]);
+                Assert.Equal("wh3", BridgeHarness.Parse(h.Ctx.Store.Read("state"))["lastGame"]);
                 Assert.Equal("bad_args", h.Err("prefs.set", new { k = "lang", v = "de" }));
                 Assert.Equal("bad_args", h.Err("prefs.set", new { k = "autoFetch", v = "" }));
             }

@@ -96,8 +96,9 @@ namespace FenviZa.Client.Tests
             using (var srv = new StubServer())
             using (var h = new BridgeHarness(srv.BaseUrl))
             {
+                // Nothing offered yet (the stand-in data's index taken away): the server answers 404.
+                File.Delete(Path.Combine(srv.DataDir, "local", "payload.json"));
                 h.Ok("auth.login", new { login = "demo@fenviza.example", password = "demo-password" });
-                // Nothing offered yet: the server answers 404.
                 Assert.Equal("missing", Why(h.Call("runtime.ensure", new { })));
                 Directory.CreateDirectory(Path.Combine(srv.DataDir, "local"));
                 File.WriteAllText(Path.Combine(srv.DataDir, "local", "payload.json"), Payload());
@@ -181,7 +182,7 @@ namespace FenviZa.Client.Tests
         {
             runtime = runtime ?? "{\"name\":\"kernel\",\"version\":\"1.0.0\",\"platform\":\"win-x64\",\"label\":\"Kernel\"," +
                 "\"file\":{\"path\":\"runtime/kernel/1.0.0/k.zip\",\"sha256\":\"" + H + "\",\"size\":10},\"unpacked_size\":20," +
-                "\"files_json_sha256\":\"" + H + "\",\"authenticode\":[{\"file\":\"bin/codex.exe\",\"subject\":\"Example\"}]," +
+                "\"files_json_sha256\":\"" + H + "\",\"authenticode\":[{\"file\":\"bin/kernel.exe\",\"subject\":\"Example\"}]," +
                 "\"license\":\"MIT\",\"min_client\":\"0.0.0\"}";
             packs = packs ?? "{\"game\":\"wh3\",\"version\":\"1.0.0\",\"pack_ref\":\"wh3@1.0.0+" + H + "\",\"label\":\"WH3\"," +
                 "\"file\":{\"path\":\"packs/wh3/1.0.0/p.zip\",\"sha256\":\"" + H + "\",\"size\":10},\"unpacked_size\":20," +
@@ -205,7 +206,7 @@ namespace FenviZa.Client.Tests
             Assert.Equal(3, doc.Seq);
             Assert.Equal(new DateTime(2099, 1, 1, 0, 0, 0, DateTimeKind.Utc), doc.Expires);
             Assert.Equal("kernel@1.0.0", doc.Runtime[0].Ref);
-            Assert.Equal("bin/codex.exe", doc.Runtime[0].Authenticode[0].File);
+            Assert.Equal("bin/kernel.exe", doc.Runtime[0].Authenticode[0].File);
             Assert.Same(doc.Packs[0], doc.Current("wh3"));
             Assert.Null(doc.Current("rimworld"));
             Assert.Equal(10, doc.FindPack("wh3", "1.0.0").File.Size);
@@ -219,7 +220,7 @@ namespace FenviZa.Client.Tests
         [InlineData("\"label\":\"Kernel\"", "\"label\":\"Seventeen chars..\"")]
         [InlineData("runtime/kernel/1.0.0/k.zip", "packs/kernel/1.0.0/k.zip")]
         [InlineData("\"size\":10", "\"size\":0")]
-        [InlineData("\"bin/codex.exe\"", "\"bin/../codex.exe\"")]
+        [InlineData("\"bin/kernel.exe\"", "\"bin/../kernel.exe\"")]
         [InlineData("\"license\":\"MIT\",", "")]
         [InlineData("\"license\":\"MIT\",", "\"license\":\"MIT\",\"extra\":1,")]
         [InlineData("\"pack_ref\":\"wh3@1.0.0+", "\"pack_ref\":\"wh3@2.0.0+")]
@@ -400,7 +401,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Theory]
-        [InlineData("bin/codex.exe", true)]
+        [InlineData("bin/kernel.exe", true)]
         [InlineData("a", true)]
         [InlineData("", false)]
         [InlineData("/etc/x", false)]

@@ -14,13 +14,6 @@ namespace FenviZa.Client.Tests
     {
         static readonly bool Windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
-        static string TempDir()
-        {
-            var d = Path.Combine(Path.GetTempPath(), "fz-sbx-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         // ---------------- the machine check through the bridge
 
         [Fact]
@@ -122,7 +115,7 @@ namespace FenviZa.Client.Tests
 
         static KernelLaunch Launch(KernelProcessKind kind, int port)
         {
-            var l = new KernelLaunch { Exe = "/opt/k/codex.exe", Cwd = "/w", KernelHome = "/h", TempDir = "/t", Kind = kind, ForwarderPort = port };
+            var l = new KernelLaunch { Exe = "/opt/k/kernel.exe", Cwd = "/w", KernelHome = "/h", TempDir = "/t", Kind = kind, ForwarderPort = port };
             l.Args = new List<string> { "sandbox", "-P", "wtm_local", "--", "python", "a b.py" };
             l.PathPrepend = new List<string> { "/opt/py" };
             return l;
@@ -131,12 +124,12 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void CommandLineQuotesTheExeAndEachArgument()
         {
-            Assert.Equal("\"/opt/k/codex.exe\" sandbox -P wtm_local -- python \"a b.py\"",
+            Assert.Equal("\"/opt/k/kernel.exe\" sandbox -P wtm_local -- python \"a b.py\"",
                 KernelProcess.CommandLine(Launch(KernelProcessKind.Sandbox, 0)));
             var bad = Launch(KernelProcessKind.Sandbox, 0);
-            bad.Exe = "codex.exe";
+            bad.Exe = "kernel.exe";
             Assert.Throws<ArgumentException>(() => KernelProcess.CommandLine(bad));
-            bad.Exe = "/opt/k/co\"dex.exe";
+            bad.Exe = "/opt/k/ker\"nel.exe";
             Assert.Throws<ArgumentException>(() => KernelProcess.CommandLine(bad));
         }
 
@@ -193,12 +186,12 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void SandboxRunThatCannotStartReportsTheStartError()
         {
-            var d = TempDir();
+            var d = BridgeHarness.TempDir();
             try
             {
                 var input = new SandboxExecInput
                 {
-                    KernelExe = Path.Combine(d, "missing", "codex.exe"), KernelHome = Path.Combine(d, "kh"),
+                    KernelExe = Path.Combine(d, "missing", "kernel.exe"), KernelHome = Path.Combine(d, "kh"),
                     Cwd = d, TempDir = d, Argv = new List<string> { "x" }, Timeout = TimeSpan.FromSeconds(5)
                 };
                 SandboxRun run = SandboxExec.RunAsync(input, CancellationToken.None).GetAwaiter().GetResult();
@@ -276,8 +269,8 @@ namespace FenviZa.Client.Tests
             var c = DenyCatalog.Candidates("C:\\Users\\u", "C:\\Users\\u\\AppData\\Roaming", "C:\\Users\\u\\AppData\\Local",
                 new[] { "D:\\Steam", "d:\\steam", "E:\\Games\\Steam" });
             Assert.Equal(28 + 2 * 2, c.Count);
-            Assert.Contains("C:\\Users\\u\\AppData\\Local\\Google\\Chrome\\User Data", c);
-            Assert.Contains("C:\\Users\\u\\.codex\\auth.json", c);
+            Assert.Contains("C:\\Users\\u\\AppData\\Local\\Microsoft\\Vault", c);
+            Assert.Contains("C:\\Users\\u\\.ssh", c);
             Assert.Contains("D:\\Steam\\userdata", c);
             Assert.Contains("E:\\Games\\Steam\\config", c);
             Assert.DoesNotContain(c, p => p.IndexOf("steamapps", StringComparison.OrdinalIgnoreCase) >= 0);
@@ -289,17 +282,17 @@ namespace FenviZa.Client.Tests
         [Fact]
         public void ExistingListsOnlyPresentMembers()
         {
-            var home = TempDir();
+            var home = BridgeHarness.TempDir();
             try
             {
                 Directory.CreateDirectory(Path.Combine(home, ".ssh"));
-                Directory.CreateDirectory(Path.Combine(home, "Local", "Google", "Chrome", "User Data"));
+                Directory.CreateDirectory(Path.Combine(home, "Local", "Microsoft", "Vault"));
                 File.WriteAllText(Path.Combine(home, ".git-credentials"), "x");
                 Directory.CreateDirectory(Path.Combine(home, "steam", "steamapps"));
                 var e = DenyCatalog.Existing(home, Path.Combine(home, "Roaming"), Path.Combine(home, "Local"), new[] { Path.Combine(home, "steam") });
                 Assert.Equal(new[] {
                     Path.Combine(home, ".ssh"), Path.Combine(home, ".git-credentials"),
-                    Path.Combine(home, "Local", "Google", "Chrome", "User Data") }, e);
+                    Path.Combine(home, "Local", "Microsoft", "Vault") }, e);
             }
             finally { Directory.Delete(home, true); }
         }
@@ -315,7 +308,7 @@ namespace FenviZa.Client.Tests
         [InlineData("PAD", null, "size")]
         public void RouteMarkerAcceptsExactlyTheCloudAsk(string json, string need, string why)
         {
-            var job = TempDir();
+            var job = BridgeHarness.TempDir();
             try
             {
                 Directory.CreateDirectory(Path.Combine(job, "logs"));
