@@ -30,14 +30,20 @@ namespace FenviZa.Client.Local
         /// deny entries that were written, without duplicates.</summary>
         public static List<string> WriteConfig(LocalPaths p, string cwd)
         {
+            var env = new Expanded();
+            env.SandboxWrite.Add(cwd);
+            return WriteConfig(p, env);
+        }
+
+        /// <summary>The same, with the sandbox paths of a call's Env.</summary>
+        public static List<string> WriteConfig(LocalPaths p, Expanded env)
+        {
             var input = new KernelConfigInput();
             input.KernelHome = p.KernelHome;
             input.Model = Model;
             input.Effort = Effort;
             input.Summary = Summary;
             input.Port = Port;
-            var env = new Expanded();
-            env.SandboxWrite.Add(cwd);
             input.Env = env;
             input.Deny = p.DenyEntries();
             input.ExtraDeny = p.ExtraDenyEntries();

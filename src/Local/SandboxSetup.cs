@@ -181,6 +181,8 @@ namespace FenviZa.Client.Local
             }
             long now = NowMs();
             Machine.RecordAccounts(r, states, now);
+            // Saved now: the proof's and the reaper's gate read the accounts from machine.json.
+            SaveInfo(r);
 
             bool aclOk = _d.AclOk != null && Safe(_d.AclOk);
             string grant = SandboxReadGrant.Apply(_d.Paths);
@@ -279,8 +281,9 @@ namespace FenviZa.Client.Local
         // ------------------------------------------------------------------ running
 
         /// <summary>
-        /// Runs one call in the sandbox of a ready machine. The caller has written the kernel
-        /// config for it; this only holds the runtime (Preflight) and fills the kernel paths.
+        /// Runs one call in the sandbox of a ready machine. A wtm_local call that carries an Env
+        /// runs under a config written from it; otherwise the caller has written the kernel
+        /// config. This holds the runtime (Preflight) and fills the kernel paths.
         /// local_unavailable {reason} when the machine is not ready or its accounts changed
         /// (then machine.json is marked reset), local_runtime when the kernel is missing.
         /// </summary>
@@ -299,6 +302,7 @@ namespace FenviZa.Client.Local
             }
             string ver = KernelVersion();
             if (ver == null) throw BridgeError.With("local_runtime", "why", "missing");
+            if (call.Env != null && call.Profile == SandboxExec.ProfileLocal) SandboxRig.WriteConfig(_d.Paths, call.Env);
             return await RunCoreAsync(call, ver, ct).ConfigureAwait(false);
         }
 

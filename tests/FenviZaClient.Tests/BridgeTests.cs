@@ -21,6 +21,7 @@ namespace FenviZa.Client.Tests
                 h.Send("{\"t\":\"ready\",\"proto\":2}");
                 var hello = BridgeHarness.Parse(h.Posted.Find(p => p.Contains("\"hello\"")));
                 Assert.Equal(2, hello["proto"]);
+                Assert.Equal(typeof(ShellHost).Assembly.GetName().Version.ToString(3), hello["shell"]);
                 var caps = new List<object>((object[])hello["caps"]);
                 foreach (var head in new[] { "api", "app", "artifact", "attention", "auth", "cache", "drop", "files",
                                              "folder", "games", "install", "local", "media", "mods", "packs", "prefs",
