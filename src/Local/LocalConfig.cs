@@ -1,8 +1,8 @@
+using System;
+using System.Collections.Generic;
+
 namespace FenviZa.Client
 {
-    using System;
-    using System.Collections.Generic;
-
     /// <summary>
     /// Tunables of local runs. A limit the task package carries (idle_s, run_wall_s,
     /// run_max_s, interrupt_hold_s, heartbeat_s) overrides the default here.

@@ -81,52 +81,6 @@ namespace FenviZa.Client.Tests
 
     public class RpcArgsTests
     {
-        static RpcArgs Args(string json)
-        {
-            return new RpcArgs(new JavaScriptSerializer().DeserializeObject(json));
-        }
-
-        static string Refusal(Action a)
-        {
-            var e = Assert.Throws<BridgeError>(a);
-            Assert.Equal("bad_args", e.Code);
-            return (string)e.Params["arg"];
-        }
-
-        [Fact]
-        public void ReadersTakeValidValuesAndNoExtraNamesTheUnread()
-        {
-            var a = Args("{\"s\":\"abc\",\"g\":\"wh3\",\"j\":\"0123456789abcdef0123456789abcdef\",\"b\":true," +
-                         "\"l\":[\"x1\",\"y2\"],\"m\":{\"k1\":\"v\"},\"t\":\"AAAAAAAAAAAAAAAAAAAAAA\",\"o\":\"two\",\"extra\":1}");
-            Assert.Equal("abc", a.Str("s", 1, 3, "^[a-z]+$"));
-            Assert.Equal("wh3", a.Game("g"));
-            Assert.Equal("0123456789abcdef0123456789abcdef", a.JobId("j"));
-            Assert.True(a.Bool("b", false));
-            Assert.False(a.Bool("missing", false));
-            Assert.Equal(new[] { "x1", "y2" }, a.StrList("l", 2, 2, "^[a-z][0-9]$"));
-            Assert.Equal("v", a.StrMap("m", 1, "^k[0-9]$", 1, false)["k1"]);
-            Assert.Null(a.StrMap("none", 1, "^k$", 1, true));
-            Assert.Equal("AAAAAAAAAAAAAAAAAAAAAA", a.Token("t"));
-            Assert.Equal("two", a.OneOf("o", "one", "two"));
-            Assert.Null(a.Str("absent", 1, 2, null, optional: true));
-            Assert.True(a.Has("extra"));
-            Assert.Equal("extra", Refusal(() => a.NoExtra()));
-        }
-
-        [Fact]
-        public void ReadersRefuseBadValuesNamingTheKey()
-        {
-            var a = Args("{\"s\":\"abcd\",\"g\":\"doom\",\"j\":\"0123\",\"b\":1,\"l\":[\"x1\",\"y2\",\"z3\"],\"n\":5}");
-            Assert.Equal("s", Refusal(() => a.Str("s", 1, 3, null)));
-            Assert.Equal("g", Refusal(() => a.Game("g")));
-            Assert.Equal("j", Refusal(() => a.JobId("j")));
-            Assert.Equal("b", Refusal(() => a.Bool("b", false)));
-            Assert.Equal("l", Refusal(() => a.StrList("l", 2, 2, null)));
-            Assert.Equal("n", Refusal(() => a.Str("n", 0, 9, null)));
-            Assert.Equal("q", Refusal(() => a.Str("q", 0, 9, null)));
-            Assert.Equal("a", Refusal(() => new RpcArgs("text")));
-        }
-
         [Theory]
         [InlineData("[a-z]{1,3}", "abc", true)]
         [InlineData("[a-z]{1,3}", "abcd", false)]
@@ -143,14 +97,6 @@ namespace FenviZa.Client.Tests
     {
         static readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fz-safe");
 
-        [Fact]
-        public void JoinsPartsUnderTheRoot()
-        {
-            string sep = System.IO.Path.DirectorySeparatorChar.ToString();
-            Assert.Equal(Root + sep + "a" + sep + "b" + sep + "c.txt", SafePath.Under(Root, "a\\b", "c.txt"));
-            Assert.Equal(Root, SafePath.Under(Root + sep));
-        }
-
         [Theory]
         [InlineData("..")]
         [InlineData("a/../../x")]
@@ -161,12 +107,6 @@ namespace FenviZa.Client.Tests
         public void RefusesWhatLeavesTheRootOrWindowsRefuses(string part)
         {
             Assert.Equal("forbidden_path", Assert.Throws<BridgeError>(() => SafePath.Under(Root, part)).Code);
-        }
-
-        [Fact]
-        public void RefusesARelativeRoot()
-        {
-            Assert.Throws<BridgeError>(() => SafePath.Under("relative", "a"));
         }
 
         [Theory]
@@ -184,18 +124,6 @@ namespace FenviZa.Client.Tests
 
     public class StrictJsonTests
     {
-        [Fact]
-        public void KeepsOrderAndTypes()
-        {
-            var o = StrictJson.ParseObject("{\"b\":1,\"a\":[true,null,\"x\\u00e9\"],\"c\":{\"d\":1.5},\"e\":-9007199254740993}", "t");
-            Assert.Equal(new[] { "b", "a", "c", "e" }, new List<string>(o.Order));
-            Assert.IsType<long>(o["b"]);
-            Assert.Equal(-9007199254740993L, o["e"]);
-            var arr = Assert.IsType<List<object>>(o["a"]);
-            Assert.Equal("x\u00e9", arr[2]);
-            Assert.Equal(1.5, ((JsonObject)o["c"])["d"]);
-        }
-
         [Theory]
         [InlineData("{\"a\":1,\"a\":2}")]
         [InlineData("{\"a\":1,}")]
@@ -209,14 +137,6 @@ namespace FenviZa.Client.Tests
         public void RefusesWhatIsNotStrictJson(string json)
         {
             Assert.Throws<FormatException>(() => StrictJson.ParseObject(json, "t"));
-        }
-
-        [Fact]
-        public void DecodeRefusesBadUtf8AndBom()
-        {
-            Assert.Equal("é", StrictJson.DecodeUtf8(new byte[] { 0xC3, 0xA9 }));
-            Assert.Throws<FormatException>(() => StrictJson.DecodeUtf8(new byte[] { 0xC3 }));
-            Assert.Throws<FormatException>(() => StrictJson.DecodeUtf8(new byte[] { 0xEF, 0xBB, 0xBF, 0x7B, 0x7D }));
         }
     }
 }

@@ -34,7 +34,8 @@ namespace FenviZa.Client.Tests
             using (var h = new BridgeHarness())
             {
                 var files = Files(2, BridgeHarness.TempDir());
-                var r = h.Send("{\"t\":\"drop\",\"id\":5}", () => files);
+                // A path that is not rooted is left out.
+                var r = h.Send("{\"t\":\"drop\",\"id\":5}", () => new List<string> { files[0], "relative.zip", files[1] });
                 Assert.True((bool)r["ok"]);
                 var v = (object[])r["v"];
                 Assert.Equal(2, v.Length);
@@ -63,19 +64,6 @@ namespace FenviZa.Client.Tests
                 var r = h.Send("{\"t\":\"drop\",\"id\":6}", () => files);
                 Assert.False((bool)r["ok"]);
                 Assert.Equal("bad_args", ((Dictionary<string, object>)r["err"])["code"]);
-            }
-        }
-
-        [Fact]
-        public void TheDropHandlerKeepsFilesPicksShape()
-        {
-            using (var h = new BridgeHarness())
-            {
-                var drop = h.Ctx.Get<IDropHandler>();
-                var files = Files(21, BridgeHarness.TempDir());
-                Assert.Equal("bad_args", Assert.Throws<BridgeError>(() => drop.OnDrop(files)).Code);
-                var some = new List<string> { "relative.zip", files[0], files[0] + ".gone" };
-                Assert.Single((List<object>)drop.OnDrop(some));
             }
         }
 

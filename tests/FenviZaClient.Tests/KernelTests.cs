@@ -61,7 +61,7 @@ namespace FenviZa.Client.Tests
         static readonly TimeSpan Ten = TimeSpan.FromSeconds(10);
 
         [Fact]
-        public void Connection_answers_calls_passes_notes_on_and_fails_what_is_open_when_the_kernel_goes()
+        public void ConnectionAnswersCallsPassesNotesOnAndFailsWhatIsOpenWhenTheKernelGoes()
         {
             using (FakeKernel k = new FakeKernel())
             {
@@ -133,7 +133,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Fact]
-        public void Connection_hands_an_oversize_note_on_flattened_and_reads_a_refused_sandbox_as_a_reset()
+        public void ConnectionHandsAnOversizeNoteOnFlattenedAndReadsARefusedSandboxAsAReset()
         {
             using (FakeKernel k = new FakeKernel())
             {
@@ -246,7 +246,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Fact]
-        public void Forwarder_relays_the_stream_after_one_renewal_of_an_expired_task_token()
+        public void ForwarderRelaysTheStreamAfterOneRenewalOfAnExpiredTaskToken()
         {
             string loopback = KernelConfig.NewLoopbackToken(DateTime.UtcNow);
             using (Gateway g = new Gateway())
@@ -278,7 +278,7 @@ namespace FenviZa.Client.Tests
         [InlineData("GET /v1/models?client_version=1.0", "127.0.0.1:{port}", "Bearer {token}", 503, "not_ready")]
         [InlineData("GET /v1/models?x=1", "127.0.0.1:{port}", "Bearer {token}", 404, "not_forwarded")]
         [InlineData("CONNECT /v1/responses", "127.0.0.1:{port}", "Bearer {token}", 405, "proxy_not_supported")]
-        public void Forwarder_refuses_before_the_gateway(string line, string host, string auth, int status, string code)
+        public void ForwarderRefusesBeforeTheGateway(string line, string host, string auth, int status, string code)
         {
             string loopback = KernelConfig.NewLoopbackToken(DateTime.UtcNow);
             using (LoopbackForwarder f = Forwarder(null, loopback))
@@ -316,7 +316,7 @@ namespace FenviZa.Client.Tests
         [InlineData("blank_lines")]
         [InlineData("bare_cr")]
         [InlineData("two_expect")]
-        public void HttpMini_refuses_heads_past_its_limits(string what)
+        public void HttpMiniRefusesHeadsPastItsLimits(string what)
         {
             string ok = "POST /v1/responses HTTP/1.1\r\nHost: h\r\n";
             Dictionary<string, string> raw = new Dictionary<string, string>
@@ -336,7 +336,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Fact]
-        public void HttpMini_reads_a_chunked_body_after_one_continue_and_refuses_one_over_the_cap()
+        public void HttpMiniReadsAChunkedBodyAfterOneContinueAndRefusesOneOverTheCap()
         {
             byte[] bytes = Encoding.ASCII.GetBytes("POST /v1/responses HTTP/1.1\r\nHost: h\r\nTransfer-Encoding: chunked\r\nExpect: 100-continue\r\n\r\n"
                 + "5;ext=1\r\nhello\r\n6\r\n world\r\n0\r\nX-Trailer: t\r\n\r\n");
@@ -362,7 +362,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Fact]
-        public void Mapper_turns_a_turn_of_notes_into_the_local_event()
+        public void MapperTurnsATurnOfNotesIntoTheLocalEvent()
         {
             List<Dictionary<string, object>> events = new List<Dictionary<string, object>>();
             long now = 1000000;
@@ -370,6 +370,7 @@ namespace FenviZa.Client.Tests
             o.JobId = Job;
             o.JobRoot = "C:\\W\\work\\" + Job;
             o.KernelHome = "C:\\W\\kernel-home";
+            o.Scrub = new Scrubber(new ScrubPaths { Root = "C:\\W", Job = o.JobRoot }, new[] { "Hunter2pw" });
             o.Clock = delegate { return now; };
             o.Emit = delegate(string name, object payload)
             {
@@ -381,7 +382,7 @@ namespace FenviZa.Client.Tests
                 m.Begin(1, 0, now, 0, 0);
                 m.SetPhase("running");
                 m.Push(Note("turn/started", "{\"turn\":{\"id\":\"t1\"}}"));
-                m.Push(Note("turn/plan/updated", "{\"plan\":[{\"step\":\"Write the script\",\"status\":\"inProgress\"},{\"step\":\"Check it\",\"status\":\"pending\"}]}"));
+                m.Push(Note("turn/plan/updated", "{\"plan\":[{\"step\":\"Write the script\",\"status\":\"inProgress\"},{\"step\":\"Check C:\\\\W\\\\work\\\\" + Job + "\\\\a.lua, C:\\\\W2\\\\b, wtmc1_" + new string('x', 43) + " and hunter2PW\",\"status\":\"pending\"}]}"));
                 m.Push(Note("item/started", "{\"item\":{\"type\":\"fileChange\",\"id\":\"f1\",\"changes\":[{\"path\":\"C:\\\\W\\\\work\\\\" + Job
                     + "\\\\workspace\\\\src\\\\main.lua\",\"kind\":\"add\",\"diff\":\"a\\nb\\n\"}]}}"));
                 now += 400;
@@ -413,6 +414,8 @@ namespace FenviZa.Client.Tests
                 object[] plan = (object[])live["plan"];
                 Assert.Equal("doing", D(plan[0])["status"]);
                 Assert.Equal("Write the script", D(plan[0])["text"]);
+                // Plan text is scrubbed: the job folder collapses, a token and a scrub term are redacted.
+                Assert.Equal("Check <JOB>\\a.lua, C:\\W2\\b, [token] and [redacted]", D(plan[1])["text"]);
 
                 Dictionary<string, object> edit = Assert.Single(rows.Values);
                 Assert.Equal("edit", edit["kind"]);
@@ -438,7 +441,7 @@ namespace FenviZa.Client.Tests
         [InlineData("rg -c foo src", "foo")]
         [InlineData("rg -A 2 foo src", "foo")]
         [InlineData("rg -e bar src", "bar")]
-        public void Mapper_reads_the_search_term_past_rg_flags(string script, string term)
+        public void MapperReadsTheSearchTermPastRgFlags(string script, string term)
         {
             CommandKind k = KernelMapper.Classify(script, null, null, null);
             Assert.Equal("r2.act.search", k.Key);
@@ -469,7 +472,7 @@ namespace FenviZa.Client.Tests
         static List<string> Lines(string toml) { return new List<string>(toml.Replace("\r", "").Split('\n')); }
 
         [Fact]
-        public void Config_points_the_kernel_at_the_forwarder_and_lists_each_path_once()
+        public void ConfigPointsTheKernelAtTheForwarderAndListsEachPathOnce()
         {
             KernelConfigInput i = Input();
             List<string> t = Lines(new KernelConfig().Render(i));
@@ -503,7 +506,7 @@ namespace FenviZa.Client.Tests
         }
 
         [Fact]
-        public void Config_writes_a_catalog_only_when_its_hash_matches_and_nothing_forbidden_is_in_it()
+        public void ConfigWritesACatalogOnlyWhenItsHashMatchesAndNothingForbiddenIsInIt()
         {
             string home = Path.Combine(Path.GetTempPath(), "wtm-kh-" + Guid.NewGuid().ToString("N"));
             try

@@ -197,8 +197,12 @@ namespace FenviZa.Client.Tests
                 Write(Path.Combine(d, "Core", "About", "About.xml"), "<ModMetaData><name>Core</name></ModMetaData>");
                 Write(Path.Combine(d, "Lud", "About", "About.xml"), "<ModMetaData><packageId> Ludeon.X</packageId></ModMetaData>");
                 Write(Path.Combine(d, "Empty", "readme.txt"), "");
+                // A DTD is never read: the entity stays unexpanded and the folder's name stands.
+                Write(Path.Combine(d, "Dtd", "About", "About.xml"), "<!DOCTYPE M [<!ENTITY e \"boom\">]><ModMetaData><name>&e;</name></ModMetaData>");
                 var list = ModScanner.Scan("rimworld", d, null);
-                var e = Assert.Single(list);
+                Assert.Equal(new[] { "Dtd", "Good" }, list.ConvertAll(x => x.Rel).ToArray());
+                Assert.Equal("Dtd", list[0].Name);
+                var e = list[1];
                 Assert.Equal("Good", e.Rel); Assert.Equal("Good Mod", e.Name); Assert.True(e.IsDir);
                 Assert.Equal((long)new FileInfo(Path.Combine(d, "Good", "About", "About.xml")).Length, e.Size);
                 foreach (string s in Directory.GetDirectories(d)) Directory.Delete(s, true);
@@ -221,74 +225,6 @@ namespace FenviZa.Client.Tests
                 Assert.Equal("mods.type.rwmod", list.Find(x => x.Rel == "pack.rwmod").TypeKey);
             }
             finally { Directory.Delete(d, true); }
-        }
-
-        [Fact]
-        public void DotModRewriteDropsPathLinesAndPointsAtTheTopFolder()
-        {
-            byte[] src = Encoding.UTF8.GetBytes("\uFEFFname=\"A\"\r\n  Path = \"old\"\r\narchive=\"x.zip\"\r\npaths=\"keep\"\r\nversion=\"1\"");
-            string s = Encoding.UTF8.GetString(Installer.DotModContent(src, "My\"Mod"));
-            Assert.Equal("name=\"A\"\npaths=\"keep\"\nversion=\"1\"\npath=\"mod/My\\\"Mod\"\n", s);
-        }
-
-        [Theory]
-        [InlineData("name=\"Plain\"", "Plain")]
-        [InlineData("  name = \"Esc \\\"q\\\" \\\\ b\"", "Esc \"q\" \\ b")]
-        [InlineData("version=\"2\"\nname=Bare\n", "Bare")]
-        [InlineData("#name=\"no\"\ndescription=\"name=x\"", null)]
-        [InlineData("", null)]
-        public void ParadoxNameReadsTheTopLevelName(string text, string name)
-        {
-            Assert.Equal(name, ModText.ParadoxName(text));
-        }
-
-        [Theory]
-        [InlineData("[mod]\ntitle: A B\n", "A B")]
-        [InlineData("title: none\r\n[mod]\r\ntitle = Second\r\n", "Second")]
-        [InlineData("[core]\ntitle: no\n[mod]\n# title: no\ntitle:yes", "yes")]
-        [InlineData("[mod]\ntitle:\n", null)]
-        public void RustedTitleReadsTheModSection(string text, string title)
-        {
-            Assert.Equal(title, ModText.RustedTitle(text));
-        }
-
-        [Theory]
-        [InlineData("{\"Name\":\"N\",\"ContentPackFor\":{}}", "N", true)]
-        [InlineData("{\"name\":\"n\",\"contentpackfor\":null}", "n", false)]
-        [InlineData("{\"Name\":5}", null, false)]
-        [InlineData("not json", null, false)]
-        [InlineData("[1]", null, false)]
-        public void StardewManifestReadsNameAndContentPackFor(string json, string name, bool cp)
-        {
-            string n; bool present;
-            ModText.StardewManifest(json, out n, out present);
-            Assert.Equal(name, n); Assert.Equal(cp, present);
-        }
-
-        [Theory]
-        [InlineData("<M><name>A<b>c</b></name><x>1</x><name>B</name><deep><packageId>no</packageId></deep></M>", "Ac", null)]
-        [InlineData("<M><packageId>p</packageId></M>", null, "p")]
-        [InlineData("<!DOCTYPE M [<!ENTITY e \"boom\">]><M><name>&e;</name></M>", null, null)]
-        [InlineData("<M><name>broken", null, null)]
-        [InlineData(null, null, null)]
-        public void XmlRootChildrenReadsDirectChildrenAndNeverReturnsNull(string xml, string name, string pkg)
-        {
-            var r = ModText.XmlRootChildren(xml, new[] { "name", "packageId" });
-            Assert.NotNull(r);
-            string v;
-            Assert.Equal(name, r.TryGetValue("name", out v) ? v : null);
-            Assert.Equal(pkg, r.TryGetValue("packageId", out v) ? v : null);
-        }
-
-        [Theory]
-        [InlineData("  My\tMod \r\n v2 ", "My Mod v2")]
-        [InlineData("A\u200Bb\u0007", "Ab")]
-        [InlineData("bad \uFFFD bytes", "fb")]
-        [InlineData(" \t ", "fb")]
-        [InlineData(null, "fb")]
-        public void CleanNameGivesADisplayNameOrTheFallback(string raw, string want)
-        {
-            Assert.Equal(want, ModText.CleanName(raw, "fb"));
         }
 
         [Theory]

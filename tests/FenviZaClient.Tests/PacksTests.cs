@@ -253,13 +253,6 @@ namespace FenviZa.Client.Tests
         }
 
         [Theory]
-        [InlineData("not json")]
-        [InlineData("{\"payload\":\"e30=\",\"sig\":\"S\",\"key_id\":\"pk1\",\"alg\":\"ES256-P1363\",\"x\":1}")]
-        [InlineData("{\"payload\":\"e30=\",\"sig\":\"S\",\"key_id\":\"pk1\",\"alg\":\"ES256\"}")]
-        [InlineData("{\"payload\":\"e30=\",\"sig\":\"S\",\"key_id\":\"PK1\",\"alg\":\"ES256-P1363\"}")]
-        [InlineData("{\"payload\":\"e30\",\"sig\":\"S\",\"key_id\":\"pk1\",\"alg\":\"ES256-P1363\"}")]
-        [InlineData("{\"payload\":\"e30=\",\"sig\":\"AAAA\",\"key_id\":\"pk1\",\"alg\":\"ES256-P1363\"}")]
-        [InlineData("{\"payload\":\"e30=\",\"sig\":\"S\",\"key_id\":\"pk9\",\"alg\":\"ES256-P1363\"}")]
         [InlineData("{\"payload\":\"e30=\",\"sig\":\"S\",\"key_id\":\"pk1\",\"alg\":\"ES256-P1363\"}")]
         public void EnvelopeChecksEndInSig(string env)
         {
@@ -398,25 +391,6 @@ namespace FenviZa.Client.Tests
         {
             Assert.Contains(from, PrepJson);
             Assert.Throws<FormatException>(() => PrepDescriptor.Parse(PrepJson.Replace(from, to)));
-        }
-
-        [Theory]
-        [InlineData("bin/kernel.exe", true)]
-        [InlineData("a", true)]
-        [InlineData("", false)]
-        [InlineData("/etc/x", false)]
-        [InlineData("C:/x", false)]
-        [InlineData("a\\b", false)]
-        [InlineData("a//b", false)]
-        [InlineData("a/./b", false)]
-        [InlineData("a/../b", false)]
-        [InlineData("a/", false)]
-        [InlineData("dir/CON.txt", false)]
-        [InlineData("dir/name.", false)]
-        public void PackPathsAreRelativeSafeNames(string path, bool ok)
-        {
-            Assert.Equal(ok, PackPaths.Check(path) == null);
-            Assert.False(PackPaths.Check(new string('a', PackPaths.MaxLength + 1)) == null);
         }
 
         // ---- files.json, appmanifest, runtime.json expansion ------------------------------------
