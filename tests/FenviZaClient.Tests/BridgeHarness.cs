@@ -118,8 +118,9 @@ namespace FenviZa.Client.Tests
         // IBridgeHost: what the window would do.
         public void PostJson(string json) { lock (_gate) { _posted.Add(json); Monitor.PulseAll(_gate); } }
         public void PageReady() { }
-        public void WinAction(string a) { }
-        public void OpenExternal(string url, string why) { }
+        public readonly List<string> HostCalls = new List<string>();
+        public void WinAction(string a) { lock (_gate) HostCalls.Add("win " + a); }
+        public void OpenExternal(string url, string why) { lock (_gate) HostCalls.Add("open " + url); }
         public void SetLangFromPage(string v) { }
         public void ShellAction(string a) { }
         public void TestKey(int vk, bool ctrl, bool shift, bool alt, bool repeat) { }

@@ -40,6 +40,18 @@ namespace FenviZa.Client.Tests
             }
         }
 
+        [Fact]
+        public void WindowActionsAndHttpLinksReachTheHost()
+        {
+            using (var h = new BridgeHarness())
+            {
+                foreach (var m in new[] { "{\"t\":\"win\",\"a\":\"toggleMax\"}", "{\"t\":\"win\",\"a\":\"resize\"}",
+                                          "{\"t\":\"open\",\"url\":\"https://example.com/a\"}", "{\"t\":\"open\",\"url\":\"file:///c:/x\"}" })
+                    h.Send(m);
+                Assert.Equal(new[] { "win toggleMax", "open https://example.com/a" }, h.HostCalls.ToArray());
+            }
+        }
+
         [Theory]
         [InlineData("{\"t\":\"call\",\"id\":7,\"m\":\"Attention.set\",\"a\":{}}", "unsupported")]
         [InlineData("{\"t\":\"call\",\"id\":7,\"m\":\"nothing.here\",\"a\":{}}", "unsupported")]
