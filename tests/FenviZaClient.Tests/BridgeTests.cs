@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -88,67 +87,6 @@ namespace FenviZa.Client.Tests
                 System.Threading.Thread.Sleep(200);
                 Assert.Empty(h.Posted);
             }
-        }
-    }
-
-    public class RpcArgsTests
-    {
-        [Theory]
-        [InlineData("[a-z]{1,3}", "abc", true)]
-        [InlineData("[a-z]{1,3}", "abcd", false)]
-        [InlineData("^[a-z]+$", "abc\n", false)]
-        [InlineData("a|b", "ab", false)]
-        [InlineData("^x$", null, false)]
-        public void FullMatchAnchorsItself(string pattern, string value, bool match)
-        {
-            Assert.Equal(match, RpcArgs.FullMatch(pattern, value));
-        }
-    }
-
-    public class SafePathTests
-    {
-        static readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fz-safe");
-
-        [Theory]
-        [InlineData("..")]
-        [InlineData("a/../../x")]
-        [InlineData("CON")]
-        [InlineData("nul.txt")]
-        [InlineData("a:b")]
-        [InlineData("dot.")]
-        public void RefusesWhatLeavesTheRootOrWindowsRefuses(string part)
-        {
-            Assert.Equal("forbidden_path", Assert.Throws<BridgeError>(() => SafePath.Under(Root, part)).Code);
-        }
-
-        [Theory]
-        [InlineData("name.txt", true)]
-        [InlineData("..", false)]
-        [InlineData("a\\b", false)]
-        [InlineData("LPT1", false)]
-        [InlineData("trailing ", false)]
-        [InlineData("", false)]
-        public void Segments(string s, bool ok)
-        {
-            Assert.Equal(ok, SafePath.IsSafeSegment(s));
-        }
-    }
-
-    public class StrictJsonTests
-    {
-        [Theory]
-        [InlineData("{\"a\":1,\"a\":2}")]
-        [InlineData("{\"a\":1,}")]
-        [InlineData("[1,2]")]
-        [InlineData("{\"a\":01}")]
-        [InlineData("{\"a\":1} x")]
-        [InlineData("{'a':1}")]
-        [InlineData("{\"a\":\"\\ud800\"}")]
-        [InlineData("{\"a\":99999999999999999999}")]
-        [InlineData("{\"a\":\"tab\there\"}")]
-        public void RefusesWhatIsNotStrictJson(string json)
-        {
-            Assert.Throws<FormatException>(() => StrictJson.ParseObject(json, "t"));
         }
     }
 }

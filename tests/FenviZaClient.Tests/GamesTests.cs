@@ -184,6 +184,7 @@ namespace FenviZa.Client.Tests
         [InlineData("\"AppState\" { \"installdir\" \"a\\\\b\" }")]
         [InlineData("\"AppState\" { \"installdir\" \"a/b\" }")]
         [InlineData("\"AppState\" { \"installdir\" \"CON\" }")]
+        [InlineData("\"AppState\" { \"installdir\" \"\" }")]
         [InlineData("\"AppState\" { \"name\" \"x\" } \"Other\" { \"installdir\" \"Fine\" }")]
         public void AppManifestRefusesAnythingButOneSafeName(string acf)
         {
@@ -338,6 +339,7 @@ namespace FenviZa.Client.Tests
         [InlineData("Top/../../evil.txt", "bad_name")]
         [InlineData("Top/CON.txt", "bad_name")]
         [InlineData("Top/a:b.txt", "bad_name")]
+        [InlineData("Top/dot./a.txt", "bad_name")]
         [InlineData("Top/a.txt|top/A.TXT", "duplicate")]
         [InlineData("Top/a|Top/a/b.txt", "file_dir_conflict")]
         public void RefusedNames(string names, string reason)

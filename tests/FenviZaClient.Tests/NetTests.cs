@@ -163,6 +163,7 @@ namespace FenviZa.Client.Tests
                 File.Delete(ServerFile(s, "jobs", Job, "images", "preview.png"));
                 Assert.Equal(m["src"], D(h.Ok("media.image", a))["src"]);
                 Assert.Equal("not_found", h.Err("media.image", new { jobId = Job, name = "preview.png", v = "2" }));
+                Assert.Equal("bad_args", h.Err("media.image", new { jobId = Job, name = "preview.png", v = "1\n" }));
             }
         }
 

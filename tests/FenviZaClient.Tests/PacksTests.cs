@@ -314,6 +314,15 @@ namespace FenviZa.Client.Tests
         [InlineData("\"path\":\"runtime.json\"", "\"path\":\"skill\"")]
         [InlineData("\"path\":\"runtime.json\"", "\"path\":\"pack.json\"")]
         [InlineData("\"sha256\":\"" + H + "\"}]", "\"sha256\":\"" + H + "\",\"server_check\":1}]")]
+        [InlineData("\"adapter_rev\":2,", "\"adapter_rev\":2,\"adapter_rev\":2,")]
+        [InlineData("\"adapter_rev\":2,", "\"adapter_rev\":02,")]
+        [InlineData("\"note\":\"x\"}", "\"note\":\"x\",}")]
+        [InlineData("\"note\":\"x\"", "'note':\"x\"")]
+        [InlineData("\"note\":\"x\"", "\"note\":\"\\ud800\"")]
+        [InlineData("\"note\":\"x\"", "\"note\":\"\tx\"")]
+        [InlineData("\"units\":5", "\"units\":99999999999999999999")]
+        [InlineData(PackJson, "[" + PackJson + "]")]
+        [InlineData(PackJson, PackJson + " x")]
         public void PackJsonRefusesDeviations(string from, string to)
         {
             Assert.Contains(from, PackJson);
