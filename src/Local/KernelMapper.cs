@@ -589,6 +589,10 @@ namespace FenviZa.Client.Local
             o["itemId"] = idS;
             o["threadId"] = KJson.Str(KJson.At(flat, "threadId"));
             o["turnId"] = KJson.Str(KJson.At(flat, "turnId"));
+            Dictionary<string, object> turn = new Dictionary<string, object>();
+            turn["id"] = (string)o["turnId"] ?? idS;
+            turn["status"] = item["status"];
+            o["turn"] = turn;
             return o;
         }
 

@@ -436,6 +436,24 @@ namespace FenviZa.Client.Tests
             }
         }
 
+        [Fact]
+        public void MapperReadsAnOversizeTurnCompletedFromItsFlatKeys()
+        {
+            KernelMapperOptions o = new KernelMapperOptions();
+            o.JobId = Job;
+            o.Emit = delegate { };
+            using (KernelMapper m = new KernelMapper(o))
+            {
+                m.Begin(1, 0, 0, 0, 0);
+                m.SetPhase("running");
+                m.Push(Note("turn/started", "{\"turn\":{\"id\":\"t1\"}}"));
+                m.Push(Note("item/started", "{\"item\":{\"type\":\"commandExecution\",\"id\":\"c1\",\"command\":\"cargo build\"}}"));
+                m.Push(new KernelNote { Method = "turn/completed", Params = Json("{\"id\":\"t1\",\"status\":\"completed\"}"), Oversize = true });
+                Assert.Equal("completed", m.LastTurnStatus);
+                Assert.Equal("ok", D(Assert.Single((object[])Json(Js.Serialize(m.Snapshot()))["activity"]))["status"]);
+            }
+        }
+
         [Theory]
         [InlineData("rg -F foo src", "foo")]
         [InlineData("rg -c foo src", "foo")]
