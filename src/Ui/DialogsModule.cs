@@ -344,6 +344,11 @@ namespace FenviZa.Client.Ui
                     dlg.GetOptions(out readBack);
                     dlg.SetTitle("self-test");
                     IShellItem item = ItemFromPath(folder);
+                    if (item == null)
+                    {
+                        lock (typeof(FileDialogs)) _selfTestOptions = readBack;
+                        return;
+                    }
                     dlg.SetFolder(item);
                     Marshal.ReleaseComObject(item);
                     IShellItem back2;
