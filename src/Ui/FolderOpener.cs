@@ -178,7 +178,7 @@ internal sealed class FolderOpener
             {
                 string np = ModScanner.NormDir(p);
                 if (np == null) continue;
-                files.Add(np); AddRoot(roots, Path.GetDirectoryName(np));
+                files.Add(np);
             }
         }
     }

@@ -125,6 +125,8 @@ namespace FenviZa.Client.Tests
                 File.WriteAllText(plain, "x");
                 h.Ctx.Get<ISavedLocations>().Remember(JobId, plain);
                 Assert.Equal("io_error", h.Err("folder.open", new { kind = "saved", id = JobId }));
+                // The saved file is owned, the folder it was saved in is not.
+                Assert.Equal("forbidden_path", open(Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName));
             }
         }
 
