@@ -35,6 +35,7 @@ namespace FenviZa.Client.Local
      var t = _turn;
      string a = KJson.Str(KJson.At(n.Params, "turn", "id"));
      string b = KJson.Str(KJson.At(n.Params, "turn", "status"));
+     if (b == null && n.Oversize) b = KJson.Str(KJson.At(n.Params, "status"));
      // An unknown id on either side is accepted as this turn's end.
      if (t != null && (t.Id == null || a == null || a == t.Id)) {
       // TrySetResult leaves a second end for the same turn without effect, and a missing status
