@@ -192,8 +192,8 @@ internal sealed class ArtifactCache : IArtifactCache
 
             // -1 means unknown; every size check below is skipped when it is negative.
             long size = NetJson.Long(art, "size", -1);
-            long core_round = NetJson.Long(job, "round", 1);
-            ArtifactInfo info = await DownloadAsync(core, jobId, dir, rev, size, display, game, core_round, progress, ct).ConfigureAwait(false);
+            long round = NetJson.Long(job, "round", 1);
+            ArtifactInfo info = await DownloadAsync(core, jobId, dir, rev, size, display, game, round, progress, ct).ConfigureAwait(false);
 
             // Failing to evict must not fail a transfer that verified cleanly; the budget
             // gets another chance on the next download.
@@ -224,15 +224,15 @@ internal sealed class ArtifactCache : IArtifactCache
         string partMeta = Path.Combine(dir, PartMeta);
 
         long validationResumes = 0;
-        Dictionary<string, object> opz = NetJson.ParseObject(AtomicFile.ReadAllText(partMeta));
+        Dictionary<string, object> savedMarker = NetJson.ParseObject(AtomicFile.ReadAllText(partMeta));
         // The default of -2 differs from the -1 that marks an unknown size, so a marker without a
         // size never matches, even when the job's size is unknown.
-        if (opz == null || NetJson.Str(opz, "rev") != rev || NetJson.Long(opz, "size", -2) != size)
+        if (savedMarker == null || NetJson.Str(savedMarker, "rev") != rev || NetJson.Long(savedMarker, "size", -2) != size)
         {
             TryDelete(part);
-            opz = null;
+            savedMarker = null;
         }
-        string validator = opz != null ? NetJson.Str(opz, "etag") ?? NetJson.Str(opz, "lastModified") : null;
+        string validator = savedMarker != null ? NetJson.Str(savedMarker, "etag") ?? NetJson.Str(savedMarker, "lastModified") : null;
 
         int attempts = 0;
 

@@ -169,7 +169,7 @@ internal sealed class UploadModule : IBridgeModule, IResultUploader {
   /// The answer's chunk_size must be in 1..MaxChunk.</summary>
   async Task<Slot> OpenSlotAsync(string path, Dictionary<string, object> body, string idKey, string errMethod, int retry429, CancellationToken ct) {
     // Paths under /jobs/ are logged as a template, so the job id never reaches the log.
-    string watch = path.StartsWith("/jobs/", StringComparison.Ordinal) ? "/jobs/{id}/local/files" : path;
+    string logPath = path.StartsWith("/jobs/", StringComparison.Ordinal) ? "/jobs/{id}/local/files" : path;
     int attempt = 0;
     while (true) {
       var r = await _core.FetchAsync(new NetCall { Method = "POST", Path = path,
@@ -179,7 +179,7 @@ internal sealed class UploadModule : IBridgeModule, IResultUploader {
         // The wait is capped at 60 seconds. An answer of 90 waits 60 × 1000 = 60000 ms at the
         // default unit.
         int wait = RetryAfter429(r);
-        Log.Write("upload: POST {0} answered 429, retry {1}/{2} in {3} s", watch, attempt, retry429, wait);
+        Log.Write("upload: POST {0} answered 429, retry {1}/{2} in {3} s", logPath, attempt, retry429, wait);
         await Task.Delay(wait * Retry429UnitMs, ct).ConfigureAwait(false);
         continue;
       }
@@ -190,7 +190,7 @@ internal sealed class UploadModule : IBridgeModule, IResultUploader {
       // The id must be 32 lowercase hex characters. A chunk_size outside 1..MaxChunk is refused
       // before it is used to size any slice.
       if (id == null || !RpcArgs.FullMatch("^[0-9a-f]{32}$", id) || chunk < 1 || chunk > MaxChunk) {
-        Log.Error("upload: POST {0} answer does not have the contract's shape", watch);
+        Log.Error("upload: POST {0} answer does not have the contract's shape", logPath);
         throw new BridgeError("internal");
       }
       var slot = new Slot(); slot.Id = id; slot.Chunk = chunk;
@@ -335,9 +335,9 @@ internal sealed class UploadModule : IBridgeModule, IResultUploader {
     if (string.IsNullOrEmpty(name) || name.Length > 120) throw new ArgumentException("name");
     if (_core == null) _core = _ctx.Get<NetCore>();
     if (!_core.SignedIn) throw new BridgeError("not_signed_in");
-    string rootHost = SafePath.Under(_ctx.Paths.Root, "work", jobId);
+    string workDir = SafePath.Under(_ctx.Paths.Root, "work", jobId);
     FileStream src;
-    try { src = SafeRead.OpenRead(path, rootHost); }
+    try { src = SafeRead.OpenRead(path, workDir); }
     catch (SafeReadException e) {
       if (e.Why == "outside") throw new ArgumentException("path: not inside this job's folder");
       if (e.Why != "missing") Log.Warn("upload: a local result file was refused ({0}, {1})", slot, e.Why);
