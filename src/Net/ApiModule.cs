@@ -89,8 +89,8 @@ namespace FenviZa.Client.Net {
             bridge.Register("app.info", (a, ct) => {
                 a.NoExtra();
                 var info = new Dictionary<string, object> {
-                    { "version", (object)_ctx.Version },
-                    { "uiVersion", (object)UiVersion() },
+                    { "version", _ctx.Version },
+                    { "uiVersion", UiVersion() },
                     { "os", Clip(OsText(), 128) },
                     { "locale", Clip(Locale(), 32) },
                     { "dev", _ctx.Dev },

@@ -36,7 +36,7 @@ namespace FenviZa.Client.Net {
                 a.NoExtra();
                 var signed = _core.SignedIn;
                 return Task.FromResult<object>(new Dictionary<string, object> {
-                    { "signedIn", (Boolean)signed },
+                    { "signedIn", signed },
                     { "username", signed ? Clip(_core.UserName, 64) : null }
                 });
             });

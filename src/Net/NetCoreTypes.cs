@@ -119,7 +119,7 @@ namespace FenviZa.Client.Net {
             Dictionary<string, object> p = NetJson.Obj(err, "params");
             // A missing params object becomes an empty dictionary, so callers never see null on
             // success.
-            prm = p ?? (IDictionary<string, object>)new Dictionary<string, object>(StringComparer.Ordinal);
+            prm = p ?? new Dictionary<string, object>(StringComparer.Ordinal);
             return true;
         }
 
