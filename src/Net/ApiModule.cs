@@ -135,7 +135,7 @@ namespace FenviZa.Client.Net {
                 var v = a.Str("v", 1, MaxCacheValue, null, false);
                 a.NoExtra();
                 var file = StoreFile(k);
-                var _up = _ctx.Paths.UserRoot;
+                _ = _ctx.Paths.UserRoot;
                 // Both I/O and access failures reach the page as io_error; only the exception type
                 // name is logged.
                 try {
