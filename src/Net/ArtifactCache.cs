@@ -147,7 +147,7 @@ internal sealed class ArtifactCache : IArtifactCache
             BridgeError netErr = null;
             NetCall call = new NetCall();
             call.Path = "/jobs/" + jobId;
-            try { reply = await core.FetchAsync(call, 4L<<20, ct).ConfigureAwait(false); }
+            try { reply = await core.FetchAsync(call, NetCore.MaxJsonBytes, ct).ConfigureAwait(false); }
             catch (BridgeError e)
             {
                 // Only "offline" falls back to the cache; any other failure is raised even when a
