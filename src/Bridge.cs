@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace FenviZa.Client {
-    // FenviZa — свой клиент. Шов веба (TZ 5.2): транспорт + диспетчер, ноль
+    // FenviZa — свой клиент. Шов веба: транспорт + диспетчер, ноль
     // модульной логики. Вся логика — в IBridgeModule; мост их не знает, кроме
     // списка, который ему передали.
 

@@ -362,7 +362,7 @@ namespace FenviZa.Client
     }
 
     /// <summary>
-    /// One runtimes/&lt;name&gt;.json (580-01-1 section 3.6). Argv and env values are
+    /// One runtimes/&lt;name&gt;.json. Argv and env values are
     /// templates over {job} {pack} {codex_home} {gamedata} {staging} {rt:&lt;comp&gt;}; the
     /// expansion and its bounds are the caller's (ExpandTemplates), because the same
     /// descriptor is expanded several times - health checks, self-check, and the
@@ -544,11 +544,11 @@ namespace FenviZa.Client
     }
 
     /// <summary>
-    /// The launcher's view of one descriptor (580-01-3 section 7): what the launcher
+    /// The launcher's view of one descriptor: what the launcher
     /// checks and on a mismatch stops with - never what any command for the game does.
     /// The files and Steam folders it names are CONCRETE: read from the app's generated
-    /// pack.cw.exe.config (FenviZaPackSelect.PackOps.GameLayoutConfig) - 581 does not
-    /// re-prove them; the launcher only checks them. The launcher reads no .pack at all.
+    /// pack.cw.exe.config (FenviZaPackSelect.PackOps.GameLayoutConfig) - the launcher does
+    /// not re-prove them, it only checks them. The launcher reads no .pack at all.
     /// </summary>
     public sealed class PrepDescriptor
     {
@@ -619,7 +619,7 @@ namespace FenviZa.Client
             JsonObject ver = r.Obj(r.Get(o, "version"), "version");
             // kind is read first because it decides whether "key" belongs to the allowed key set.
             p.VersionKind = r.OneOf(ver, "kind", KindLine1, KindJsonKey);
-            // "key" is required exactly when kind is json_key (580-02); unknown keys still
+            // "key" is required exactly when kind is json_key; unknown keys still
             // reject, per the CLI's own reader.
             if (p.VersionKind == KindJsonKey)
             {
@@ -649,7 +649,7 @@ namespace FenviZa.Client
             // The free-space floor is 50 to 4096 MB.
             p.MinFreeMb = (int)r.Int(o, "min_free_mb", 50, 4096);
             ReadPaths(r, o, "outputs", 16, true, p.Outputs);
-            // The CLI's own rules (580-02 section 2): a named version file is necessarily
+            // The CLI's own rules: a named version file is necessarily
             // checked, a probed file is necessarily asked about (present or absent), and a
             // regex that does not compile is a design invalid - the band fails loudly
             // rather than asking the user to click past a regex nobody could fix. Paths
@@ -688,7 +688,7 @@ namespace FenviZa.Client
         }
 
         /// <summary>What this descriptor and a pack's kb say it should agree on, as a
-        /// reason a pack cannot be begun (580-02 section 2.4) - an integrity fact, so a
+        /// reason a pack cannot be begun - an integrity fact, so a
         /// mismatch is "unavailable", never "needs_prepare". Null when there is nothing
         /// to disagree about.</summary>
         public string MismatchWith(PackManifest pack)
@@ -780,8 +780,8 @@ namespace FenviZa.Client
 
     /// <summary>
     /// Every {var} template in runtime.json expanded against one job/pack context, with
-    /// the 580-01-1 section 3.6 bounds and its regexes - on the C# side because both the
-    /// pack manager (580-02) and the client launcher (580-03) gate against the values,
+    /// its bounds and regexes - on the C# side because both the
+    /// pack manager and the client launcher gate against the values,
     /// not a runner's text.
     /// </summary>
     public sealed class ExpandContext
@@ -813,7 +813,7 @@ namespace FenviZa.Client
     }
 
     /// <summary>
-    /// A pack the store has fully verified (580-01-1 section 3.1), loaded from its
+    /// A pack the store has fully verified, loaded from its
     /// content-addressed directory: everything the pack manager and, later, the host's
     /// job assembly need without re-opening and re-hashing the store.
     /// </summary>
@@ -826,11 +826,11 @@ namespace FenviZa.Client
         public string Dir;              // <pack-store>\<game>\<version>\<pack_ref hex>\
         public string PackJsonSha256;   // lowercase hex
         public PackManifest Manifest;
-        public RuntimeJson Runtime;    // runtimes/<game>.json (580-01-1 section 3.6)
+        public RuntimeJson Runtime;    // runtimes/<game>.json
     }
 
     /// <summary>One T1 file's decoded text plus its hash claim - the host's JobT1
-    /// input shape (580-01-2).</summary>
+    /// input shape.</summary>
     public sealed class T1File
     {
         public string Path;            // skill/... or prompts/...
@@ -871,7 +871,7 @@ namespace FenviZa.Client
     }
 
     /// <summary>
-    /// The pack manager's view of one game (580-02 sections 2.4, 2.6): what the combo
+    /// The pack manager's view of one game: what the combo
     /// shows to the right of the game name, and whether Start may be enabled.
     /// "Unavailable" wins over "needs_prepare" - a bad block is not fixed by clicking
     /// Configure.
@@ -883,17 +883,17 @@ namespace FenviZa.Client
         public const string Unavailable = "unavailable";
         public string State;
         public string Why;         // one calm sentence; never a raw stderr line
-        public string Stage;       // the 580-01-1 runner's own stage ("" when none)
+        public string Stage;       // the runner's own stage ("" when none)
         public long Got;
         public long Total;
     }
 
     /// <summary>
-    /// The shape of machine_proof.json (580-01-1 section 3.6 / 580-03 section 3.1.1): the
+    /// The shape of machine_proof.json: the
     /// only authority the client launcher ever treats as machine-proven, keyed by
     /// game + version + the descriptor_sha256 it validated and the sha256 of its own
-    /// bytes. Declared here because the pack manager only DELETES these (580-02 section
-    /// 2.4: an integrity failure it detects removes this file) and never writes one.
+    /// bytes. Declared here because the pack manager only DELETES these (an integrity
+    /// failure it detects removes this file) and never writes one.
     /// </summary>
     public sealed class MachineProof
     {

@@ -7,7 +7,7 @@ namespace FenviZa.Client
     // and the vouched ancillary chunks are ever touched, and every failed condition is null.
     public sealed class PngInfo
     {
-        // The shared ceilings. WTM-client-2026-08 P3.
+        // The shared ceilings.
         public const int MaxSide = 8192;
         /// <summary>
         /// 4096 x 4096 = 16,777,216 exceeds this, so a square image tops out near 4086 per side
@@ -17,7 +17,6 @@ namespace FenviZa.Client
         public const long MaxBytes = 8L * 1024 * 1024;
         // The chunk-scan budget: the scan hard-stops once ancillary chunks it has skipped
         // cross this, so a crafted PNG with a giant pre-IDAT chunk reads at most this much.
-        // WTM-client-2026-08 P5.
         private const long TrnsScanBudget = 1024L * 1024;
         // IHDR is followed by these small ancillary chunks in every normal file; ignoring
         // them turned a tRNS-bearing paletted PNG into an opaque read.
@@ -62,7 +61,7 @@ namespace FenviZa.Client
         }
 
         /// <summary>Read and refuse anything over the shared ceilings - the conversion and preview
-        /// paths' gate before any decode. WTM-client-2026-08 P3.</summary>
+        /// paths' gate before any decode.</summary>
         public static PngInfo ReadForDecode(Stream s)
         {
             PngInfo info = Read(s);
@@ -95,7 +94,7 @@ namespace FenviZa.Client
         private PngInfo() { }
 
         /// <summary>Size check against the shared ceilings - the conversion path's gate when the
-        /// source is a file rather than a head read. WTM-client-2026-08 P3.</summary>
+        /// source is a file rather than a head read.</summary>
         public bool Fits(long maxSide, long maxPixels)
         {
             return Width <= maxSide && Height <= maxSide && Pixels <= maxPixels;
@@ -126,7 +125,7 @@ namespace FenviZa.Client
         }
 
         // Ancillary chunks IHDR may be followed by, before the first IDAT: up to 64 of them
-        // and 1 MiB (WTM-client-2026-08 P5). tRNS wins as soon as it appears; IDAT, IEND,
+        // and 1 MiB. tRNS wins as soon as it appears; IDAT, IEND,
         // a short read, an oversized length or an exhausted budget all answer false.
         private static bool ScanForTrns(Stream s)
         {
