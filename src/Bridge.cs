@@ -119,13 +119,13 @@ namespace FenviZa.Client {
 
             // Every module gets Init before any module registers. Register checks for phase 2, so
             // registering from Init throws.
-            _ctx.EnterPhase(1);                          // Init
+            _ctx.EnterPhase(ShellHost.PhaseInit);
             foreach (IBridgeModule m in modules) m.Init(_ctx);
 
-            _ctx.EnterPhase(2);                          // Register
+            _ctx.EnterPhase(ShellHost.PhaseRegister);
             foreach (IBridgeModule m in modules) m.Register(this);
 
-            _ctx.EnterPhase(3);                          // caps готов
+            _ctx.EnterPhase(ShellHost.PhaseRunning);      // caps готов
             // Computed once. Registration is refused outside phase 2, so the handler set cannot
             // grow after this.
             _caps = ComputeCaps();
@@ -139,7 +139,7 @@ namespace FenviZa.Client {
             if (handler == null) throw new ArgumentNullException("handler");
             if (method == null || !RpcArgs.FullMatch(MethodPattern, method))
                 throw new ArgumentException("bad method name: " + method);
-            if (_ctx.Phase != 2)
+            if (_ctx.Phase != ShellHost.PhaseRegister)
                 throw new InvalidOperationException(
                     "Register(" + method + ") outside IBridgeModule.Register");
             lock (_gate) {
@@ -243,7 +243,7 @@ namespace FenviZa.Client {
                 case "ready": {
                     object px;
                     // proto may arrive as int, long or decimal. All three compare against 2.
-                    bool p2 = msg.TryGetValue("proto", out px) && IsInt(px, 2);
+                    bool p2 = msg.TryGetValue("proto", out px) && IsInt(px, Proto);
                     Log.Write("bridge: ready from {0}{1}", source, p2 ? " (proto 2)" : "");
                     // hello — только для proto 2 со страницы приложения.
                     if (p2 && appWeb) _host.PostJson(HelloJson());

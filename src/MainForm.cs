@@ -1188,7 +1188,7 @@ namespace FenviZa.Client
             OpenGate.Verdict v = _gate.Check(u);
             if (v != OpenGate.Verdict.Allow)
             {
-                Log.Write("open: refused ({0}): {1} ({2})", v == OpenGate.Verdict.Rate ? "more than " + 6 + " per minute" : v == OpenGate.Verdict.Host ? "host not allowed" : "scheme", url, why);
+                Log.Write("open: refused ({0}): {1} ({2})", v == OpenGate.Verdict.Rate ? "more than " + OpenGate.PerMinute + " per minute" : v == OpenGate.Verdict.Host ? "host not allowed" : "scheme", url, why);
                 return;
             }
             // The URL and time are recorded only after the gate allows the open.

@@ -222,14 +222,14 @@ namespace FenviZa.Client
                     try
                     {
                         Native.COPYDATASTRUCT cds = new Native.COPYDATASTRUCT();
-                        cds.dwData = new IntPtr(0x57544D31); // "WTM1"
+                        cds.dwData = new IntPtr(MainForm.CopyDataTag); // "WTM1"
                         // Byte count includes the terminating NUL: "a\0b" is 3 chars, so (3 + 1) *
                         // 2 = 8 bytes.
                         cds.cbData = (joined.Length + 1) * 2;
                         cds.lpData = data;
                         // SendMessage returns only after the receiver has handled WM_COPYDATA, so
                         // the buffer is freed after it is read.
-                        Native.SendMessage(found, 74, IntPtr.Zero, ref cds); // WM_COPYDATA
+                        Native.SendMessage(found, Native.WM_COPYDATA, IntPtr.Zero, ref cds);
                     }
                     finally
                     {

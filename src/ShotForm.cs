@@ -16,7 +16,7 @@ namespace FenviZa.Client {
         private System.Threading.Tasks.TaskCompletionSource<Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs> _nav;
         private bool _finishing;
         private uint _browserPid;
-        public int ExitCode = 1;
+        public int ExitCode = ShotRunner.ExitGeneric;
         private readonly System.Windows.Forms.Timer _watchdog = new System.Windows.Forms.Timer();
         private readonly System.Threading.Tasks.TaskCompletionSource<bool> _browserExited = new System.Threading.Tasks.TaskCompletionSource<bool>();
 
@@ -57,7 +57,7 @@ namespace FenviZa.Client {
             // Overall deadline, for example Wait 10000 plus Settle 500 gives 55500 ms. The 1000 ms
             // floor only applies when the sum is smaller. On expiry the run fails with exit 5.
             _watchdog.Interval = System.Math.Max(1000, _o.Wait + _o.Settle + 45000);
-            _watchdog.Tick += delegate { Fail(5, "timed out after " + _watchdog.Interval + " ms"); };
+            _watchdog.Tick += delegate { Fail(ShotRunner.ExitTimeout, "timed out after " + _watchdog.Interval + " ms"); };
             _watchdog.Start();
             RunAsync();
         }
@@ -75,10 +75,10 @@ namespace FenviZa.Client {
                 _env.BrowserProcessExited += delegate { _browserExited.TrySetResult(true); };
                 _ctl = await _env.CreateCoreWebView2ControllerAsync(Handle);
             } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ex) {
-                Fail(4, "WebView2 runtime not found: " + ex.Message);
+                Fail(ShotRunner.ExitWebView, "WebView2 runtime not found: " + ex.Message);
                 return;
             } catch (System.Exception ex) {
-                Fail(4, "WebView2 init failed: " + ex.Message);
+                Fail(ShotRunner.ExitWebView, "WebView2 init failed: " + ex.Message);
                 return;
             }
             // The watchdog may have fired during the init awaits; after Finish, nothing may touch
@@ -127,13 +127,13 @@ namespace FenviZa.Client {
                 _wv.Navigate(url);
                 System.Threading.Tasks.Task done = await System.Threading.Tasks.Task.WhenAny(_nav.Task,
                     System.Threading.Tasks.Task.Delay(System.Math.Max(15000, _o.Wait + 5000)));
-                if (done != _nav.Task) { Fail(5, "page did not finish loading: " + url); return; }
+                if (done != _nav.Task) { Fail(ShotRunner.ExitTimeout, "page did not finish loading: " + url); return; }
                 Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs nav = _nav.Task.Result;
                 int status = 0;
                 // When the status cannot be read it stays 0, and only IsSuccess decides.
                 try { status = nav.HttpStatusCode; } catch { }
                 if (!nav.IsSuccess || status >= 400) {
-                    Fail(3, "navigation failed: " + nav.WebErrorStatus + (status > 0 ? " (HTTP " + status + ")" : "") + " " + url);
+                    Fail(ShotRunner.ExitNotFound, "navigation failed: " + nav.WebErrorStatus + (status > 0 ? " (HTTP " + status + ")" : "") + " " + url);
                     return;
                 }
                 var waited = System.Diagnostics.Stopwatch.StartNew();
@@ -181,14 +181,14 @@ namespace FenviZa.Client {
                 var result = serializer.DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
                 object data;
                 if (result == null || !result.TryGetValue("data", out data) || !(data is string)) {
-                    Fail(6, "capture returned no image");
+                    Fail(ShotRunner.ExitCapture, "capture returned no image");
                     return;
                 }
                 byte[] png = System.Convert.FromBase64String((string)data);
                 int w, h;
-                if (!PngSize(png, out w, out h)) { Fail(6, "capture is not a PNG"); return; }
+                if (!PngSize(png, out w, out h)) { Fail(ShotRunner.ExitCapture, "capture is not a PNG"); return; }
                 if (w != _o.Width || h != _o.Height) {
-                    Fail(6, "captured " + w + "x" + h + " but --size is " + _o.Width + "x" + _o.Height);
+                    Fail(ShotRunner.ExitCapture, "captured " + w + "x" + h + " but --size is " + _o.Width + "x" + _o.Height);
                     return;
                 }
                 System.IO.File.WriteAllBytes(_out, png);
@@ -196,10 +196,10 @@ namespace FenviZa.Client {
                 Log.Write("shot: saved {0} ({1}x{2}) ready={3} after {4} ms, total {5} ms", _out, w, h, ready, waitedMs, total.ElapsedMilliseconds);
                 // Set before Finish, which leaves ExitCode unchanged; any other path keeps the
                 // default 1 or the code from Fail.
-                ExitCode = 0;
+                ExitCode = ShotRunner.ExitOk;
                 Finish();
             } catch (System.Exception ex) {
-                Fail(6, ex.GetType().Name + ": " + ex.Message);
+                Fail(ShotRunner.ExitCapture, ex.GetType().Name + ": " + ex.Message);
             }
         }
 
