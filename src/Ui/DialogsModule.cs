@@ -388,7 +388,7 @@ namespace FenviZa.Client.Ui
             finally { Marshal.FreeCoTaskMem(p); }
         }
 
-        // ---------------------------------------------------------------- shell.openPath spawn
+        // ------------------------------------------------------------------- folder.open spawn
 
         /// <summary>explorer.exe under the Windows directory.</summary>
         public static string ExplorerPath

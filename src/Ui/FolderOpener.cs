@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using FenviZa.Client.Mods;
 namespace FenviZa.Client.Ui;
-// explorer.open. A path is openable only if it is a concrete absolute path under a root
+// folder.open. A path is openable only if it is a concrete absolute path under a root
 // this client manages, or one it previously recorded itself (install entries, saved
 // files_* results). No drive-root or arbitrary-system-path shell.
 // kind=job|gameDir|mod|licenses|storage|saved are page conveniences that still bottom

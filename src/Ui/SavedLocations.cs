@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 namespace FenviZa.Client.Ui;
 // "保存先を開く". Remembers, per jobId in THIS shell session only (no persistence),
-// the absolute file path that files_* wrote to, so explorer.open can reveal it later.
+// the absolute file path that files_* wrote to, so folder.open can reveal it later.
 // Bounded to the last MaxJobs artifacts.
 internal sealed class SavedLocations : ISavedLocations
 {
