@@ -444,7 +444,6 @@ namespace FenviZa.Client
             bool min = WindowState == FormWindowState.Minimized;
             if (_ctl != null)
             {
-                // minimized: hide the visual instead of giving it a 0x0 size.
                 try
                 {
                     // A minimized window hides the web visual instead of giving it a 0×0 size.
