@@ -175,7 +175,7 @@ namespace FenviZa.Client.Local
             finally { LocalFree(sd); }
         }
 
-        // ---- F15: loosened-DACL detection and reprotection ----
+        // ---- loosened-DACL detection and reprotection ----
 
         // A private ACL needs a full-control allow ACE for the owner;
         // "deny only" is not a "private" ACL.

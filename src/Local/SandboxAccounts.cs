@@ -7,7 +7,7 @@ using System.Text;
 namespace FenviZa.Client.Local
 {
     /// <summary>
-    /// Kernel-account queries — appendix G-14 (v2.1 S5.7). The kernel's sandbox accounts
+    /// Kernel-account queries. The kernel's sandbox accounts
     /// (CodexSandboxOffline, CodexSandboxOnline) are reset by `elevation setup` itself; any
     /// password change the app sees means the account was rebuilt.
     ///
@@ -20,7 +20,7 @@ namespace FenviZa.Client.Local
     ///  * Fingerprint is the canonical string "NAME=PWD_SET;…" sorted case-insensitively by name;
     ///    a missing account contributes the literal token "missing". The evidence.new_kernel_accounts
     ///    prepare attempt is derived from it with Same(), tolerance ±5 s (external setup-marker
-    ///    schema / state machine S5.7).
+    ///    schema).
     ///  * Call sites read SandboxAccounts.Current.
     /// </summary>
     public sealed class SandboxAccounts : ISandboxAccounts
@@ -101,7 +101,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>One account. Never throws: I/O failures become Rc=–1 / state degradation
-        /// (the caller owns the decision level — appendix G-14: kernel-account I/O failure
+        /// (the caller owns the decision level: kernel-account I/O failure
         /// proceeds with a skip).</summary>
         public static SandboxAccountState QueryOne(string name)
         {
@@ -163,7 +163,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>Canonical "NAME=PWD_SET;NAME=PWD_SET", sorted case-insensitively by name.
-        /// A missing account contributes "missing" (appendix G-14).</summary>
+        /// A missing account contributes "missing".</summary>
         public static string Fingerprint(IList<SandboxAccountState> states)
         {
             if (states == null) return "";
@@ -193,8 +193,8 @@ namespace FenviZa.Client.Local
 
         /// <summary>True iff the recorded fingerprint matches the live states within the given
         /// tolerance: each recorded account must still be present in the live list with its
-        /// password set time, ±tolerance seconds (default 5 — external setup-marker schema / state
-        /// machine S5.7). The two accounts must be the same set. An unparsable fingerprint is
+        /// password set time, ±tolerance seconds (default 5 — external setup-marker schema).
+        /// The two accounts must be the same set. An unparsable fingerprint is
         /// "not the same".</summary>
         public static bool Same(string recordedFingerprint, IList<SandboxAccountState> states,
                                 int toleranceSeconds = DefaultToleranceSeconds)

@@ -9,8 +9,7 @@ using System.Threading.Tasks;
 namespace FenviZa.Client.Local
 {
     /// <summary>
-    /// Sandbox profile execution — platform-runtime-guide.md appendix G-15 (v2.1 09-OP-ELEVATION
-    /// FR1.2 step 8 / FR1.5).
+    /// Sandbox profile execution.
     ///
     ///  * Arguments(profile, argv) == ["sandbox","-P", profile, "--", <argv...>] — the
     ///    subcommand ALWAYS runs with -P (there is no no-profile path: V–1 refuses).
@@ -21,9 +20,9 @@ namespace FenviZa.Client.Local
     ///    kept, the remainder of the line discarded); LastLine keeps at most 4 096 chars.
     ///  * Stderr is pumped to the job log and simultaneously tee'd into a 4 KB ring tail.
     ///  * The child’s stdin is closed empty IMMEDIATELY after spawn, before the pumps start
-    ///    drawing output (S9.2 — a kernel that wants input must fail on EOF).
+    ///    drawing output (a kernel that wants input must fail on EOF).
     ///  * Deadline or cancellation: Level-2 kill; TimedOut when the deadline fired first,
-    ///    otherwise Cancelled (S9.2).
+    ///    otherwise Cancelled.
     ///  * StdoutLines counts lines (without terminators); LastLine is the last non-blank line;
     ///    StderrTail is the filtered tail with \r stripped, or null when empty.
     /// </summary>
@@ -98,7 +97,7 @@ namespace FenviZa.Client.Local
             l.Env = input.Env == null
                 ? new List<KeyValuePair<string, string>>() : new List<KeyValuePair<string, string>>(input.Env);
             l.Kind = KernelProcessKind.Sandbox;
-            l.ForwarderPort = 0;   // sandbox kinds carry no SIDECAR_PORT (FR1.4)
+            l.ForwarderPort = 0;   // sandbox kinds carry no SIDECAR_PORT
 
             // Compose eagerly so argv/OS-integrity problems throw synchronously rather
             // than surfacing as a faulted task the caller might not await.
@@ -139,7 +138,7 @@ namespace FenviZa.Client.Local
 
             using (kp)
             {
-                // §9.2: close stdin empty and immediately, BEFORE pumping output.
+                // Close stdin empty and immediately, BEFORE pumping output.
                 kp.CloseStdin();
 
                 // RunContinuationsAsynchronously keeps the awaiting continuation from running
@@ -188,7 +187,7 @@ namespace FenviZa.Client.Local
                     }
                     else
                     {
-                        // Deadline OR cancellation: Level-2 kill (§9.2).
+                        // Deadline OR cancellation: Level-2 kill.
                         if (ReferenceEquals(first, waitTask)) run.TimedOut = true;
                         else run.Cancelled = true;
                         kp.Kill(ReferenceEquals(first, waitTask) ? "timeout" : "cancel");
@@ -317,7 +316,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>Newline-framed stdout reader with per-line truncation, line counting,
-        /// last-line capture, and core-first callback isolation (§9.2).</summary>
+        /// last-line capture, and core-first callback isolation.</summary>
         private sealed class StdoutReader
         {
             private readonly Action<string> _cb;

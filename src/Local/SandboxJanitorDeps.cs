@@ -5,8 +5,7 @@ using System.Threading.Tasks;
 namespace FenviZa.Client.Local
 {
     /// <summary>
-    /// Dependencies of the sandbox journal janitor — platform-runtime-guide.md appendix G-16
-    /// (v2.1 S9.4).
+    /// Dependencies of the sandbox journal janitor.
     ///
     /// A SIDECAR-LOCAL maintenance pass over jobs whose KERNEL was rolled back mid-run: their
     /// authoritative journal lives in a kernel profile and is reconciled through the sandbox
@@ -17,23 +16,23 @@ namespace FenviZa.Client.Local
     {
         /// <summary>Local data paths.</summary>
         public LocalPaths Paths;
-        /// <summary>Gate: the janitor may run (S9.4 gates recovery on "the gated loop is usable").</summary>
+        /// <summary>Gate: the janitor may run (recovery is gated on "the gated loop is usable").</summary>
         public Func<bool> Usable;
-        /// <summary>Evidence check: the kernel binary exists (G-5 step 5 main-flow gate).</summary>
+        /// <summary>Evidence check: the kernel binary exists (the main-flow gate).</summary>
         public Func<bool> KernelInstalled;
-        /// <summary>G-15 sandbox_run wrapper (appendix G-1 ISandboxRun contract).</summary>
+        /// <summary>The sandbox_run wrapper (the ISandboxRun contract).</summary>
         public Func<SandboxCall, CancellationToken, Task<SandboxRun>> Run;
-        /// <summary>Effective poll/drain knobs (G-5 step 5 arming seam).</summary>
+        /// <summary>Effective poll/drain knobs (the arming seam).</summary>
         public KernelConfig Config;
-        /// <summary>PID-scoped survivor cleanup (G-5 step 5).</summary>
+        /// <summary>PID-scoped survivor cleanup.</summary>
         public Func<string, CancellationToken, Task<int>> Reap;
-        /// <summary>Sidecar-local cross-process PASS-lock seam (G-1): null = lock taken → the
-        /// driver skips (S9.4).</summary>
+        /// <summary>Sidecar-local cross-process PASS-lock seam: null = lock taken → the
+        /// driver skips.</summary>
         public Func<IDisposable> AcquireLock;
-        /// <summary>Per-job runner-active probe (appendix G-3 lock liveness probe evidence) —
+        /// <summary>Per-job runner-active probe (lock liveness probe evidence) —
         /// gates the per-job recovery so a run in flight never races its own journal.</summary>
         public Func<string, bool> InUse;
-        /// <summary>Driver skip gate (S9.4: skip, never queue the pass).</summary>
+        /// <summary>Driver skip gate (skip, never queue the pass).</summary>
         public Func<bool> Busy;
 
         /// <summary>
