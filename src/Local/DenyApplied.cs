@@ -729,8 +729,8 @@ namespace FenviZa.Client.Local
                 bool handleDir = (info.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) != 0;
                 // A reparse point counts as a non-directory, so its DACL may be cleaned with file
                 // rules but it is never descended into.
-                bool treatAsFile = handleReparse ? false : handleDir;
-                if (treatAsFile != isDir)
+                bool treatAsDir = handleReparse ? false : handleDir;
+                if (treatAsDir != isDir)
                     return false;
 
                 byte[] raw = ReadDacl(h);
@@ -758,7 +758,7 @@ namespace FenviZa.Client.Local
                 // A directory's children are cleaned against the narrowed DACL before it is written;
                 // the names handled are kept for the pass after the write.
                 HashSet<string> skip = null;
-                if (treatAsFile)
+                if (treatAsDir)
                 {
                     // The first pass runs before this directory's own write. The names it handles
                     // go into skip through the seen parameter. If it fails, the directory is left
@@ -784,7 +784,7 @@ namespace FenviZa.Client.Local
                 objects++;
 
                 // Children that were not handled in the first pass are cleaned after the write.
-                if (treatAsFile)
+                if (treatAsDir)
                     return CleanChildren(h, dacl, group, depth + 1, w, ref objects, null, skip);
                 return true;
             }

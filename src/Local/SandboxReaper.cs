@@ -257,11 +257,11 @@ namespace FenviZa.Client.Local
             string img = SandboxRig.Normalize(imagePath);
             if (img == null) return false;
             string exe = SandboxRig.Normalize(rt.KernelExe);
-            string msix = SandboxRig.Normalize(rt.KernelDir);
+            string kernelDir = SandboxRig.Normalize(rt.KernelDir);
             if (exe != null && string.Equals(img, exe, StringComparison.OrdinalIgnoreCase)) return true;
             // The trailing backslash keeps a sibling directory that shares the prefix, such as
             // "...\kernel2" against "...\kernel", from counting as inside the kernel directory.
-            if (msix != null && img.StartsWith(msix + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+            if (kernelDir != null && img.StartsWith(kernelDir + "\\", StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
