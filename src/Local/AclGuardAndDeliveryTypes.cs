@@ -512,7 +512,7 @@ namespace FenviZa.Client.Local
             d["ran"] = Ran;
             // A check that did not run never reports ok, whatever Ok holds.
             d["ok"] = Ran && Ok;
-            d["codes"] = Delivery.CleanCodes(Codes, 20).ToArray();
+            d["codes"] = Delivery.CleanCodes(Codes, Delivery.MaxCodes).ToArray();
             return d;
         }
 
@@ -553,7 +553,7 @@ namespace FenviZa.Client.Local
                     // Non-string codes are dropped before cleaning.
                     if (s != null) raw.Add(s);
                 }
-            r.Codes.AddRange(Delivery.CleanCodes(raw, 20));
+            r.Codes.AddRange(Delivery.CleanCodes(raw, Delivery.MaxCodes));
             return r;
         }
     }

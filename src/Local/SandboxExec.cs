@@ -160,7 +160,7 @@ namespace FenviZa.Client.Local
 
                 StderrSink sink = new StderrSink(
                     KernelStderr.LogPathFor(input.KernelHome, input.JobId),
-                    2L * 1024 * 1024, KernelStderr.Filter);
+                    KernelConnection.StderrLogMax, KernelStderr.Filter);
                 // The sink reads stderr through this tee, so every byte it consumes also lands in
                 // the tail ring.
                 TailStream tail = new TailStream(kp.Stderr, MaxStderrTailBytes);

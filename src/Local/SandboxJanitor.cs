@@ -519,7 +519,7 @@ namespace FenviZa.Client.Local
             {
                 KernelHome = _p.KernelHome,
                 Model = "wtm-std", Effort = "low", Summary = "none",
-                Port = 1,
+                Port = SandboxRig.Port,
                 Env = new Expanded()
             };
             ki.Env.SandboxWrite.Add(probe);
