@@ -160,8 +160,8 @@ namespace FenviZa.Client.Local
         {
             // Starting from an empty list means a failed Steam lookup still yields the non-Steam
             // entries. Only the exception's type name is logged.
-            IList<string> steama = new List<string>();
-            try { steama = GameEnv.FromSystem(null).SteamRoots; }
+            IList<string> steamRoots = new List<string>();
+            try { steamRoots = GameEnv.FromSystem(null).SteamRoots; }
             catch (Exception x) { Log.Warn("deny-catalog: Steam roots unavailable ({0})", x.GetType().Name); }
             // DoNotVerify returns the folder path without requiring it to exist. An empty result
             // is dropped later by NormalizeBase.
@@ -172,7 +172,7 @@ namespace FenviZa.Client.Local
                     Environment.SpecialFolderOption.DoNotVerify),
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
                     Environment.SpecialFolderOption.DoNotVerify),
-                steama);
+                steamRoots);
         }
 
         /// <summary>A real file, a real directory, OR an existing reparse point.</summary>
