@@ -165,9 +165,8 @@ namespace FenviZa.Client.Local
             catch (Exception x) { Log.Warn("deny-catalog: Steam roots unavailable ({0})", x.GetType().Name); }
             // DoNotVerify returns the folder path without requiring it to exist. An empty result
             // is dropped later by NormalizeBase.
-            string up = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile,
-                Environment.SpecialFolderOption.DoNotVerify);
-            return Existing(up,
+            return Existing(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile,
+                    Environment.SpecialFolderOption.DoNotVerify),
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
                     Environment.SpecialFolderOption.DoNotVerify),
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
