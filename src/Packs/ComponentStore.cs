@@ -1605,7 +1605,7 @@ namespace FenviZa.Client.Packs
                 using (FileStream fs = new FileStream(fj, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     // Files over 16 MiB are refused before a buffer of that size is allocated.
-                    if (fs.Length > 16L * 1024 * 1024) return "hash";
+                    if (fs.Length > ComponentFiles.MaxBytes) return "hash";
                     byte[] raw = new byte[fs.Length];
                     int n = 0;
                     while (n < raw.Length)

@@ -158,7 +158,7 @@ namespace FenviZa.Client.Packs
                 string path = SafePath.Under(pack.Dir, "prepare", "prep.json");
                 if (SafeTree.IsReparsePoint(path) || !File.Exists(path)) { why = "prep.json missing"; return null; }
                 // At most 16 KiB is read; null means the file is larger.
-                var bytes = SteamAcf.ReadAllLimited(path, 16 * 1024);
+                var bytes = SteamAcf.ReadAllLimited(path, PrepDescriptor.MaxBytes);
                 if (bytes == null) { why = "prep.json too large"; return null; }
                 // The digest is compared before parsing, so only bytes that pack.json vouches for
                 // reach the parser.

@@ -39,8 +39,7 @@ namespace FenviZa.Client.Packs
             NetCore net = _ctx.Get<NetCore>();
             NetCall c = new NetCall();
             c.Path = IndexPath;
-            // 6291456 is 6 * 1024 * 1024.
-            NetReply r = await net.FetchAsync(c, 6291456L, ct).ConfigureAwait(false);
+            NetReply r = await net.FetchAsync(c, SignedIndex.MaxEnvelopeBytes, ct).ConfigureAwait(false);
             return new KeyValuePair<int, byte[]>(r.Status, r.Body);
         }
 

@@ -74,7 +74,7 @@ namespace FenviZa.Client.Packs
         {
             if (!Readable) return "game_missing";
             // A present appid must equal 1142710; a missing appid passes this check.
-            if (AppId != null && AppId.Trim() != 1142710.ToString(CultureInfo.InvariantCulture)) return "game_missing";
+            if (AppId != null && AppId.Trim() != GamePrep_wh3.SteamAppId.ToString(CultureInfo.InvariantCulture)) return "game_missing";
             // Compared case-insensitively; when either side is null the folder check is skipped.
             if (folderName != null && InstallDir != null && !string.Equals(InstallDir.Trim(), folderName, StringComparison.OrdinalIgnoreCase))
                 return "game_missing";
