@@ -526,7 +526,7 @@ namespace FenviZa.Client.Packs
                         if (body.Start == 0) trusted = false;
                         await AppendAsync(part, body.Start, body.Body, i.Size, ct).ConfigureAwait(false);
                     }
-                    finally { if (body != null) ((IDisposable)body).Dispose(); }
+                    finally { if (body != null) body.Dispose(); }
                     have = File.Exists(part) ? new FileInfo(part).Length : 0;
                     // A short answer is not a mismatch. After MaxFetchAttempts short rounds the
                     // loop ends in "download incomplete".
