@@ -128,10 +128,10 @@ namespace FenviZa.Client.Packs
                 x.PrepareArgv = argv;
                 var env = new List<KeyValuePair<string, string>>();
                 // A separate key set, so prepare.env may name a key that command_env also uses.
-                var keys2 = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+                var prepareKeys = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
                 foreach (var kv in rt.Prepare.Env)
                 {
-                    Key(kv.Key, keys2);
+                    Key(kv.Key, prepareKeys);
                     env.Add(new KeyValuePair<string, string>(
                         kv.Key, Value(kv.Value, ctx, root, false)));
                 }

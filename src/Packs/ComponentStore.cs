@@ -1798,13 +1798,13 @@ namespace FenviZa.Client.Packs
             foreach (string f in SafeTree.Files(dir))
             {
                 string name = Path.GetFileName(f);
-                string want1;
+                string wantSha;
                 // Files whose names do not come from the kernel's list are never touched.
-                if (!want.TryGetValue(name, out want1)) continue;
+                if (!want.TryGetValue(name, out wantSha)) continue;
                 string have = null;
                 // An unreadable copy gets a null hash and is treated as stale.
                 try { have = Sha256File(f); } catch (Exception) { }
-                if (have == want1) continue;
+                if (have == wantSha) continue;
                 // The read-only flag is cleared first, since File.Delete refuses read-only files.
                 try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); removed++; }
                 catch (Exception ex) { Log.Warn("packs: a stale .sandbox-bin copy could not be removed ({0})", ex.GetType().Name); }
@@ -2085,14 +2085,14 @@ namespace FenviZa.Client.Packs
         private void CheckSpace(long need)
         {
             long free = FreeBytes();
-            long have = need + MarginBytes;
+            long required = need + MarginBytes;
             // A negative value means the drive could not be queried, and the check is then
             // skipped. For example, a need of 300 MiB plus the 64 MiB margin requires 364 MiB;
             // with 350 MiB free, the error reports 14 MiB (14680064 bytes) short.
-            if (free >= 0 && free < have)
+            if (free >= 0 && free < required)
             {
-                Log.Write("packs: not enough disk space ({0} byte(s) short)", have - free);
-                throw BridgeError.With("local_no_space", "need", have - free);
+                Log.Write("packs: not enough disk space ({0} byte(s) short)", required - free);
+                throw BridgeError.With("local_no_space", "need", required - free);
             }
         }
 

@@ -653,10 +653,10 @@ namespace FenviZa.Client.Packs
                 }
                 // Staging is checked against the located build before promotion. The same checks
                 // run again at the final path after the swap.
-                string gone = StagingProblem(staging, loc);
-                if (gone != null)
+                string problem = StagingProblem(staging, loc);
+                if (problem != null)
                 {
-                    Log.Warn("steam-prep: {0}: the prepared data is not usable ({1})", _game, gone);
+                    Log.Warn("steam-prep: {0}: the prepared data is not usable ({1})", _game, problem);
                     return State("unavailable", "prepare");
                 }
                 int removed = SafeTree.RemoveReparsePoints(staging);
@@ -1003,13 +1003,13 @@ namespace FenviZa.Client.Packs
         {
             var outp = new List<string>();
             if (libs == null) return outp;
-            var pins = new List<string>();
+            var privateDirs = new List<string>();
             foreach (string raw in new[] { Safe(() => Path.GetTempPath()), root,
                 Safe(() => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)),
                 Safe(() => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)) })
             {
                 string f = Full(raw);
-                if (f != null) pins.Add(f);
+                if (f != null) privateDirs.Add(f);
             }
             foreach (string raw in libs)
             {
@@ -1027,12 +1027,12 @@ namespace FenviZa.Client.Packs
                 // With a development Steam root set, the folder filter below is skipped and the
                 // raw path is kept.
                 if (devSteamRoot) { outp.Add(raw); continue; }
-                bool pinned = false;
-                foreach (string pin in pins)
-                    if (string.Equals(f, pin, StringComparison.OrdinalIgnoreCase)
-                        || f.StartsWith(pin.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
-                    { pinned = true; break; }
-                if (!pinned) outp.Add(raw);
+                bool isPrivate = false;
+                foreach (string dir in privateDirs)
+                    if (string.Equals(f, dir, StringComparison.OrdinalIgnoreCase)
+                        || f.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    { isPrivate = true; break; }
+                if (!isPrivate) outp.Add(raw);
             }
             return outp;
         }

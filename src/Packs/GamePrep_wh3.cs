@@ -785,9 +785,9 @@ namespace FenviZa.Client.Packs
         /// </summary>
         private List<string> Candidates()
         {
-            var keep = new List<string>();
+            var candidates = new List<string>();
             var root = Wh3Root(false);
-            if (root == null || !Directory.Exists(root)) return keep;
+            if (root == null || !Directory.Exists(root)) return candidates;
             string expected, staging;
             lock (_gate) { expected = _expected; staging = _staging; }
             foreach (var entry in Directory.EnumerateFileSystemEntries(root))
@@ -801,9 +801,9 @@ namespace FenviZa.Client.Packs
                 // With the installed pack's tree unknown, only the rename leftovers go; the plain
                 // folders get cleaned up once a preparation names them.
                 if (expected == null && name.IndexOf('.') < 0) continue;
-                keep.Add(entry);
+                candidates.Add(entry);
             }
-            return keep;
+            return candidates;
         }
 
         /// <summary>
@@ -996,12 +996,12 @@ namespace FenviZa.Client.Packs
         private string Wh3Root(bool create)
         {
             var paths = Paths();
-            var region = paths.GameDataRoot;
-            var wh3 = SafePath.Under(region, GameId);
+            var dataRoot = paths.GameDataRoot;
+            var wh3 = SafePath.Under(dataRoot, GameId);
             try
             {
                 // The root is checked before wh3 is created inside it.
-                if (SafeTree.IsReparsePoint(region))
+                if (SafeTree.IsReparsePoint(dataRoot))
                 {
                     Log.Warn("wh3-prep: the game data folder is a link; refused");
                     return null;
