@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace FenviZa.Client.Packs {
     /// <summary>
-    /// Pack-signing public keys: bare Ed25519 keys as base64, trusted by key id.
+    /// Pack-signing public keys: bare P-256 keys (X || Y) as base64, trusted by key id.
     /// Rotation: pk2 is the spare, ready to take over without any code change.
     /// </summary>
     public static class PackKeys {
