@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
 
-// Kernel job records (PLAN.md, "Kernel Run Resume And Repair"): the per-job continuation
+// Kernel job records: the per-job continuation
 // record, its numbered turn history, and the per-turn agent record.
 
 namespace FenviZa.Client.Local

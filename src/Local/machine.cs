@@ -7,17 +7,16 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
 
-// Machine state + eligibility (PLAN.md "Machine State Machine" and "Hardening The Windows
-// Path": machine.json is this machine's one running truth, beside runtimes/; "Eligibility and
-// the UI state": the state is never a bare string).
+// Machine state + eligibility: machine.json is this machine's one running truth, beside
+// runtimes/, and the state is never a bare string.
 //
 // This file reads Windows facts and machine.json, and owns that file's bytes. Everything decodes
 // fail-closed: an unreadable or oversize file is ignored, and every write is atomic.
 
 namespace FenviZa.Client.Local
 {
-    /// The machine's own facts, gathered once (PLAN "Fixed versus diagnosable": each fact is
-    /// reported and then decided, never blindly folded). Tests build one directly.
+    /// The machine's own facts, gathered once (each fact is reported and then decided, never
+    /// blindly folded). Tests build one directly.
     public sealed class MachineFacts
     {
         /// RtlGetVersion, not GetVersionEx: the latter lies about the Windows major version of
@@ -167,17 +166,17 @@ namespace FenviZa.Client.Local
     }
 
     /// Whether the machine under the setups is one we can run — a floor crossed once, not the
-    /// per-runtime dependency comparison (PLAN.md "Hardening The Windows Path").
+    /// per-runtime dependency comparison.
     public sealed class Eligibility
     {
         public bool Ok;
         /// A machine state id when !Ok ("no_space", "needs_admin", "elevated",
         /// "unsupported"), else null.
         public string State;
-        /// Machine detail for the WINDOWS blocking dialog only (the three states that have one,
-        /// PLAN "WINDOWS blocking dialog"), else null.
+        /// Machine detail for the WINDOWS blocking dialog only (the three states that have one),
+        /// else null.
         public string Detail;
-        /// The missing bytes for "no_space": PLAN's minimum less what Windows reports free.
+        /// The missing bytes for "no_space": the minimum less what Windows reports free.
         public long? Need;
 
         public static Eligibility Pass() { return new Eligibility { Ok = true }; }
@@ -209,7 +208,7 @@ namespace FenviZa.Client.Local
         public long PwdSetUtc;
     }
 
-    /// machine.json (PLAN "Machine State Machine" memory). v, state, detail, userSid,
+    /// machine.json. v, state, detail, userSid,
     /// kernelHome, runtime.kernel, setupAt, checkedAt, hardened, proof, sandbox, resetAt,
     /// autoReprepare — every field the Rust machine.json type carries: a full save must rewrite
     /// exactly what was read (machine.json is a proof input; strict readers reject unknown
@@ -249,14 +248,13 @@ namespace FenviZa.Client.Local
 
     public static class Machine
     {
-        /// PLAN "Eligibility and the UI state": Windows 10 build 18362 or later.
+        /// Windows 10 build 18362 or later.
         public static readonly Version MinOs = new Version(10, 0, 18362);
 
-        /// PLAN "Fixed, versus diagnosable": at least 2 GiB free before any change.
+        /// At least 2 GiB free before any change.
         public const long MinFreeBytes = 2147483648L;
 
-        /// machine.json's own decode cap (PLAN "Fixed, versus diagnosable": state files are
-        /// 64 KiB).
+        /// machine.json's own decode cap (state files are 64 KiB).
         public const int MaxFileBytes = 65536;
 
         /// The exhaustive set of states machine.json ever holds (the rest of machine_stale is a
@@ -269,15 +267,15 @@ namespace FenviZa.Client.Local
         };
 
         // sandbox-runtime shapes (validated before any argv traffic / before they can gate a
-        // proof, PLAN F6): SIDs, versions and account names.
+        // proof): SIDs, versions and account names.
         const string SidRx = "^S-1-[0-9-]{1,180}$";
         const string VersionRx = "^[A-Za-z0-9._-]{1,64}$";
         const string AccountRx = "^[A-Za-z0-9_.-]{1,64}$";
 
         // ------------------------------------------------------------ eligibility
 
-        /// The facts the Windows reports, decided in one fixed order (PLAN "Eligibility and the
-        /// UI state"): floor, session, elevation, admin, path/temp shape, then free space.
+        /// The facts the Windows reports, decided in one fixed order: floor, session,
+        /// elevation, admin, path/temp shape, then free space.
         public static Eligibility Check(LocalPaths paths)
         {
             if (paths == null) throw new ArgumentNullException("paths");
@@ -322,7 +320,7 @@ namespace FenviZa.Client.Local
             return new Eligibility { Ok = false, State = state, Detail = detail };
         }
 
-        /// The opening screen's UAC decision (PLAN "UAC copy decisions"): true only when the
+        /// The opening screen's UAC decision: true only when the
         /// ConsentPromptBehaviorAdmin policy is readable and set to 0 (elevate without prompting)
         /// and the current token is limited, full or in the administrator role. An unreadable
         /// registry is NOT a no-prompt machine.
@@ -369,7 +367,7 @@ namespace FenviZa.Client.Local
                 // A missing file is the normal first-run case, so it returns null without a
                 // warning.
                 if (!File.Exists(path)) return null;
-                // Behind-a-link reads are ignored exactly like oversize (PLAN).
+                // Behind-a-link reads are ignored exactly like oversize.
                 if (SafeTree.AnyReparseUpTo(path, paths.Local))
                 {
                     Log.Warn("machine: machine.json is behind a reparse point; ignored");
@@ -437,7 +435,7 @@ namespace FenviZa.Client.Local
         {
             if (paths == null) throw new ArgumentNullException("paths");
             if (r == null) throw new ArgumentNullException("r");
-            // A state the loader would reject (F5): a bad value in a saved record is the
+            // A state the loader would reject: a bad value in a saved record is the
             // all-states-unreadable condition on the NEXT load, never a quiet corruption of
             // this one — and it is no enum value this client can mean.
             if (Array.IndexOf(StoredStates, r.State) < 0)
@@ -446,7 +444,7 @@ namespace FenviZa.Client.Local
             // checks on the next read.
             if (r.UserSid == null) r.UserSid = CurrentUserSid();
             if (r.KernelHome == null) r.KernelHome = paths.KernelHome;
-            // The machine file is this user's data — a link there is ignored (PLAN), so the write
+            // The machine file is this user's data — a link there is ignored, so the write
             // must not follow one either.
             Directory.CreateDirectory(paths.Local);
             if (SafeTree.AnyReparseUpTo(paths.MachineFile, paths.Root))
@@ -607,7 +605,7 @@ namespace FenviZa.Client.Local
 
         // ------------------------------------------------------------ account recording
 
-        /// PLAN sandbox-runtime lifecycle: refresh the recorded accounts from a query. Only a
+        /// Refresh the recorded accounts from a query. Only a
         /// FULL observation — every account exists and reported rc 0 — replaces the recorded
         /// list; a partial or failed query KEEPS the recorded ones so querying never becomes a
         /// delete command.
@@ -636,7 +634,7 @@ namespace FenviZa.Client.Local
             r.Fingerprint = SandboxAccounts.Fingerprint(states);
         }
 
-        /// PLAN sandbox-runtime lifecycle: the CURRENT account facts (password-set times) versus
+        /// The CURRENT account facts (password-set times) versus
         /// what machine.json recorded at prepare. A missing account or a changed password-set
         /// time fails; everything unknown — no record, a query that failed, an account with no
         /// result — passes.
@@ -716,8 +714,8 @@ namespace FenviZa.Client.Local
 
         // ------------------------------------------------------------ reset / staleness gates
 
-        /// Self-service reset, client half (PLAN sandbox-runtime lifecycle, accounts-lost
-        /// recovery): mark machine.json for re-prepare — the kernel files and the running
+        /// Self-service reset, client half (accounts-lost recovery): mark machine.json for
+        /// re-prepare — the kernel files and the running
         /// kernel are untouched. A conflict also starts the reset cooldown. Always clears the
         /// hardened flag.
         public static MachineRecord MarkReset(LocalPaths paths, bool conflict, long nowMs)
@@ -756,8 +754,7 @@ namespace FenviZa.Client.Local
         /// stale). Null outside tests.
         public static Func<string> ProofNeedsRunSource;
 
-        /// The true hardened condition (PLAN "Hardening The Windows Path"): every part must
-        /// hold.
+        /// The true hardened condition: every part must hold.
         public static bool Hardened(ProofResult proof, string kernelVersion, bool aclOk, long nowMs)
         {
             // Read once into a local so that a concurrent reset of the seam between the test and
@@ -794,7 +791,7 @@ namespace FenviZa.Client.Local
 
         // ------------------------------------------------------------ settings view
 
-        /// The Settings/machine panel's slice of the record (PLAN UI copy).
+        /// The Settings/machine panel's slice of the record.
         public static MachineInfo Info(MachineRecord r)
         {
             var info = new MachineInfo();
