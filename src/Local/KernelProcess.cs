@@ -833,7 +833,7 @@ namespace FenviZa.Client.Local
                     // either way.
                     if (!snapshot.Contains(pid)) continue;
                     if (kv.Value == 0) { unreachable++; continue; }
-                    IntPtr p = OpenProcess(1 /*TERMINATE*/ | PROCESS_QUERY_LIMITED_INFORMATION | SYNCHRONIZE,
+                    IntPtr p = OpenProcess(PROCESS_TERMINATE | PROCESS_QUERY_LIMITED_INFORMATION | SYNCHRONIZE,
                         false, pid);
                     if (p == IntPtr.Zero) { unreachable++; continue; }
                     try

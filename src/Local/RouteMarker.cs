@@ -43,7 +43,7 @@ namespace FenviZa.Client.Local
 					writtenUtc = SafeRead.LastWriteUtc(fileStream);
 					// Oversized files are rejected before allocating, which keeps the buffer and
 					// the int cast small.
-					if (fileStream.Length > 512)
+					if (fileStream.Length > MaxBytes)
 					{
 						why = "size";
 						return null;

@@ -669,11 +669,11 @@ namespace FenviZa.Client.Local
                 }
                 // Reported absent (2221, NERR_UserNotFound) is STALE: the ready flag must not
                 // survive a missing account.
-                if (s.Rc == 2221) { why = "missing"; return false; }
+                if (s.Rc == SandboxAccounts.UserNotFound) { why = "missing"; return false; }
                 if (s.Rc != 0 || !s.Exists) { unknown = true; continue; }
                 // Only a KNOWN password-set time against a KNOWN record can prove
                 // staleness; a small tolerance absorbs timestamp rounding.
-                if (Math.Abs(s.PwdSetUtc - a.PwdSetUtc) > 5) { why = "changed"; return false; }
+                if (Math.Abs(s.PwdSetUtc - a.PwdSetUtc) > SandboxAccounts.DefaultToleranceSeconds) { why = "changed"; return false; }
             }
             // Unknown accounts still pass; why only records that some could not be compared.
             if (unknown)
@@ -690,7 +690,7 @@ namespace FenviZa.Client.Local
         {
             if (now == null) return false;
             foreach (var s in now)
-                if (s != null && s.Rc == 2221) return true;
+                if (s != null && s.Rc == SandboxAccounts.UserNotFound) return true;
             return false;
         }
 
