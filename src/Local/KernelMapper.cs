@@ -629,7 +629,7 @@ namespace FenviZa.Client.Local
             string st = KJson.Str(KJson.At(p, "turn", "status"));
             // A status that is not a plain word is reported as "other", keeping free text out of
             // LastTurnStatus.
-            _lastTurnStatus = st == null ? (string)null : (WordRx.IsMatch(st) ? st : "other");
+            _lastTurnStatus = st == null ? null : (WordRx.IsMatch(st) ? st : "other");
             object te = KJson.At(p, "turn", "error", "codexErrorInfo");
             _lastTurnErrorKey = KJson.At(p, "turn", "error") == null ? null : (ErrKey(te) ?? "other");
             bool done = st == "completed";
@@ -2282,8 +2282,7 @@ namespace FenviZa.Client.Local
             t = Regex.Replace(t, @"^\(\?[a-zA-Z]+\)", ""); // inline RegexOptions: not meaningful here
             int bar = t.IndexOf('|');
             if (bar > 0) t = t.Substring(0, bar);
-            string t2 = t.Trim().TrimStart('^');
-            t = t2.TrimEnd('$');
+            t = t.Trim().TrimStart('^').TrimEnd('$');
             if (t.StartsWith(@"\b", StringComparison.Ordinal)) t = t.Substring(2);
             if (t.Length == 0) t = term.Trim();
             return t.Length > 0 ? t : null;

@@ -70,7 +70,7 @@ namespace FenviZa.Client.Local
 				{
 					if (fileStream != null)
 					{
-						((IDisposable)fileStream).Dispose();
+						fileStream.Dispose();
 					}
 				}
 			}
