@@ -1891,7 +1891,7 @@ namespace FenviZa.Client.Local
                 if (a.SeenEnd >= 0 && now - a.SeenEnd < RecentStepMs && (rec == null || a.SeenEnd > rec.SeenEnd)) rec = a;
             }
             Act pick = run != null ? run : rec;
-            if (pick != null) return HKey(RowSevenKey(pick));
+            if (pick != null) return HKey(StepHeadlineKey(pick));
             // No running or recent step: thinking, or thinking long once everything has been quiet long enough.
             long quiet = Math.Max(Math.Max(_phase_since, _noteAt + LocalConfig.HeadlineHoldS * 1000L), Math.Max(_lastStepChange + RecentStepMs, _lastFlagOff));
             return HKey(now - quiet > LocalConfig.HeadlineQuietS * 1000L ? "r2.live.thinking_long" : "r2.live.thinking");
@@ -1909,7 +1909,7 @@ namespace FenviZa.Client.Local
             return false;
         }
 
-        private static string RowSevenKey(Act a)
+        private static string StepHeadlineKey(Act a)
         {
             switch (a.Kind)
             {
