@@ -2464,22 +2464,22 @@ namespace FenviZa.Client.Local
             if (uh.StartsWith("[", StringComparison.Ordinal))
             {
                 if (!nm.Success) return Neutral("cast");
-                string t2 = nm.Groups[1].Value.ToLowerInvariant();
+                string typeName = nm.Groups[1].Value.ToLowerInvariant();
                 string mb = nm.Groups[2].Value.ToLowerInvariant();
-                if (NeutralTypes.Contains(t2)) return Neutral("[" + t2 + "]");
-                if ((t2 == "io.file" || t2 == "system.io.file") && (mb.StartsWith("read") || mb == "exists"))
+                if (NeutralTypes.Contains(typeName)) return Neutral("[" + typeName + "]");
+                if ((typeName == "io.file" || typeName == "system.io.file") && (mb.StartsWith("read") || mb == "exists"))
                 {
                     Stmt r = new Stmt { Cls = mb == "exists" ? "test" : "read", Verb = "[IO.File]::" + mb };
                     AddParenArgs(r, t, vars);
                     return r;
                 }
-                if ((t2 == "io.directory" || t2 == "system.io.directory") && (mb.StartsWith("get") || mb.StartsWith("enumerate") || mb == "exists"))
+                if ((typeName == "io.directory" || typeName == "system.io.directory") && (mb.StartsWith("get") || mb.StartsWith("enumerate") || mb == "exists"))
                 {
                     Stmt r = new Stmt { Cls = mb == "exists" ? "test" : "list", Verb = "[IO.Directory]::" + mb };
                     AddParenArgs(r, t, vars);
                     return r;
                 }
-                return Other("[" + t2 + "]::" + mb);
+                return Other("[" + typeName + "]::" + mb);
             }
 
             if (ul == "rg" || ul == "rg.exe" || ul.EndsWith("\\rg.exe", StringComparison.Ordinal))
