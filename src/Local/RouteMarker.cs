@@ -22,22 +22,22 @@ namespace FenviZa.Client.Local
 		{
 			why = null;
 			writtenUtc = null;
-			string text;
+			string path;
 			try
 			{
-				text = SafePath.Under(jobDir, "logs", "route.json");
+				path = SafePath.Under(jobDir, "logs", "route.json");
 			}
 			catch (Exception)
 			{
 				why = "outside";
 				return null;
 			}
-			byte[] array;
-			int num;
+			byte[] bytes;
+			int got;
 			FileStream fileStream;
 			try
 			{
-				fileStream = SafeRead.OpenRead(text, jobDir);
+				fileStream = SafeRead.OpenRead(path, jobDir);
 				try
 				{
 					writtenUtc = SafeRead.LastWriteUtc(fileStream);
@@ -48,19 +48,19 @@ namespace FenviZa.Client.Local
 						why = "size";
 						return null;
 					}
-					array = new byte[(int)fileStream.Length];
-					num = 0;
-					while (num < array.Length)
+					bytes = new byte[(int)fileStream.Length];
+					got = 0;
+					while (got < bytes.Length)
 					{
-						int num2 = fileStream.Read(array, num, array.Length - num);
-						if (num2 <= 0)
+						int n = fileStream.Read(bytes, got, bytes.Length - got);
+						if (n <= 0)
 						{
 							break;
 						}
-						num += num2;
+						got += n;
 					}
 					// A short read, or bytes beyond the initial length, counts as "size".
-					if (num != array.Length || fileStream.ReadByte() != -1)
+					if (got != bytes.Length || fileStream.ReadByte() != -1)
 					{
 						why = "size";
 						return null;
@@ -87,7 +87,7 @@ namespace FenviZa.Client.Local
 			JsonObject jsonObject;
 			try
 			{
-				jsonObject = StrictJson.ParseObject(StrictJson.DecodeUtf8(array), "route.json");
+				jsonObject = StrictJson.ParseObject(StrictJson.DecodeUtf8(bytes), "route.json");
 			}
 			catch (FormatException)
 			{
@@ -105,13 +105,13 @@ namespace FenviZa.Client.Local
 				why = "route";
 				return null;
 			}
-			string text2 = jsonObject["need"] as string;
-			if (text2 == null || !LocalConfig.RouteNeeds.Contains(text2))
+			string need = jsonObject["need"] as string;
+			if (need == null || !LocalConfig.RouteNeeds.Contains(need))
 			{
 				why = "need";
 				return null;
 			}
-			return text2;
+			return need;
 		}
 	}
 }
