@@ -312,23 +312,23 @@ public sealed class LoopbackForwarder : System.IDisposable {
       return u;
     }
     if (u.Scheme != Uri.UriSchemeHttps) { why = "scheme"; return null; }
-    Uri dev;
+    Uri api;
     if (string.IsNullOrEmpty(apiBase) || !Uri.TryCreate(apiBase,
-        UriKind.Absolute, out dev)) { why = "api_base"; return null; }
-    string devHost = dev.Host.ToLowerInvariant();
-    if (host == devHost) {
-      if (u.Port == dev.Port || u.Port == 443) return u;
+        UriKind.Absolute, out api)) { why = "api_base"; return null; }
+    string apiHost = api.Host.ToLowerInvariant();
+    if (host == apiHost) {
+      if (u.Port == api.Port || u.Port == 443) return u;
       why = "port"; return null;
     }
     // Any site-rooted host (apex or any subdomain), when the api base is
     // site-rooted too.
-    bool devSite = devHost == Site || devHost.EndsWith(
+    bool apiSite = apiHost == Site || apiHost.EndsWith(
         "." + Site, StringComparison.Ordinal);
     // The leading dot requires a label boundary, so a host that merely ends in the site text does
     // not match.
     bool gwSite = host == Site || host.EndsWith(
         "." + Site, StringComparison.Ordinal);
-    if (devSite && gwSite) {
+    if (apiSite && gwSite) {
       if (u.Port == 443) return u;
       why = "port"; return null;
     }
