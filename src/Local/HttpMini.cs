@@ -560,7 +560,7 @@ namespace FenviZa.Client.Local
                 continueTo.Write(Continue100, 0, Continue100.Length);
                 continueTo.Flush();
             }
-            HttpBody b2 = HttpBody.Empty();
+            HttpBody body = HttpBody.Empty();
             while (true)
             {
                 int raw;
@@ -597,16 +597,16 @@ namespace FenviZa.Client.Local
                 }
                 // The check happens before any chunk data is read. With maxBytes of 1 MiB and 700
                 // KiB already held, a 400 KiB chunk is refused with 413.
-                if (b2.Length + size > maxBytes)
+                if (body.Length + size > maxBytes)
                     throw new HttpMiniException(413, "too_large");
-                b2.Append(r, size);
+                body.Append(r, size);
                 // With max 0, any data byte before the line end gives a 400, so chunk data must be
                 // followed immediately by CRLF or LF.
                 string eol = r.ReadLine(0, out raw);          // the chunk CRLF
                 if (eol == null) throw new IOException("connection closed after a chunk");
                 if (eol.Length != 0) throw Bad();
             }
-            req.Body = b2;
+            req.Body = body;
         }
 
         /// <summary>Reason phrase for a status code (fallback "Status").</summary>
