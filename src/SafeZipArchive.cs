@@ -298,14 +298,14 @@ namespace FenviZa.Client
                 if (full.Length <= probeLen) throw SafeZip.Bad("bad_name", name);
                 string relPath = full.Substring(probeLen);
 
-                bool uiDir = name.EndsWith("/", StringComparison.Ordinal) ||
+                bool isDir = name.EndsWith("/", StringComparison.Ordinal) ||
                              name.EndsWith("\\", StringComparison.Ordinal);
                 // These are declared values; the actual decoded size is checked again as
                 // CountingStream reads.
                 long raw = z.Length, compressed = z.CompressedLength;
                 if (raw < 0 || compressed < 0) throw SafeZip.Bad("corrupt", name);
                 // A name ending in a separator is a directory and must declare no data.
-                if (uiDir && raw != 0) throw SafeZip.Bad("dir_with_data", name);
+                if (isDir && raw != 0) throw SafeZip.Bad("dir_with_data", name);
                 if (raw > _limits.MaxFileBytes)
                     throw SafeZip.Bad("max_file_bytes", name);
 
@@ -314,14 +314,14 @@ namespace FenviZa.Client
                 int cut = relPath.LastIndexOf('\\');
                 e.Name = cut < 0 ? relPath : relPath.Substring(cut + 1);
                 e.RawName = name;
-                e.IsDirectory = uiDir;
+                e.IsDirectory = isDir;
                 e.Length = raw;
                 e.CompressedLength = compressed;
                 e.Index = i;
                 e.Z = z;
                 e.Owner = this;
 
-                if (uiDir)
+                if (isDir)
                 {
                     seenDirs[relPath] = true;
                     // A directory may appear more than once; keep whichever

@@ -60,7 +60,7 @@ namespace FenviZa.Client
 
             // Fixed offsets in the end record: +4 disk number, +6 disk holding the directory, +8
             // and +10 entry counts, +12 directory size, +16 directory offset.
-            ushort digits = U16(tail, eocd + 4);
+            ushort diskNumber = U16(tail, eocd + 4);
             ushort diskStart = U16(tail, eocd + 6);
             ulong localEntries = U16(tail, eocd + 8);
             ulong entries = U16(tail, eocd + 10);
@@ -68,7 +68,7 @@ namespace FenviZa.Client
             ulong cdOffset = U32(tail, eocd + 16);
 
             // An all-ones field is a ZIP64 marker; the real value lives in the ZIP64 end record.
-            bool needZip64 = digits == MaxComment || diskStart == MaxComment ||
+            bool needZip64 = diskNumber == MaxComment || diskStart == MaxComment ||
                 localEntries == 0xffff || entries == 0xffff ||
                 cdSize == 0xffffffff || cdOffset == 0xffffffff;
             // The 20-byte locator sits directly before the end record; without it the marker
@@ -92,7 +92,7 @@ namespace FenviZa.Client
                         throw SafeZip.Bad("corrupt");
                     // Clamped to fit a ushort; any nonzero disk number still fails the single-disk
                     // check below.
-                    digits = (ushort)Math.Min(U32(z64, 16), 0xffff);
+                    diskNumber = (ushort)Math.Min(U32(z64, 16), 0xffff);
                     diskStart = (ushort)Math.Min(U32(z64, 20), 0xffff);
                     localEntries = U64(z64, 24);
                     entries = U64(z64, 32);
@@ -103,7 +103,7 @@ namespace FenviZa.Client
             }
             // Only single-disk archives are accepted, and their per-disk and total entry counts
             // must match.
-            if (digits != 0 || diskStart != 0 || localEntries != entries)
+            if (diskNumber != 0 || diskStart != 0 || localEntries != entries)
                 throw SafeZip.Bad("corrupt");
             if (entries > (ulong)maxEntries) throw SafeZip.Bad("max_entries");
             if (cdOffset > (ulong)len) throw SafeZip.Bad("corrupt");

@@ -138,10 +138,10 @@ namespace FenviZa.Client
             // Ask the OS for its OEM code page.
             try
             {
-                var ansi = GetOEMCP();
+                var codePage = GetOEMCP();
                 // Only 1 to 65535 is passed on as a code page; 0 or anything larger falls back to
                 // 437.
-                if (ansi > 0 && ansi < 65536) return (int)ansi;
+                if (codePage > 0 && codePage < 65536) return (int)codePage;
             }
             catch (EntryPointNotFoundException) { }
             catch (DllNotFoundException) { }
