@@ -190,7 +190,7 @@ namespace FenviZa.Client.Mods {
         // directly below the top folder. An unreadable jar is skipped, not fatal.
         private static List<Cand> Candidates(SafeZipArchive z, List<SafeZipArchive> jars, InspectOutcome o) {
             var r = new List<Cand>();
-            var cores = new List<SafeZipEntry>();
+            var jarEntries = new List<SafeZipEntry>();
             foreach (SafeZipEntry e in z.Entries) {
                 if (e.IsDirectory) continue;
                 string rel = BelowTop(e.Path);
@@ -198,11 +198,11 @@ namespace FenviZa.Client.Mods {
                 // Only a jar sitting exactly one folder deep (top\x.jar) is opened. Out-of-scope
                 // PNGs are not considered here.
                 if (IsPng(e.Path) && InScope(rel)) r.Add(NewCand(z, e, e.Path.Replace('\\', '/'), e.Path));
-                else if (rel.IndexOf('\\') < 0 && e.Path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)) cores.Add(e);
+                else if (rel.IndexOf('\\') < 0 && e.Path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)) jarEntries.Add(e);
             }
             // Sorting makes the choice of which MaxJars jars get opened deterministic.
-            cores.Sort(byPath);
-            foreach (SafeZipEntry e in cores) {
+            jarEntries.Sort(byPath);
+            foreach (SafeZipEntry e in jarEntries) {
                 string display = e.Path.Replace('\\', '/');
                 if (jars.Count >= MaxJars) { Skip(o, display, "jar:too_many"); continue; }
                 // The declared size is checked before reading, and the same 64 MB is enforced
@@ -370,11 +370,11 @@ namespace FenviZa.Client.Mods {
                     // A bad outer archive stays fatal; a bad entry inside a jar is only skipped.
                     catch (BridgeError be) { if (be.Code == "bad_archive" && !c.Nested) throw; Skip(o, c.Display, "png:" + be.Code); continue; }
                     MemoryStream ms = new MemoryStream(bytes, false);
-                    PngInfo info2;
-                    try { info2 = PngInfo.Read(ms); } finally { ms.Dispose(); }
-                    if (info2 == null) { Skip(o, c.Display, "png:not_png"); continue; }
-                    if (!info2.Fits(8192, 16700000L)) { Skip(o, c.Display, "png:ihdr_too_large"); continue; }
-                    if (info2.Width > 2048 || info2.Height > 2048) { Skip(o, c.Display, "png:over_2048"); continue; }
+                    PngInfo png;
+                    try { png = PngInfo.Read(ms); } finally { ms.Dispose(); }
+                    if (png == null) { Skip(o, c.Display, "png:not_png"); continue; }
+                    if (!png.Fits(8192, 16700000L)) { Skip(o, c.Display, "png:ihdr_too_large"); continue; }
+                    if (png.Width > 2048 || png.Height > 2048) { Skip(o, c.Display, "png:over_2048"); continue; }
                     // A fresh GUID per file keeps concurrent extractions from overwriting each
                     // other's temp files.
                     string path = Path.Combine(string.IsNullOrEmpty(tempDir) ? Path.GetTempPath() : tempDir,

@@ -273,7 +273,7 @@ namespace FenviZa.Client.Mods
                 picked.Add(e);
             }
 
-            var unsub = new List<string>();          // 非登记条目 → 回收站
+            var toRecycle = new List<string>();          // 非登记条目 → 回收站
             var items = new List<InstallItem>();     // 登记条目 → 注销
             var itemsSeen = new Dictionary<string, bool>(StringComparer.Ordinal);
             // 二次确认展示的全部路径，保持插入顺序。
@@ -296,7 +296,7 @@ namespace FenviZa.Client.Mods
                 else
                 {
                     string target = ForeignTarget(rule, dir, e);
-                    unsub.Add(target);
+                    toRecycle.Add(target);
                     AddShown(planPaths, planSeen, target);
                 }
             }
@@ -309,19 +309,19 @@ namespace FenviZa.Client.Mods
 
             // Recycling runs before any uninstall. If it fails, no registered item is touched. If
             // an uninstall fails midway, recycled paths and earlier removals are not undone.
-            if (unsub.Count > 0)
+            if (toRecycle.Count > 0)
             {
-                try { Recycle.Send(unsub); }
+                try { Recycle.Send(toRecycle); }
                 catch (BridgeError ex) { throw DeleteError(ex, game); }
             }
             if (items.Count > 0)
             {
-                var rins = _ctx.Get<IInstaller>();
+                var installer = _ctx.Get<IInstaller>();
                 foreach (var item in items)
                 {
                     try
                     {
-                        await rins.Remove(item.Id, true, ct).ConfigureAwait(false);
+                        await installer.Remove(item.Id, true, ct).ConfigureAwait(false);
                     }
                     catch (BridgeError ex)
                     {
