@@ -233,11 +233,11 @@ namespace FenviZa.Client
         private static Exception Narrow(Exception ex, string[] allowed, string[] shellOnly)
         {
             // Task.Result nests the real failure one AggregateException per await depth.
-            Exception ex0 = ex;
-            while (ex0 is AggregateException && ex0.InnerException != null) ex0 = ex0.InnerException;
-            if (ex0 is OperationCanceledException) return new BridgeError("cancelled");
-            BridgeError be = ex0 as BridgeError;
-            if (be == null) { Log.Error("games: unexpected {0}: {1}", ex0.GetType().Name, ex0.Message); return new BridgeError("io_error"); }
+            Exception inner = ex;
+            while (inner is AggregateException && inner.InnerException != null) inner = inner.InnerException;
+            if (inner is OperationCanceledException) return new BridgeError("cancelled");
+            BridgeError be = inner as BridgeError;
+            if (be == null) { Log.Error("games: unexpected {0}: {1}", inner.GetType().Name, inner.Message); return new BridgeError("io_error"); }
             // These three codes always pass, whatever the handler's list.
             if (be.Code == "bad_args" || be.Code == "unsupported" || be.Code == "io_error") return be;
             if (Array.IndexOf(allowed, be.Code) >= 0) return be;

@@ -157,10 +157,10 @@ namespace FenviZa.Client
             while (full.Length > 3 && (full.EndsWith("\\", StringComparison.Ordinal) || full.EndsWith("/", StringComparison.Ordinal)))
                 full = full.Substring(0, full.Length - 1);
             // A path with no root, or the root itself, is never a disposal target.
-            string rdrv = Path.GetPathRoot(full);
+            string root = Path.GetPathRoot(full);
             // Compared with separators trimmed and case ignored, so "c:\" and "\\srv\share" both
             // match their own root and are refused.
-            if (string.IsNullOrEmpty(rdrv) || string.Equals(rdrv.TrimEnd('\\', '/'), full.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(root) || string.Equals(root.TrimEnd('\\', '/'), full.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 throw Forbidden();
             // Measured after trimming, so the limit applies to the path actually handed on.
             if (full.Length > MaxPathChars) throw new BridgeError("path_too_long", null);

@@ -352,13 +352,13 @@ namespace FenviZa.Client
             {
                 // The first call uses the restart class, so the listing begins at the first entry
                 // even if this handle was read before.
-                bool twoStarts = true;
+                bool restart = true;
                 while (true)
                 {
                     bool ok = GetFileInformationByHandleEx(dir,
-                        twoStarts ? FileFullDirectoryRestartInfo : FileFullDirectoryInfo,
+                        restart ? FileFullDirectoryRestartInfo : FileFullDirectoryInfo,
                         buf, 65536);
-                    twoStarts = false;
+                    restart = false;
                     if (!ok)
                     {
                         int e = Marshal.GetLastWin32Error();
