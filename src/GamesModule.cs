@@ -132,8 +132,7 @@ namespace FenviZa.Client
                         m["jobId"] = r.JobId; m["game"] = r.Game; m["name"] = r.Name;
                         // This relies on every job record having at least one entry. An empty list
                         // throws, and Guard reports that as io_error.
-                        string path = SafePath.Under(r.Root, r.Entries[0].Rel);
-                        m["path"] = path;
+                        m["path"] = SafePath.Under(r.Root, r.Entries[0].Rel);
                         m["installedAt"] = r.InstalledAt;
                         // Only exactly 16 lowercase hex characters are passed through. Any other
                         // stored value is sent as null.

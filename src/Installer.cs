@@ -56,8 +56,7 @@ namespace FenviZa.Client
             // the regex.
             if (jobId == null || !RpcArgs.FullMatch("^[0-9a-f]{32}$", jobId))
                 throw BridgeError.BadArgs("jobId");
-            string userRoot = _ctx.Paths.UserRoot;
-            if (userRoot == null) throw new BridgeError("not_signed_in");
+            if (_ctx.Paths.UserRoot == null) throw new BridgeError("not_signed_in");
 
             IApi api = _ctx.Get<IApi>();
             IArtifactCache cache = _ctx.Get<IArtifactCache>();
@@ -119,8 +118,7 @@ namespace FenviZa.Client
         {
             GameRule rule = GameRules.Get(game);
             if (rule == null) throw BridgeError.BadArgs("game");
-            string userRoot = _ctx.Paths.UserRoot;
-            if (userRoot == null) throw new BridgeError("not_signed_in");
+            if (_ctx.Paths.UserRoot == null) throw new BridgeError("not_signed_in");
             string path;
             try { path = Path.GetFullPath(filePath); }
             catch (Exception) { throw new BridgeError("io_error"); }
@@ -155,8 +153,7 @@ namespace FenviZa.Client
 
         internal async Task<int> RemoveJob(string jobId, bool mayAsk, CancellationToken ct)
         {
-            string userRoot = _ctx.Paths.UserRoot;
-            if (userRoot == null) throw new BridgeError("not_signed_in");
+            if (_ctx.Paths.UserRoot == null) throw new BridgeError("not_signed_in");
             await Gate.WaitAsync(ct).ConfigureAwait(false);
             try
             {

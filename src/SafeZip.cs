@@ -109,10 +109,9 @@ namespace FenviZa.Client
         {
             if (s == null) return null;
             StringBuilder b = new StringBuilder();
-            string src = s;
-            for (int i = 0; i < src.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = src[i];
+                char c = s[i];
                 // The length is checked before each character and an escape adds six, so the text
                 // can run slightly past 200 before "..." is added.
                 if (b.Length >= 200) { b.Append("..."); break; }

@@ -35,7 +35,7 @@ namespace FenviZa.Client
                 if (t == 0) { if (braced) throw new System.FormatException("missing }"); return d; }
                 if (t == '}') { if (!braced) throw new System.FormatException("stray }"); return d; }
                 if (t == '{') throw new System.FormatException("key expected");
-                var k = key; string val;
+                string val;
                 var t2 = Next(s, ref pos, out val);
                 object v;
                 if (t2 == '{') v = ParseObject(s, ref pos, depth + 1, true);
@@ -43,7 +43,7 @@ namespace FenviZa.Client
                 else throw new System.FormatException("value expected");
                 // Keys compare case-insensitively, so "Path" after "path" counts as a duplicate,
                 // and the first spelling and value are kept.
-                if (!d.ContainsKey(k)) d[k] = v;   // first occurrence wins (mod's left.setdefault)
+                if (!d.ContainsKey(key)) d[key] = v;   // first occurrence wins (mod's left.setdefault)
             }
         }
 

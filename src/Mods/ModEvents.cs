@@ -74,7 +74,7 @@ namespace FenviZa.Client.Mods {
                 if (doc != null) { object v; if (doc.TryGetValue("items", out v)) items = v as System.Collections.IList; }
                 else items = root as System.Collections.IList;
                 if (items != null) foreach (object o in items) {
-                    if (o is Dictionary<string, object>) r.Add((Dictionary<string, object>)o);
+                    if (o is Dictionary<string, object>) r.Add(o);
                 }
             } catch (ArgumentException) { } catch (InvalidOperationException) { }
             if (r.Count > MaxItems) r.RemoveRange(0, r.Count - MaxItems); // keep the newest

@@ -75,10 +75,9 @@ namespace FenviZa.Client.Mods
             var installer = _ctx.Get<IInstaller>();
             int ok = 0, skipped = 0;
             var results = new List<InstallResult>();
-            foreach (var raw in files)
+            foreach (var path in files)
             {
                 ct.ThrowIfCancellationRequested();
-                string path = raw;
                 string name = ModText.CleanName(Path.GetFileName(path), "?");
                 string ext = Path.GetExtension(path);
                 // A wrong extension or a vanished file is a per-file skip, not a batch failure.
@@ -123,8 +122,7 @@ namespace FenviZa.Client.Mods
                 // A null result still counts as ok. It only adds no id, and the log uses the
                 // cleaned file name.
                 if (done != null) results.Add(done);
-                string codeName = done == null ? null : done.Name;
-                var okP = NameParam(ModText.CleanName(codeName, name));
+                var okP = NameParam(ModText.CleanName(done == null ? null : done.Name, name));
                 okP["game"] = ModEvents.GameParam(game);
                 ModEvents.Append(_ctx, game, "ok", "mods.log.imported", okP);
             }
