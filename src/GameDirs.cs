@@ -715,7 +715,7 @@ namespace FenviZa.Client
             if (raw == null) return null;
             var r = raw.Trim().Trim('"').Trim().Replace('/', '\\');
             // "C:\" is the shortest accepted form; anything longer than 520 characters is refused.
-            if (r.Length < 3 || r.Length > 520) return null;
+            if (r.Length < 3 || r.Length > GameFs.MaxPath) return null;
             var drive = IsLetter(r[0]) && r[1] == ':' && r[2] == '\\';
             // UNC paths need at least five characters, and the "\\?" and "\\." device prefixes are
             // refused.

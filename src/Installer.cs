@@ -645,18 +645,18 @@ namespace FenviZa.Client
                     // Without a readable manifest an existing name can't be told apart from a
                     // protected one, so any existing target is refused.
                     if (manifest == null)
-                        throw BridgeError.With("name_conflict", "path", Clip(t.Full, 520));
+                        throw BridgeError.With("name_conflict", "path", Clip(t.Full, GameFs.MaxPath));
                     // Under a manifest rule an existing entry may only be replaced if some row of
                     // this game and root owns it. Otherwise it is refused even when asking is
                     // allowed.
                     if (!t.SameJob && !Registered(recs, rule.Id, plan.Root, t.Rel, null))
-                        throw BridgeError.With("name_conflict", "path", Clip(t.Full, 520));
+                        throw BridgeError.With("name_conflict", "path", Clip(t.Full, GameFs.MaxPath));
                 }
                 if (!t.SameJob)
                 {
                     // When asking isn't allowed, any clash not owned by this job fails the
                     // install.
-                    if (!mayAsk) throw BridgeError.With("name_conflict", "path", Clip(t.Full, 520));
+                    if (!mayAsk) throw BridgeError.With("name_conflict", "path", Clip(t.Full, GameFs.MaxPath));
                     clashes.Add(t);
                 }
             }

@@ -207,9 +207,9 @@ namespace FenviZa.Client.Mods {
                 if (jars.Count >= MaxJars) { Skip(o, display, "jar:too_many"); continue; }
                 // The declared size is checked before reading, and the same 64 MB is enforced
                 // again as the read limit.
-                if (e.Length > 64L * 1024 * 1024) { Skip(o, display, "jar:too_large"); continue; }
+                if (e.Length > SafeZipLimits.NestedJarMaxBytes) { Skip(o, display, "jar:too_large"); continue; }
                 byte[] bytes;
-                try { bytes = z.ReadAllBytes(e, 64L * 1024 * 1024); }
+                try { bytes = z.ReadAllBytes(e, SafeZipLimits.NestedJarMaxBytes); }
                 catch (BridgeError be) { if (be.Code == "bad_archive") throw; Skip(o, display, "jar:" + be.Code); continue; }
                 SafeZipArchive jz;
                 try { jz = SafeZip.Open(new MemoryStream(bytes, false), new SafeZipLimits(), false); }
@@ -374,7 +374,7 @@ namespace FenviZa.Client.Mods {
                     try { png = PngInfo.Read(ms); } finally { ms.Dispose(); }
                     if (png == null) { Skip(o, c.Display, "png:not_png"); continue; }
                     if (!png.Fits(8192, 16700000L)) { Skip(o, c.Display, "png:ihdr_too_large"); continue; }
-                    if (png.Width > 2048 || png.Height > 2048) { Skip(o, c.Display, "png:over_2048"); continue; }
+                    if (png.Width > MaxTextureSide || png.Height > MaxTextureSide) { Skip(o, c.Display, "png:over_2048"); continue; }
                     // A fresh GUID per file keeps concurrent extractions from overwriting each
                     // other's temp files.
                     string path = Path.Combine(string.IsNullOrEmpty(tempDir) ? Path.GetTempPath() : tempDir,
