@@ -68,7 +68,7 @@ namespace FenviZa.Client
             ulong cdOffset = U32(tail, eocd + 16);
 
             // An all-ones field is a ZIP64 marker; the real value lives in the ZIP64 end record.
-            bool needZip64 = diskNumber == MaxComment || diskStart == MaxComment ||
+            bool needZip64 = diskNumber == 0xffff || diskStart == 0xffff ||
                 localEntries == 0xffff || entries == 0xffff ||
                 cdSize == 0xffffffff || cdOffset == 0xffffffff;
             // The 20-byte locator sits directly before the end record; without it the marker
