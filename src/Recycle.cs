@@ -8,7 +8,7 @@ namespace FenviZa.Client
     // Recover writes are the one exception to "new file, never overwrite": they must be
     // undoable, so every displaced file goes to the recycle bin.
     //
-    // WTM_CLIENT_TRASH_DIR (dev only, test 51): when set, batches go there instead -
+    // WTM_CLIENT_TRASH_DIR (dev only): when set, batches go there instead -
     // SHFileOperation blocks on a dialog no smoke can answer, and mutating the real bin
     // would be untestable. Production never compiles the override in.
     public static class Recycle
@@ -217,7 +217,7 @@ namespace FenviZa.Client
             }
 
             // The bin can still abort under FOF_NOCONFIRMATION (a policy refusal instead
-            // of a dialog). WTM-client-2026-08 C8.
+            // of a dialog).
             if (aborted || rc == 0x75 || rc == 1223) throw new BridgeError("cancelled", null);
             if (rc == DE_PATHTOODEEP || rc == DE_FILENAMETOOLONG || rc == ERROR_FILENAME_EXCED_RANGE)
                 throw Coded("path_too_long", rc);

@@ -16,7 +16,7 @@ namespace FenviZa.Client
         // or a space, or is a reserved device name. Pure string work, no filesystem.
         // `requiredExt` is the dotted type the caller promises its source is, e.g.
         // ".vbaproject.bin"; the name must end with it and have at least one character before
-        // it (test 66). null or empty keeps the extension rule off.
+        // it. null or empty keeps the extension rule off.
         public static string Clean(string name, string requiredExt)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -41,7 +41,7 @@ namespace FenviZa.Client
             if (SafePath.IsReserved(leaf)) return null;
 
             // Ordinal over ASCII only, no culture tables, and the length guard is the point: a bare
-            // ".exe" carries the suffix but names nothing (test 66).
+            // ".exe" carries the suffix but names nothing.
             if (!string.IsNullOrEmpty(requiredExt))
             {
                 // "x.vbaproject.bin" passes; ".vbaproject.bin" alone fails the length guard.
