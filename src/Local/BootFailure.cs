@@ -3,8 +3,8 @@ using System;
 namespace FenviZa.Client.Local
 {
     /// <summary>
-    /// A boot that did not come up, classified (07 §六.三). The reason is the only thing the
-    /// UI is told: never a path, a stderr line, a PID, or a key (08 §3.2).
+    /// A boot that did not come up, classified. The reason is the only thing the
+    /// UI is told: never a path, a stderr line, a PID, or a key.
     /// </summary>
     sealed class BootFailure : Exception
     {

@@ -8,7 +8,7 @@ using FenviZa.Client.Packs;
 
 namespace FenviZa.Client.Local
 {
-    /// <summary>The module that wires the local-build runtime together (β.1-§the-seam).
+    /// <summary>The module that wires the local-build runtime together.
     /// Registration is independent of account state. The components it hangs everything off
     /// are the ones the shell built once (`ComponentStore`, `SignedIndex`) – this module
     /// re-opens none of them.</summary>
@@ -87,14 +87,14 @@ namespace FenviZa.Client.Local
                 LocalBuildEnabled = () => { RefreshConfigSoon(); return _localBuild; }
             };
             // Both sandbox passes the service runs go through the one proof path the Setup card
-            // also uses, resolving the CURRENT kernel per pass (@S.l17 - `kernel` never pinned).
+            // also uses, resolving the CURRENT kernel per pass (`kernel` never pinned).
             Func<ProofRuntime> prover = () =>
             {
                 var kv = SandboxSetup.InstalledKernelVersion(store, _paths);
                 // No installed kernel means no proof runtime at all. A missing pyrt only leaves
                 // its directory null.
                 if (kv == null) return null;
-                // `pyrt` is a different pack. A LOCAL PATH, never quoted (@P.smelt.2).
+                // `pyrt` is a different pack. A LOCAL PATH, never quoted.
                 var pr = InstalledVersion(store, "pyrt");
                 return ProofRuntime.For(kv, store.RuntimeDir("kernel", kv), pr == null ? null : store.RuntimeDir("pyrt", pr));
             };
@@ -102,7 +102,7 @@ namespace FenviZa.Client.Local
             // each pass resolves the kernel afresh.
             deps.Reaper = new SandboxReaper(_paths, prover);
             deps.Proof = new SandboxProof(_paths, prover, deps.Reaper);
-            // The one sandbox gate both passes share (@S.l19): a verified READABLE machine
+            // The one sandbox gate both passes share: a verified READABLE machine
             // record whose named accounts are present - the reaper's condition, verbatim.
             Func<bool> usable = () =>
             {
@@ -133,7 +133,7 @@ namespace FenviZa.Client.Local
             if (_ctx.UserId != null) QueueUserChange(_ctx.UserId);
 
             // Anything the last process left pending is cleaned here, queued BEHIND the
-            // account-change work; ordering relies on queue order, never a sleep (@I).
+            // account-change work; ordering relies on queue order, never a sleep.
             var svc = _svc;
             // The continuation hangs off the task that is last in the queue right now, so it runs
             // after the account change queued above. A change queued later is not waited for. The
@@ -153,7 +153,7 @@ namespace FenviZa.Client.Local
                 KernelVersion = d.KernelVersion,
                 KernelExe = d.KernelExe,
                 // The kernel's codex path - a LOCAL PATH, never quoted, and only under the
-                // runtime store (@P.smelt.2).
+                // runtime store.
                 KernelPathPrepend = ver => new List<string> { SafePath.Under(store.RuntimeDir("kernel", ver), new[] { "codex-path" }) },
                 // The same preflight the discovery reaper and a task both run: the exact sets
                 // checked, the remembered result precondition-checked.

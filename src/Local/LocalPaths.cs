@@ -12,13 +12,13 @@ namespace FenviZa.Client.Local
     /// <summary>
     /// The <c>%LocalAppData%\WTM</c> layout, and the Deny set over it.
     /// <para>
-    /// This is the single authority on where the client finds every file (04 §四三). It is
+    /// This is the single authority on where the client finds every file. It is
     /// handed its <c>root</c> and never reads the environment for <c>%LocalAppData%</c> itself.
     /// </para>
     /// </summary>
     public sealed class LocalPaths
     {
-        /// <summary>04 §四三.三 — printable ASCII with no space, ≤ 80 characters.</summary>
+        /// <summary>Printable ASCII with no space, ≤ 80 characters.</summary>
         public const int MaxRootLength = 80;
 
         /// <summary>
@@ -42,11 +42,11 @@ namespace FenviZa.Client.Local
         /// </summary>
         private const string JobIdRx = "^[0-9a-f]{32}$";
 
-        /// <summary>What is left readable: the engine, the data, kernel-home and the work folders (07 §六.三.三).</summary>
+        /// <summary>What is left readable: the engine, the data, kernel-home and the work folders.</summary>
         public static readonly string[] KeepReadable =
             { "runtime", "packs", "gamedata", "kernel-home", "work" };
 
-        /// <summary>The completeness areas the UI reports (07 §六.三.四).</summary>
+        /// <summary>The completeness areas the UI reports.</summary>
         public static readonly string[] Areas =
             { "runtime", "packs", "gamedata", "work", "records", "total" };
 
@@ -76,7 +76,7 @@ namespace FenviZa.Client.Local
 
         public string Root { get { return _root; } }
 
-        // ---- the single directory authority (04 §四三.四) --------------------
+        // ---- the single directory authority --------------------
         public string Local { get { return SafePath.Under(Root, "local"); } }
         public string RuntimeRoot { get { return SafePath.Under(Root, "runtime"); } }
         public string PacksRoot { get { return SafePath.Under(Root, "packs"); } }
@@ -88,7 +88,7 @@ namespace FenviZa.Client.Local
         public string MachineFile { get { return SafePath.Under(Local, "machine.json"); } }
         public string PrefsFile { get { return SafePath.Under(Local, "prefs.json"); } }
 
-        /// <summary>The last good cached index (07 §六.三.一.一).</summary>
+        /// <summary>The last good cached index.</summary>
         public string IndexFile { get { return SafePath.Under(Local, "index.json"); } }
 
         public string InstalledFile { get { return SafePath.Under(Local, "installed.json"); } }
@@ -107,14 +107,14 @@ namespace FenviZa.Client.Local
         public string ProofDir { get { return SafePath.Under(Local, "proof"); } }
         public string CanaryFile { get { return SafePath.Under(Local, "proof", "canary.txt"); } }
 
-        // ---- under kernel-home (04 §四.一.六 / §四三.四.一.一) -----------------
+        // ---- under kernel-home -----------------
         public string ConfigFile { get { return SafePath.Under(KernelHome, "config.toml"); } }
 
         /// <summary>The model catalog the kernel reads.</summary>
         public string CatalogFile { get { return SafePath.Under(KernelHome, "wtm-models.json"); } }
 
         /// <summary>
-        /// The fake-login credential (04 §四.一.六). Although it lives in kernel-home, it is
+        /// The fake-login credential. Although it lives in kernel-home, it is
         /// always part of <see cref="DenyEntries"/>.
         /// </summary>
         public string FakeLogin { get { return SafePath.Under(KernelHome, "auth.json"); } }
@@ -135,13 +135,13 @@ namespace FenviZa.Client.Local
             return SafePath.Under(PacksRoot, Seg(game, "game"), Seg(version, "version"));
         }
 
-        /// <summary>The job-bound work folder the kernel navigates (04 §四三.四.一.一).</summary>
+        /// <summary>The job-bound work folder the kernel navigates.</summary>
         public string Job(string jobId) { return SafePath.Under(WorkRoot, JobId(jobId)); }
 
-        /// <summary>The private per-job record folder (07 §六.三.四).</summary>
+        /// <summary>The private per-job record folder.</summary>
         public string JobPrivate(string jobId) { return SafePath.Under(JobsRoot, JobId(jobId)); }
 
-        /// <summary>The per-job kernel temp folder (04 §四三.四.一.一).</summary>
+        /// <summary>The per-job kernel temp folder.</summary>
         public string KTmp(string jobId) { return SafePath.Under(KTmpRoot, JobId(jobId)); }
 
         // ---- create the layout -----------------------------------------------
@@ -154,7 +154,7 @@ namespace FenviZa.Client.Local
             return dir;
         }
 
-        /// <summary>Pre-creates the generic-drive probe folder, so the kernel never creates one (01 §3.2.1).</summary>
+        /// <summary>Pre-creates the generic-drive probe folder, so the kernel never creates one.</summary>
         public string EnsureKTmpProbe()
         {
             string dir = KTmpProbe;
@@ -192,7 +192,7 @@ namespace FenviZa.Client.Local
         /// <summary>
         /// Removes a probe folder and nothing else. Refused for any folder that is not one — a
         /// bug here is a recursive delete one level above the user's files, so the check is the
-        /// first thing done (06 §7.4.3 / §7.6).
+        /// first thing done.
         /// </summary>
         public void DeleteProbeWork(string dir)
         {
@@ -208,7 +208,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>
         /// Removes any probe folder an earlier boot left behind. A folder with this prefix is
-        /// the kernel's scratch, never the user's (08 §3.4); a folder that cannot be removed is
+        /// the kernel's scratch, never the user's; a folder that cannot be removed is
         /// left for the next boot rather than aborting this one.
         /// </summary>
         public int DeleteStaleProbeWork()
@@ -246,13 +246,13 @@ namespace FenviZa.Client.Local
                 && RpcArgs.FullMatch("^_probe-[0-9a-f]{8}$", name);
         }
 
-        // ---- the Deny set (04 §四三.九) --------------------------------------
+        // ---- the Deny set --------------------------------------
 
         /// <summary>
         /// The entries the kernel may not read, enumerated from the layout — everything in
         /// <c>LocalAppData\WTM</c> except what must stay readable, plus the fake login. Every
         /// entry comes back, so a caller that cannot apply all of them applies none. A reparse
-        /// point in the layout is denied but never followed (06 §7.4.3).
+        /// point in the layout is denied but never followed.
         /// </summary>
         public IList<string> DenyEntries()
         {
@@ -364,7 +364,7 @@ namespace FenviZa.Client.Local
         /// <summary>
         /// Creates the layout: <c>local\</c> with an owner-only ACL and its subfolders, refusing a
         /// reparse point in any of its directories — the record folder is the user's, so a join
-        /// inside it is never followed into a file the client did not write (07 §六.三.四) — and
+        /// inside it is never followed into a file the client did not write — and
         /// then the readable top-level folders.
         /// </summary>
         public void EnsureLayout()
@@ -438,11 +438,11 @@ namespace FenviZa.Client.Local
                 throw new IOException("LocalPaths: reparse point in the layout: " + Path.GetFileName(p));
         }
 
-        // ---- the boot budget (04 §网二.一.一) ---------------------------------
+        // ---- the boot budget ---------------------------------
 
         /// <summary>
-        /// The size of one of <see cref="Areas"/>, in bytes (07 §六.三.二). Unknown names are an
-        /// argument error, not a zero (08 §3.4).
+        /// The size of one of <see cref="Areas"/>, in bytes. Unknown names are an
+        /// argument error, not a zero.
         /// </summary>
         public long SizeOf(string area)
         {
@@ -471,7 +471,7 @@ namespace FenviZa.Client.Local
         }
 
         /// <summary>
-        /// Whether <paramref name="root"/> can hold the layout at all (07 §六.三.二).
+        /// Whether <paramref name="root"/> can hold the layout at all.
         /// <para>Checked in order, first match wins:
         /// <c>temp_root</c> when the root is the temp folder (<c>GetTempPath</c>,
         /// <c>%TEMP%</c> or <c>%TMP%</c>) or inside it; <c>path_long</c> when the root is empty,

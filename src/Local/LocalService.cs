@@ -447,7 +447,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>
         /// Awake only while a turn is running, and released across a pause, a stall or the end of the
-        /// job, so a left-open dialog does not keep the machine up (spec 15.4).
+        /// job, so a left-open dialog does not keep the machine up.
         /// </summary>
         public void OnPhase(LocalRunner r, string phase)
         {
@@ -491,7 +491,7 @@ namespace FenviZa.Client.Local
         private void Awake(bool on)
         {
             if (_disposed) return;
-            // Keep the set strictly ordered and ahead of shutdown (spec 15.4).
+            // Keep the set strictly ordered and ahead of shutdown.
             var gate = new ManualResetEventSlim(false);
             // Add throws InvalidOperationException once CompleteAdding has run in Dispose. The
             // request is then dropped and there is no wait.
@@ -529,7 +529,7 @@ namespace FenviZa.Client.Local
 
         /// <summary>
         /// On the new account's own login (and only then): register a kept half-done local job as a held
-        /// "stalled" one instead of silently starting it (spec 7.5). When there are several, only the
+        /// "stalled" one instead of silently starting it. When there are several, only the
         /// newest is kept; the others are marked failed.
         /// </summary>
         public void RegisterHalfDone()
@@ -907,7 +907,7 @@ namespace FenviZa.Client.Local
             return true;
         }
 
-        /// <summary>Stop the run and release the awake assertion (spec 7.9). Safe to call more than once.</summary>
+        /// <summary>Stop the run and release the awake assertion. Safe to call more than once.</summary>
         public void OnShellClosing()
         {
             LocalRunner r;
