@@ -93,13 +93,13 @@ namespace FenviZa.Client.Local
             _map.Begin(_round, _turnCount, _issuedMs, _rec.Kernel.RunningMs, activitySeq);
             _map.SetLastCheckOk(_rec.Kernel.LastCheckOk(_runId));
             oldMap.Dispose();
-            var prev = _rec.Kernel;
+            var kr = _rec.Kernel;
             // A different run drops the previous run's delivery flag and last status.
-            if (prev.RunId != _runId) { prev.Deliver = false; prev.LastStatus = null; }
-            prev.Uid = _uid;
-            prev.Game = _game;
-            prev.RunId = _runId;
-            prev.Round = _round;
+            if (kr.RunId != _runId) { kr.Deliver = false; kr.LastStatus = null; }
+            kr.Uid = _uid;
+            kr.Game = _game;
+            kr.RunId = _runId;
+            kr.Round = _round;
             // Limits that cannot be read from the package are left unset.
             try
             {
@@ -107,13 +107,13 @@ namespace FenviZa.Client.Local
                 // The limits are converted before they are assigned, so limits that fail to
                 // convert raise ArgumentException and leave Limits unset rather than half set.
                 lim.ToRecord();
-                prev.Limits = lim;
+                kr.Limits = lim;
             }
-            catch (ArgumentException) { prev.Limits = null; }
-            prev.PackRef = _pack.PackRef;
-            prev.ServerRef = pkg.ServerRef;
-            prev.KernelVersion = _kernelVersion;
-            prev.PyrtVersion = _pyrtVersion;
+            catch (ArgumentException) { kr.Limits = null; }
+            kr.PackRef = _pack.PackRef;
+            kr.ServerRef = pkg.ServerRef;
+            kr.KernelVersion = _kernelVersion;
+            kr.PyrtVersion = _pyrtVersion;
             try { _rec.Save(); } catch (Exception ex) { Log.Warn("local-run: kernel.json not saved ({0})", ex.GetType().Name); }
             SetPhase(_phase == "claiming" ? "claiming" : _phase, _pausedFor, _stalledCode);
             StartTimer();
@@ -175,18 +175,18 @@ namespace FenviZa.Client.Local
                 SetPhase("booting");
                 await BootKernelAsync(ct).ConfigureAwait(false);
                 SetPhase("opening");
-                var opened = prompt; var resumed = false;
+                var turnPrompt = prompt; var resumed = false;
                 if (resume && _threadId != null)
                 {
                     // A thread that can no longer be resumed is replaced by a fresh one with the fallback prompt.
                     resumed = await OpenThreadAsync(true, ct).ConfigureAwait(false);
-                    if (!resumed) opened = fallbackPrompt;
+                    if (!resumed) turnPrompt = fallbackPrompt;
                 }
                 if (!resumed)
                     await OpenThreadAsync(false, ct).ConfigureAwait(false);
                 // A fresh thread opened in place of a resume cannot take a "resume" turn, so it
                 // becomes "build"; any other kind stays as given.
-                await StartTurnAsync(resumed || !resume ? kind : (kind == "resume" ? "build" : kind), opened, ct).ConfigureAwait(false);
+                await StartTurnAsync(resumed || !resume ? kind : (kind == "resume" ? "build" : kind), turnPrompt, ct).ConfigureAwait(false);
             }
             catch (BootFailure ex) { failure = ex; }
             if (failure != null)

@@ -353,12 +353,12 @@ namespace FenviZa.Client.Local
    // The paused screen follows what the delivery would do now.
    void Replan() {
     if (_phase != "paused") return;
-    bool gone = false;
+    bool canDeliver = false;
     // If the plan fails here, the previous value is kept, unlike in Pause.
-    try { gone = !_rejectedContent && NewDelivery().Plan().CanDeliver; }
+    try { canDeliver = !_rejectedContent && NewDelivery().Plan().CanDeliver; }
     catch (Exception e) { Log.Warn("local-run: delivery plan failed ({0})", e.GetType().Name); return; }
-    if (gone == _canDeliver) return;
-    _canDeliver = gone; SetCanFor("paused");
+    if (canDeliver == _canDeliver) return;
+    _canDeliver = canDeliver; SetCanFor("paused");
    }
 
    // ----- shut-off and such -----

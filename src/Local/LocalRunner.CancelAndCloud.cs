@@ -20,7 +20,7 @@ namespace FenviZa.Client.Local
                 }
                 throw new BridgeError("not_found", null);
             }
-            bool didStop = _runId == null;
+            bool unclaimed = _runId == null;
             await StopKernelAsync(true).ConfigureAwait(false);
             bool cloudNetFailure = false;
             try
@@ -42,7 +42,7 @@ namespace FenviZa.Client.Local
             await FinishAsync("cancelled", null).ConfigureAwait(false);
             // io_error is thrown only when there is no run id and the cloud cancel hit a network
             // failure or a 5xx.
-            if (didStop && cloudNetFailure)
+            if (unclaimed && cloudNetFailure)
             {
                 throw new BridgeError("io_error", null);
             }

@@ -115,7 +115,7 @@ namespace FenviZa.Client.Local
             var covered = new UploadedResult();
             Exception fatal = null;
             string kind = null;
-            bool served = false;
+            bool retriedIncomplete = false;
 
             // Up to five attempts. After each retryable failure the wait is 1, 2, 3, 4, then 5 s,
             // so the 10 s cap is never reached here.
@@ -149,11 +149,11 @@ namespace FenviZa.Client.Local
 
                 // A second "incomplete" falls through to the break, like any kind that is not
                 // "transient".
-                if (kind == "incomplete" && !served)
+                if (kind == "incomplete" && !retriedIncomplete)
                 {
                     /* An "incomplete" gets one more attempt with a fresh
                        upload record. */
-                    served = true;
+                    retriedIncomplete = true;
                     covered = new UploadedResult();
                 }
                 else if (kind != "transient") break;
@@ -220,14 +220,14 @@ namespace FenviZa.Client.Local
             // locally to match, and any other state falls through to the abort below.
             if (kind == "gone")
             {
-                var alt = await ServerRunStateAsync(ct).ConfigureAwait(false);
-                if (alt == "delivered")
+                var serverState = await ServerRunStateAsync(ct).ConfigureAwait(false);
+                if (serverState == "delivered")
                 {
                     _uploadOnly = false;
                     await FinishAsync("submitted", null).ConfigureAwait(false);
                     return;
                 }
-                if (alt == "cancelled")
+                if (serverState == "cancelled")
                 {
                     await FinishAsync("cancelled", null).ConfigureAwait(false);
                     return;

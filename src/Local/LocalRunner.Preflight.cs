@@ -122,8 +122,8 @@ namespace FenviZa.Client.Local
                 }
                 // A missing holder or another game's "prepare-" holder is worth waiting for; any
                 // other holder ends the attempt at once.
-                var stealable = holder == null || holder.StartsWith("prepare-", StringComparison.Ordinal);
-                if (!stealable)
+                var worthWaiting = holder == null || holder.StartsWith("prepare-", StringComparison.Ordinal);
+                if (!worthWaiting)
                 {
                     Log.Warn("local-run: the sandbox is busy ({0}); game data not prepared", holder);
                     return null;

@@ -11,29 +11,29 @@ namespace FenviZa.Client.Local
         public async Task<bool> StartFlowAsync()
         {
             CancellationToken ct = NewOp();
-            bool canceled = false;
+            bool failed = false;
             try
             {
                 // A null result lets the run go on; "abandon" ends it quietly, and any other value
                 // is passed on as the pre-claim reason.
-                string abandoned = await PreflightAsync(ct).ConfigureAwait(false);
-                if (abandoned == "abandon")
+                string outcome = await PreflightAsync(ct).ConfigureAwait(false);
+                if (outcome == "abandon")
                 {
                     // Already retired upstream: finish locally without another report.
                     await FinishAsync("failed", null).ConfigureAwait(false);
                     return true;
                 }
-                if (abandoned != null)
+                if (outcome != null)
                 {
-                    await PreClaimFallbackAsync(abandoned).ConfigureAwait(false);
+                    await PreClaimFallbackAsync(outcome).ConfigureAwait(false);
                     return true;
                 }
 
                 SetPhase("probing");
-                string alias = await ProbeAsync(ct).ConfigureAwait(false);
-                if (alias != null)
+                string blocker = await ProbeAsync(ct).ConfigureAwait(false);
+                if (blocker != null)
                 {
-                    await PreClaimFallbackAsync(alias).ConfigureAwait(false);
+                    await PreClaimFallbackAsync(blocker).ConfigureAwait(false);
                     return true;
                 }
 
@@ -80,11 +80,11 @@ namespace FenviZa.Client.Local
                 // Any unexpected failure must still reach the server, or the
                 // run would stay queued there.
                 Log.Error("local-run: start failed ({0}: {1})", ex.GetType().Name, ex.Message);
-                canceled = true;
+                failed = true;
             }
             // Only the general catch sets this flag, so a cancellation never sends a report; the
             // Terminal check keeps an already finished run from being reported twice.
-            if (canceled && !Terminal)
+            if (failed && !Terminal)
             {
                 // Not yet claimed: report through the pre-claim path;
                 // otherwise report a boot failure for the claimed run.
