@@ -157,8 +157,7 @@ namespace FenviZa.Client.Local {
                 t.UsedFor = used == null ? null : Clip(used, MaxUsedFor);
                 t.Prompt = prompt == null ? null : Clip(prompt, MaxPrompt);
                 // A missing or non-boolean value leaves Redrawn null.
-                bool? b = KJson.Bool(KJson.At(o, "redrawn"));
-                t.Redrawn = b;
+                t.Redrawn = KJson.Bool(KJson.At(o, "redrawn"));
             }
         }
 

@@ -325,7 +325,7 @@ namespace FenviZa.Client.Local
             bridge.Register("local.status", (a, ct) =>
             {
                 a.NoExtra();
-                return Sync("local.status", () => (object)s.Status());
+                return Sync("local.status", () => s.Status());
             });
             bridge.Register("local.prepare", (a, ct) =>
             {
@@ -369,7 +369,7 @@ namespace FenviZa.Client.Local
             {
                 var job = a.JobId("jobId");
                 a.NoExtra();
-                return Sync("local.live", () => (object)s.Live(job));
+                return Sync("local.live", () => s.Live(job));
             });
             bridge.Register("local.steer", (a, ct) =>
             {

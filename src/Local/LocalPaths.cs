@@ -527,7 +527,7 @@ namespace FenviZa.Client.Local
                     uint n = GetLongPathNameW(full, sb, (uint)sb.Capacity);
                     // A zero return means failure, and a return at or over capacity is the needed
                     // size rather than a result. Both fall back to the unexpanded prefix.
-                    if (n > 0 && (long)n < sb.Capacity) return sb.ToString().TrimEnd('\\') + tail;
+                    if (n > 0 && n < sb.Capacity) return sb.ToString().TrimEnd('\\') + tail;
                     return full + tail;
                 }
                 int i = full.LastIndexOf('\\');

@@ -45,7 +45,7 @@ namespace FenviZa.Client.Local
             // uruchomienia turnu
             Forget(
                 _svc.Api.NoteAsync(_jobId, _runId, "continue",
-                    note.Length > 0 ? note : (string)null, CancellationToken.None),
+                    note.Length > 0 ? note : null, CancellationToken.None),
                 "L7 continue");
 
             var prompt = note.Length > 0

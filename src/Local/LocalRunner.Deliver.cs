@@ -39,7 +39,6 @@ namespace FenviZa.Client.Local
 
         public async Task DeliverFlowAsync(bool user, CancellationToken ct)
         {
-            Func<Dictionary<string, object>, CancellationToken, Task<object>> lockServer = LockServerAsync;
             // The kernel is stopped only when it has not reported completion.
             if (_k != null && _rec.Kernel.LastStatus != "completed")
             {
@@ -124,7 +123,7 @@ namespace FenviZa.Client.Local
                 try
                 {
                     await delivery.SubmitAsync(plan, check, _runId, exit, _threadId,
-                                               _svc.Uploader, lockServer, report, ct,
+                                               _svc.Uploader, LockServerAsync, report, ct,
                                                covered).ConfigureAwait(false);
                     // Clears the error kept from an earlier failed attempt, so the code after the
                     // loop treats this as a success.

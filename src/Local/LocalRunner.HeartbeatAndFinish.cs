@@ -57,7 +57,7 @@ namespace FenviZa.Client.Local
 					// Jitter is ±10% of the interval, capped at 3 s. For example, beatS=10 gives
 					// ±1000 ms and beatS=60 gives ±3000 ms.
 					long jitter = Math.Min(3000L, beatS * 100);
-					_nextBeatMs = NowMs() + beatS * 1000 + (long)((new Random().NextDouble() * 2.0 - 1.0) * (double)jitter);
+					_nextBeatMs = NowMs() + beatS * 1000 + (long)((new Random().NextDouble() * 2.0 - 1.0) * jitter);
 				}
 				catch (Exception ex)
 				{

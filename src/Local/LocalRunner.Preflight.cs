@@ -109,7 +109,7 @@ namespace FenviZa.Client.Local
         // home.
         async Task<GamePrepState> EnsureGameDataAsync(IGamePrep prep, CancellationToken ct)
         {
-            var waitSince = (Stopwatch)null;
+            Stopwatch waitSince = null;
             string holder = null;
             while (true)
             {
@@ -192,7 +192,7 @@ namespace FenviZa.Client.Local
                 _svc.PublishMachine(Machine.Info(marked));
                 return "reset";
             }
-            var info = (MachineInfo)null;
+            MachineInfo info = null;
             string code = null;
             Stopwatch waitSince = null;
             string holder = null;

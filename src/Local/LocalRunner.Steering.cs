@@ -179,7 +179,7 @@ namespace FenviZa.Client.Local
             var steerArgs = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 {"threadId", _threadId},
-                {"expectedTurnId", turn == null ? (object)null : (object)turn.Id},
+                {"expectedTurnId", turn == null ? null : turn.Id},
                 {"input", Input(Template(_pkg.TplSteer, clean))}
             };
             Exception steerFail = null;
@@ -201,7 +201,7 @@ namespace FenviZa.Client.Local
                 // before choosing the fallback.
                 if (turn != null && !turn.Handled &&
                     await Task.WhenAny(turn.Done.Task, Task.Delay(3000)).ConfigureAwait(false)
-                        == (Task)turn.Done.Task)
+                        == turn.Done.Task)
                 {
                     await HandleTurnEndAsync(turn).ConfigureAwait(false);
                 }

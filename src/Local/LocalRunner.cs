@@ -407,7 +407,7 @@ namespace FenviZa.Client.Local
         {
             string ph = _phase;
             if (ph != "paused" && ph != "stalled") throw State(ph);
-            return Post(delegate { LocalRunner rr = this; return rr.EnterUploading(null); });
+            return Post(delegate { return EnterUploading(null); });
         }
 
         // -------- Resume (from stalled)

@@ -572,7 +572,7 @@ namespace FenviZa.Client.Local
             u["reasoning"] = NonNeg(t.UsageReasoning, "UsageReasoning");
             d["kernelUsage"] = u;
             // Only whitelisted fields reach disk, whatever else the snapshot holds.
-            d["forwarder"] = t.Forwarder == null ? (object)null : ForwarderWhitelist(t.Forwarder);
+            d["forwarder"] = t.Forwarder == null ? null : ForwarderWhitelist(t.Forwarder);
             d["check"] = t.Check == null ? null : t.Check.ToRecord();
             return d;
         }
