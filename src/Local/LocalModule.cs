@@ -43,7 +43,7 @@ namespace FenviZa.Client.Local
             ctx.Provide(this);
             // Every stderr line from a kernel build is scrubbed before it is kept.
             var scr = Scrubber.Default;
-            KernelStderr.Filter = s => scr.Text(s, 16384);
+            KernelStderr.Filter = s => scr.Text(s, KernelStderr.MaxLineChars);
         }
 
         public LocalService Service { get { return _svc; } }

@@ -242,7 +242,7 @@ namespace FenviZa.Client.Local {
             KernelRecord kr = _rec.Kernel;
             // The record keeps at most 1000 turns. Later turns still run but get no entry, so the
             // lookup before the turn id is stored finds nothing and the id is not kept.
-            if (kr.Turns.Count < 1000)
+            if (kr.Turns.Count < RunRecord.MaxTurns)
                 kr.Turns.Add(new KernelTurn { N = t.N, Run = _runId, Kind = kind, Cmid = cmid, Status = "inProgress", StartedAt = t.StartedMs });
             kr.Deliver = false;
             _uploadOnly = false;
