@@ -419,10 +419,10 @@ namespace FenviZa.Client.Local {
                 long baseDone = done;
                 // Per-file byte counts are offset by what earlier files sent and clamped to total.
                 // A negative count is treated as zero.
-                SyncReport unscale = new SyncReport(delegate(long sent) {
+                SyncReport fileProgress = new SyncReport(delegate(long sent) {
                     if (progress != null) progress.Report(new UploadProgress(Math.Min(total, baseDone + Math.Max(0, sent)), total));
                 });
-                string id = await uploader.UploadResultAsync(f.Path, _jobId, runId, f.Slot, f.Name, unscale, ct).ConfigureAwait(false);
+                string id = await uploader.UploadResultAsync(f.Path, _jobId, runId, f.Slot, f.Name, fileProgress, ct).ConfigureAwait(false);
                 // The id must be 32 lowercase hex characters. Otherwise the upload fails, and ids
                 // already stored in r stay there.
                 if (id == null || !RpcArgs.FullMatch("^[0-9a-f]{32}$", id)) throw new BridgeError("internal", null);

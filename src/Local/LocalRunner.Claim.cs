@@ -77,7 +77,7 @@ namespace FenviZa.Client.Local {
                 string st = KJson.Str(KJson.At(og, "run", "state"));
                 string dev = KJson.Str(KJson.At(og, "device"));
                 string runId = KJson.Str(KJson.At(og, "run", "run_id"));
-                string cand = KJson.Str(KJson.At(og, "state"));
+                string jobState = KJson.Str(KJson.At(og, "state"));
                 string exec = KJson.Str(KJson.At(og, "exec"));
                 // The job is resumed only when it runs on this device under a 32-character
                 // lowercase hex id. A malformed id falls through and the run fails.
@@ -91,7 +91,7 @@ namespace FenviZa.Client.Local {
                     await FinishAsync("failed", null).ConfigureAwait(false);
                     return null;
                 }
-                if (cand == "queued" && exec == "local") {
+                if (jobState == "queued" && exec == "local") {
                     // still queued for local execution - one re-probe, then a paid fallback
                     if (verified && !probeDone) { probeDone = true; continue; }
                     await PreClaimFallbackAsync("server").ConfigureAwait(false);

@@ -123,7 +123,7 @@ namespace FenviZa.Client.Local
                 try
                 {
                     await delivery.SubmitAsync(plan, check, _runId, exit, _threadId,
-                                               _svc.Uploader, LockServerAsync, report, ct,
+                                               _svc.Uploader, PostResultAsync, report, ct,
                                                covered).ConfigureAwait(false);
                     // Clears the error kept from an earlier failed attempt, so the code after the
                     // loop treats this as a success.

@@ -49,7 +49,7 @@ namespace FenviZa.Client.Local
             return _svc.Root.Sanitize(_jobId);
         }
 
-        private Task<object> LockServerAsync(Dictionary<string, object> body, CancellationToken c)
+        private Task<object> PostResultAsync(Dictionary<string, object> body, CancellationToken c)
         {
             return _svc.Api.ResultAsync(_jobId, body, c);
         }
