@@ -50,10 +50,10 @@ namespace FenviZa.Client.Local
    // no more than `RouteMaxRequests` gateway requests; a marker stamped before the turn started is
    // ignored, and any other one is late.
    RouteVerdict JudgeRouteMarker(int turnN, long turnStartedMs, long responses) {
-    string need; DateTime? at;
-    var code = RouteMarker.Read(_svc.Paths.Job(_jobId), out need, out at);
-    if (code == null) {
-     if (need != null && need != "missing") Log.Warn("local-run: a route marker was ignored ({0})", need);
+    string why; DateTime? at;
+    var need = RouteMarker.Read(_svc.Paths.Job(_jobId), out why, out at);
+    if (need == null) {
+     if (why != null && why != "missing") Log.Warn("local-run: a route marker was ignored ({0})", why);
      return RouteVerdict.None;
     }
     // Anything stamped before the turn this loop is recording belongs to a run that came before it.
@@ -68,7 +68,7 @@ namespace FenviZa.Client.Local
     // judged late.
     if (turnN == 1 && responses >= 0 && responses <= RouteMaxRequests) {
      Log.Write("local-run: the AI asked for the cloud builder (route marker, need {0}, {1} request(s)); moving the job to the cloud",
-      code, responses);
+      need, responses);
      return RouteVerdict.Honor;
     }
     Log.Warn("local-run: route marker ignored (late: turn {0}, {1} request(s)); paused so the user can choose",
