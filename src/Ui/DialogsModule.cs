@@ -344,17 +344,15 @@ namespace FenviZa.Client.Ui
                     dlg.GetOptions(out readBack);
                     dlg.SetTitle("self-test");
                     IShellItem item = ItemFromPath(folder);
-                    if (item == null)
+                    if (item != null)
                     {
-                        lock (typeof(FileDialogs)) _selfTestOptions = readBack;
-                        return;
+                        dlg.SetFolder(item);
+                        Marshal.ReleaseComObject(item);
+                        IShellItem back2;
+                        dlg.GetFolder(out back2);
+                        back = PathOf(back2);
+                        Marshal.ReleaseComObject(back2);
                     }
-                    dlg.SetFolder(item);
-                    Marshal.ReleaseComObject(item);
-                    IShellItem back2;
-                    dlg.GetFolder(out back2);
-                    back = PathOf(back2);
-                    Marshal.ReleaseComObject(back2);
                     lock (typeof(FileDialogs)) _selfTestOptions = readBack;
                 }
                 finally { Marshal.ReleaseComObject(dlg); }
